@@ -1,0 +1,104 @@
+using DiceKingdoms.Game;
+using HarmonyLib;
+using Unity.Mathematics;
+
+namespace MelsaNex.ModCore;
+
+/// <summary>
+/// Replaces <see cref="CombatPhase.ComputeConnectedComponents"/> with a flood fill
+/// computed straight from the game's own per-tile layer data: a tile is walkable
+/// when it is passable ground, or holds a building, or holds a remain.
+/// </summary>
+[HarmonyPatch(typeof(CombatPhase), nameof(CombatPhase.ComputeConnectedComponents))]
+internal static class WalkableRegions
+{
+    /// <summary>
+    /// Raw view over a layer's tile array: the array pointer at +16, the width and
+    /// height at +24 and +28, and the array's element data at +32.
+    /// </summary>
+    private readonly unsafe struct Raw
+    {
+        /// <summary>
+        /// Data points at the first tile; Width and Height bound every index read through it.
+        /// </summary>
+        public readonly byte* Data;
+        public readonly int Width, Height;
+
+        public Raw(IntPtr layer)
+        {
+            var array = *(IntPtr*)((byte*)layer + 16);
+            Width = *(int*)((byte*)layer + 24);
+            Height = *(int*)((byte*)layer + 28);
+            // The array's element count is read from +24 of the array object; zero when there is
+            // no array.
+            var tiles = array == IntPtr.Zero ? 0 : *(int*)((byte*)array + 24);
+            // Rejects any layout where Width * Height tiles would not fit in the array, so later
+            // reads by tile index stay inside it.
+            if (array == IntPtr.Zero || Width <= 0 || Height <= 0 || tiles < Width * Height)
+                throw new InvalidOperationException("unexpected layer layout");
+            Data = (byte*)array + 32;
+        }
+    }
+
+    private struct Job
+    {
+        public Raw Ground;
+        public bool[] PassableGround;
+        public Raw Buildings;
+        public Raw Remains;
+        public unsafe int2* Labels;
+    }
+
+    private struct Pending
+    {
+        public int2 Label;
+        public int Count;
+    }
+
+    private const int BuildingsLayer = 264;
+    private const int RemainsLayer = 280;
+    private const int GroundLayer = 312;
+
+    private static bool[] _passableGround;
+
+    private static bool[] PassableGround()
+    {
+        // Computed once per process and reused on every call.
+        if (_passableGround != null) return _passableGround;
+        var all = new bool[16];
+        for (var i = 0; i < all.Length; i++)
+        {
+            // A ground kind whose IsPassable throws counts as impassable.
+            try { all[i] = ((GroundTile)i).IsPassable(); }
+            catch (Exception) { all[i] = false; }
+        }
+        return _passableGround = all;
+    }
+
+    /// <summary>The flood fill's work stack of tile indices, shared between calls.</summary>
+    private static int[] _todo = new int[4096];
+
+    private static unsafe bool IsWalkable(int i, ref Job a)
+    {
+        var tile = ((int*)a.Ground.Data)[i];
+        // A ground value outside the table is not passable ground, but the tile can still be
+        // walkable through a building or remain.
+        if (tile >= 0 && tile < a.PassableGround.Length && a.PassableGround[tile]) return true;
+        // These two layers are read 8 bytes per tile, testing only the first byte; the ground
+        // layer is read as 4-byte ints.
+        return a.Buildings.Data[i * 8] != 0 || a.Remains.Data[i * 8] != 0;
+    }
+
+    private static unsafe void Push(int next, ref Job a, ref Pending p)
+    {
+        // (-1, -1) marks an unlabelled tile. Labelling on push means each tile is pushed at most
+        // once.
+        if (a.Labels[next].x != -1 || a.Labels[next].y != -1 || !IsWalkable(next, ref a)) return;
+        a.Labels[next] = p.Label;
+        var todo = _todo;
+        // Count is the stack top; the new index goes in the slot it pointed at.
+        var c = p.Count;
+        p.Count = c + 1;
+        todo[c] = next;
+    }
+}
