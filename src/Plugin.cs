@@ -3,8 +3,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using BepInEx.Unity.IL2CPP;
-using MelsaNex.ModCore.Icons;
-using MelsaNex.ModCore.Save;
 using MelsaNex.ModCore.Tools;
 using HarmonyLib;
 using Il2CppInterop.Runtime.Injection;
