@@ -10,6 +10,7 @@ using DiceKingdoms.Interface;
 using MelsaNex.ModCore.Tools;
 using AIStrategy = DiceKingdoms.Game.Player.AIState.AIStrategy;
 using Civilization = DiceKingdoms.Interface.Civilization;
+using Match = System.Text.RegularExpressions.Match;
 
 namespace MelsaNex.ModCore;
 

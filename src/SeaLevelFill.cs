@@ -56,6 +56,52 @@ internal static class SeaLevelFill
 	/// <summary>True once the game's own fill has been replaced.</summary>
 	public static bool Installed { get; private set; }
 
+	/// <summary>
+	/// Finds the fill in GameAssembly by its signature and puts a jump to <see cref="Fill"/> over
+	/// its prologue. Without the module, or in a build no signature matches, the game keeps its own
+	/// fill and start goes on.
+	/// </summary>
+	public static unsafe void Install()
+	{
+		if (Installed)
+			return;
+		try {
+			var module = GetModuleHandleW("GameAssembly.dll");
+			if (module == 0)
+				module = LoadLibraryW("GameAssembly.dll");
+			if (module == 0) {
+				CoreLog.Warn("sea-level fill: GameAssembly is not loaded; the game's own fill stays");
+				return;
+			}
+			var text = TextSection(module, out var size);
+			byte* target = null;
+			for (var index = 0; index < Signatures.Length && target == null; index++)
+				target = Find(text, size, Signatures[index]);
+			if (target == null) {
+				CoreLog.Warn("sea-level fill: the fill was not found in this build of the game; the game's own fill stays");
+				return;
+			}
+			// mov rax, Fill; jmp rax - 12 bytes, inside the 32 the signature matched. Fill never
+			// calls the game's fill, so nothing of the prologue has to be kept.
+			var fill = (long)(delegate* unmanaged<long, int, Layer*, Layer*, void>)&Fill;
+			var jump = new byte[] { 0x48, 0xb8, 0, 0, 0, 0, 0, 0, 0, 0, 0xff, 0xe0 };
+			BitConverter.TryWriteBytes(jump.AsSpan(2, 8), fill);
+			// 0x40: PAGE_EXECUTE_READWRITE, for as long as the jump is written.
+			if (!VirtualProtect((nint)target, (nuint)jump.Length, 0x40, out var old))
+				throw new InvalidOperationException("the fill's code could not be made writable");
+			Marshal.Copy(jump, 0, (nint)target, jump.Length);
+			VirtualProtect((nint)target, (nuint)jump.Length, old, out _);
+			FlushInstructionCache(GetCurrentProcess(), (nint)target, (nuint)jump.Length);
+			Installed = true;
+			CoreLog.Info("sea-level fill: the game's fill is replaced");
+		} catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException) {
+			// Not Windows: the first kernel32 call throws, and there is no game module to patch.
+			CoreLog.Info("sea-level fill: no Windows module loader here (" + e.GetType().Name + "); the game's own fill stays");
+		} catch (Exception e) {
+			CoreLog.Warn("sea-level fill: not installed, the game's own fill stays (" + e.GetType().Name + ": " + e.Message + ")");
+		}
+	}
+
 	static unsafe byte* TextSection(nint module, out int size)
 	{
 		var dos = (byte*)module;

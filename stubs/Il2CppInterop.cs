@@ -157,6 +157,7 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 
     public sealed unsafe class Il2CppStructArray<T> : Il2CppArrayBase<T> where T : unmanaged
     {
+        public Il2CppStructArray(int length) : base(length, sizeof(T)) { }   // an int length would otherwise pick the IntPtr constructor
         public Il2CppStructArray(long length) : base(length, sizeof(T)) { }
         public Il2CppStructArray(T[] values) : base(values.Length, sizeof(T))
         {
@@ -176,6 +177,7 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 
     public sealed class Il2CppReferenceArray<T> : Il2CppArrayBase<T> where T : Il2CppObjectBase
     {
+        public Il2CppReferenceArray(int length) : base(length, IntPtr.Size) { }   // an int length would otherwise pick the IntPtr constructor
         public Il2CppReferenceArray(long length) : base(length, IntPtr.Size) { }
         public Il2CppReferenceArray(T[] values) : base(values.Length, IntPtr.Size)
         {
@@ -191,5 +193,103 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 
         public static implicit operator Il2CppReferenceArray<T>(T[] values) => values == null ? null : new Il2CppReferenceArray<T>(values);
         public static implicit operator T[](Il2CppReferenceArray<T> array) => array?.ToArray();
+    }
+}
+
+namespace Il2CppInterop.Runtime
+{
+    using Il2CppInterop.Runtime.InteropTypes;
+
+    /// <summary>Turns managed delegates into the game's (Il2CppSystem) delegate objects.</summary>
+    public static class DelegateSupport
+    {
+        /// <summary>
+        /// A new IL2CPP delegate of type T whose one handler is the managed delegate; the game
+        /// stand-in raises it with T.Invoke (see Il2CppSystem.Action).
+        /// </summary>
+        public static T ConvertDelegate<T>(Delegate @delegate) where T : Il2CppObjectBase
+        {
+            if (@delegate == null) return null;
+            var converted = (Il2CppSystem.Delegate)Activator.CreateInstance(typeof(T));
+            converted.Handlers = new[] { @delegate };
+            return (T)(Il2CppObjectBase)converted;
+        }
+    }
+}
+
+namespace Il2CppInterop.Runtime.Injection
+{
+    /// <summary>
+    /// Managed classes made known to the game (MonoBehaviours a mod defines). Here a registry of
+    /// types; stand-ins may ask IsTypeRegisteredInIl2Cpp(type) before they accept one.
+    /// </summary>
+    public static class ClassInjector
+    {
+        private static readonly HashSet<Type> Registered = new();
+
+        public static bool IsTypeRegisteredInIl2Cpp<T>() where T : class => IsTypeRegisteredInIl2Cpp(typeof(T));
+
+        public static bool IsTypeRegisteredInIl2Cpp(Type type)
+        {
+            lock (Registered) return Registered.Contains(type);
+        }
+
+        public static void RegisterTypeInIl2Cpp<T>() where T : class => RegisterTypeInIl2Cpp(typeof(T));
+
+        public static void RegisterTypeInIl2Cpp(Type type)
+        {
+            lock (Registered) Registered.Add(type);
+        }
+    }
+}
+
+namespace Il2CppInterop.Runtime.InteropTypes.Fields
+{
+    /// <summary>
+    /// A value field of an injected class, kept at a byte offset of its object's block. (src/ only
+    /// imports this namespace.)
+    /// </summary>
+    public sealed class Il2CppValueField<T> where T : unmanaged
+    {
+        private readonly Il2CppObjectBase _owner;
+        private readonly int _offset;
+
+        public Il2CppValueField(Il2CppObjectBase owner, int offset)
+        {
+            _owner = owner;
+            _offset = offset;
+        }
+
+        public unsafe T Value
+        {
+            get => *(T*)((byte*)_owner.Pointer + _offset);
+            set => *(T*)((byte*)_owner.Pointer + _offset) = value;
+        }
+    }
+}
+
+namespace Il2CppInterop.Common
+{
+    /// <summary>
+    /// Finds the static field that holds a generated method's native method-info pointer. A game
+    /// stand-in declares it as Il2CppInterop generates it: a static IntPtr field named
+    /// "NativeMethodInfoPtr_" + the method's name (optionally followed by "_" and more), on the
+    /// method's declaring type, whose value is a block whose first word is the native function
+    /// pointer (see BepInEx.Unity.IL2CPP.Hook.NativeFunctions.MethodInfo).
+    /// </summary>
+    public static class Il2CppInteropUtils
+    {
+        public static FieldInfo GetIl2CppMethodInfoPointerFieldForGeneratedMethod(MethodBase method)
+        {
+            if (method?.DeclaringType == null) return null;
+            string name = "NativeMethodInfoPtr_" + method.Name;
+            foreach (var field in method.DeclaringType.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+            {
+                if (field.FieldType != typeof(IntPtr)) continue;
+                if (field.Name == name || field.Name.StartsWith(name + "_", StringComparison.Ordinal))
+                    return field;
+            }
+            return null;
+        }
     }
 }

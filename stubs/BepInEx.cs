@@ -1,0 +1,566 @@
+// Stand-in for BepInEx, the game's mod loader (IL2CPP flavour): its folders, plugin metadata and
+// chainloader, per-plugin config files and logging, and native detours. Not the real loader: the
+// host (example, tests) sets Paths.GameRootPath and loads a plugin through
+// IL2CPPChainloader.Instance.LoadPlugin; native functions are managed delegates behind function
+// pointers (see NativeFunctions).
+using System.Globalization;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Text;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+using Il2CppInterop.Runtime.InteropTypes;
+
+namespace BepInEx
+{
+    /// <summary>The loader's folders, all under GameRootPath (which the host may set).</summary>
+    public static class Paths
+    {
+        public static string GameRootPath { get; set; } = Path.Combine(Path.GetTempPath(), "ModCoreGame");
+
+        public static string BepInExRootPath => Path.Combine(GameRootPath, "BepInEx");
+        public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
+        public static string CachePath => Path.Combine(BepInExRootPath, "cache");
+        public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
+        public static string PatcherPluginPath => Path.Combine(BepInExRootPath, "patchers");
+        public static string BepInExConfigPath => Path.Combine(ConfigPath, "BepInEx.cfg");
+
+        /// <summary>Creates the loader's folders, as an installed loader has them.</summary>
+        public static void CreateFolders()
+        {
+            foreach (var dir in new[] { ConfigPath, CachePath, PluginPath, PatcherPluginPath })
+                Directory.CreateDirectory(dir);
+        }
+    }
+
+    /// <summary>Marks a plugin class with its id, name and version.</summary>
+    [AttributeUsage(AttributeTargets.Class)]
+    public class BepInPlugin : Attribute
+    {
+        public string GUID { get; }
+        public string Name { get; }
+        public Version Version { get; }
+
+        public BepInPlugin(string GUID, string Name, string Version)
+        {
+            this.GUID = GUID;
+            this.Name = Name;
+            this.Version = System.Version.TryParse(Version, out var v) ? v : null;
+        }
+    }
+
+    /// <summary>A loaded plugin as the chainloader lists it.</summary>
+    public class PluginInfo
+    {
+        public BepInPlugin Metadata { get; internal set; }
+        public string Location { get; internal set; }
+        public object Instance { get; internal set; }
+        public string TypeName { get; internal set; }
+
+        public override string ToString() => $"{Metadata?.Name} {Metadata?.Version}";
+    }
+}
+
+namespace BepInEx.Unity.IL2CPP
+{
+    /// <summary>The base of an IL2CPP plugin: its log and its config file, then Load().</summary>
+    public abstract class BasePlugin
+    {
+        public ManualLogSource Log { get; }
+        public ConfigFile Config { get; }
+
+        protected BasePlugin()
+        {
+            var meta = GetType().GetCustomAttribute<BepInPlugin>();
+            Log = Logger.CreateLogSource(meta?.Name ?? GetType().Name);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, (meta?.GUID ?? GetType().FullName) + ".cfg"), false, meta);
+        }
+
+        public abstract void Load();
+
+        public virtual bool Unload() => false;
+    }
+
+    /// <summary>Finds, builds and starts plugins; keeps the list of those loaded.</summary>
+    public class IL2CPPChainloader
+    {
+        public static IL2CPPChainloader Instance { get; } = new();
+
+        public Dictionary<string, PluginInfo> Plugins { get; } = new();
+
+        /// <summary>
+        /// Loads one plugin class as the loader does: lists it under its GUID, builds it and calls
+        /// Load(). A GUID already loaded is not loaded again.
+        /// </summary>
+        public BasePlugin LoadPlugin(Type pluginType)
+        {
+            var meta = pluginType.GetCustomAttribute<BepInPlugin>()
+                ?? throw new ArgumentException(pluginType.FullName + " has no BepInPlugin attribute");
+            if (Plugins.TryGetValue(meta.GUID, out var loaded))
+                return loaded.Instance as BasePlugin;
+
+            var info = new PluginInfo
+            {
+                Metadata = meta,
+                Location = pluginType.Assembly.Location,
+                TypeName = pluginType.FullName,
+            };
+            Plugins[meta.GUID] = info;
+            var plugin = (BasePlugin)Activator.CreateInstance(pluginType);
+            info.Instance = plugin;
+            plugin.Load();
+            return plugin;
+        }
+
+        /// <summary>Loads every plugin class of an assembly.</summary>
+        public List<BasePlugin> LoadPlugins(Assembly assembly) =>
+            assembly.GetTypes()
+                .Where(t => !t.IsAbstract && typeof(BasePlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null)
+                .Select(LoadPlugin)
+                .ToList();
+    }
+}
+
+namespace BepInEx.Unity.IL2CPP.Hook
+{
+    /// <summary>
+    /// Stand-in native functions. The game's "native code" is a managed delegate behind a function
+    /// pointer; a game stand-in calls its native function only through this class, so a detour
+    /// (INativeDetour.CreateAndApply) redirects the call.
+    ///
+    /// How a game stand-in declares and calls a hookable native method (e.g. BuildData.DoAction):
+    ///
+    ///   [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    ///   private delegate byte DoActionFn(IntPtr self, IntPtr action, IntPtr method);
+    ///
+    ///   // The game's own implementation (a non-generic delegate type; IL2CPP convention: the
+    ///   // object, the arguments, then the method-info pointer).
+    ///   private static readonly DoActionFn NativeDoAction = DoActionNative;
+    ///
+    ///   // The method-info field, named as Il2CppInterop names it ("NativeMethodInfoPtr_" + method
+    ///   // name [+ "_" + anything]), so Il2CppInteropUtils.GetIl2CppMethodInfoPointerFieldFor
+    ///   // GeneratedMethod finds it; its value is a block whose first word is the function pointer.
+    ///   private static readonly IntPtr NativeMethodInfoPtr_DoAction_Public_Boolean_BuildAction_0 =
+    ///       NativeFunctions.MethodInfo(NativeDoAction);
+    ///
+    ///   public bool DoAction(BuildAction action) =>
+    ///       NativeFunctions.Get&lt;DoActionFn&gt;(NativeMethodInfoPtr_DoAction_Public_Boolean_BuildAction_0)
+    ///           (Pointer, action.Pointer, NativeMethodInfoPtr_DoAction_Public_Boolean_BuildAction_0) != 0;
+    ///
+    /// Get gives the current function: the latest detour of it if there is one, else the game's
+    /// own. A function pointer made here is called as its managed delegate, never through a native
+    /// thunk, so exceptions travel as usual.
+    /// </summary>
+    public static class NativeFunctions
+    {
+        // Function pointer -> the delegate behind it (also keeps the delegate alive).
+        private static readonly Dictionary<IntPtr, Delegate> Known = new();
+        // Target function pointer -> the function its calls go to now.
+        private static readonly Dictionary<IntPtr, IntPtr> Detours = new();
+
+        /// <summary>The function pointer of a delegate; the delegate is kept alive.</summary>
+        public static IntPtr PointerOf(Delegate function)
+        {
+            var fn = Marshal.GetFunctionPointerForDelegate(function);
+            lock (Known) Known[fn] = function;
+            return fn;
+        }
+
+        /// <summary>A new method-info block whose first word is the function's pointer.</summary>
+        public static IntPtr MethodInfo(Delegate function)
+        {
+            var block = Memory.Alloc(16);
+            Marshal.WriteIntPtr(block, PointerOf(function));
+            return block;
+        }
+
+        /// <summary>Where calls of a function go now: its latest detour, or the function itself.</summary>
+        public static IntPtr Resolve(IntPtr function)
+        {
+            lock (Detours) return Detours.TryGetValue(function, out var to) ? to : function;
+        }
+
+        /// <summary>The current function of a method-info block, as a delegate of type T.</summary>
+        public static T Get<T>(IntPtr methodInfo) where T : Delegate =>
+            AsDelegate<T>(Resolve(Marshal.ReadIntPtr(methodInfo)));
+
+        /// <summary>A function pointer as a delegate of type T (the very function, not its detour).</summary>
+        public static T AsDelegate<T>(IntPtr function) where T : Delegate
+        {
+            Delegate known;
+            lock (Known) Known.TryGetValue(function, out known);
+            if (known == null) return Marshal.GetDelegateForFunctionPointer<T>(function);
+            return known as T ?? (T)Delegate.CreateDelegate(typeof(T), known.Target, known.Method);
+        }
+
+        internal static void Redirect(IntPtr target, IntPtr to)
+        {
+            lock (Detours)
+            {
+                if (to == target) Detours.Remove(target);
+                else Detours[target] = to;
+            }
+        }
+    }
+
+    /// <summary>A detour of a native function to a managed delegate.</summary>
+    public interface INativeDetour : IDisposable
+    {
+        IntPtr OriginalMethodPtr { get; }
+        IntPtr DetourMethodPtr { get; }
+        IntPtr TrampolinePtr { get; }
+        bool IsApplied { get; }
+
+        void Apply();
+        void Undo();
+
+        /// <summary>
+        /// Redirects calls of the function at <paramref name="original"/> to <paramref name="target"/>;
+        /// <paramref name="trampoline"/> calls what the function did before (the game's own code,
+        /// or an earlier detour).
+        /// </summary>
+        static INativeDetour CreateAndApply<T>(IntPtr original, T target, out T trampoline) where T : Delegate
+        {
+            var detour = new NativeDetour(original, NativeFunctions.PointerOf(target));
+            detour.Apply();
+            trampoline = NativeFunctions.AsDelegate<T>(detour.TrampolinePtr);
+            return detour;
+        }
+    }
+
+    internal sealed class NativeDetour : INativeDetour
+    {
+        public IntPtr OriginalMethodPtr { get; }
+        public IntPtr DetourMethodPtr { get; }
+        public IntPtr TrampolinePtr { get; private set; }
+        public bool IsApplied { get; private set; }
+
+        public NativeDetour(IntPtr original, IntPtr detour)
+        {
+            OriginalMethodPtr = original;
+            DetourMethodPtr = detour;
+            TrampolinePtr = original;
+        }
+
+        public void Apply()
+        {
+            if (IsApplied) return;
+            TrampolinePtr = NativeFunctions.Resolve(OriginalMethodPtr);
+            NativeFunctions.Redirect(OriginalMethodPtr, DetourMethodPtr);
+            IsApplied = true;
+        }
+
+        public void Undo()
+        {
+            if (!IsApplied) return;
+            // Only the latest detour can be taken off cleanly; an earlier one stays in the chain.
+            if (NativeFunctions.Resolve(OriginalMethodPtr) == DetourMethodPtr)
+                NativeFunctions.Redirect(OriginalMethodPtr, TrampolinePtr);
+            IsApplied = false;
+        }
+
+        public void Dispose() => Undo();
+    }
+}
+
+namespace BepInEx.Logging
+{
+    [Flags]
+    public enum LogLevel
+    {
+        None = 0,
+        Fatal = 1,
+        Error = 2,
+        Warning = 4,
+        Message = 8,
+        Info = 16,
+        Debug = 32,
+        All = Fatal | Error | Warning | Message | Info | Debug,
+    }
+
+    public interface ILogSource : IDisposable
+    {
+        string SourceName { get; }
+        event EventHandler<LogEventArgs> LogEvent;
+    }
+
+    public class LogEventArgs : EventArgs
+    {
+        public object Data { get; }
+        public LogLevel Level { get; }
+        public ILogSource Source { get; }
+
+        public LogEventArgs(object data, LogLevel level, ILogSource source)
+        {
+            Data = data;
+            Level = level;
+            Source = source;
+        }
+
+        /// <summary>"[Level  :Source] text", as the loader's console shows a line.</summary>
+        public override string ToString() => $"[{Level,-7}:{Source?.SourceName,10}] {Data}";
+    }
+
+    /// <summary>A named log source; its lines go to Logger.</summary>
+    public class ManualLogSource : ILogSource
+    {
+        public string SourceName { get; }
+        public event EventHandler<LogEventArgs> LogEvent;
+
+        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+
+        public void Log(LogLevel level, object data)
+        {
+            var e = new LogEventArgs(data, level, this);
+            LogEvent?.Invoke(this, e);
+            Logger.Write(e);
+        }
+
+        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
+        public void LogError(object data) => Log(LogLevel.Error, data);
+        public void LogWarning(object data) => Log(LogLevel.Warning, data);
+        public void LogMessage(object data) => Log(LogLevel.Message, data);
+        public void LogInfo(object data) => Log(LogLevel.Info, data);
+        public void LogDebug(object data) => Log(LogLevel.Debug, data);
+
+        public void Dispose() => Logger.Sources.Remove(this);
+    }
+
+    /// <summary>
+    /// The loader's log: every line of every source is written to the console and kept in
+    /// Events/Lines for a test or run to read.
+    /// </summary>
+    public static class Logger
+    {
+        private static readonly List<LogEventArgs> Kept = new();
+
+        public static List<ILogSource> Sources { get; } = new();
+
+        /// <summary>Whether lines are also written to the console (on by default).</summary>
+        public static bool WriteToConsole { get; set; } = true;
+
+        public static ManualLogSource CreateLogSource(string sourceName)
+        {
+            var source = new ManualLogSource(sourceName);
+            lock (Sources) Sources.Add(source);
+            return source;
+        }
+
+        /// <summary>Every event logged so far, in order.</summary>
+        public static IReadOnlyList<LogEventArgs> Events
+        {
+            get { lock (Kept) return Kept.ToArray(); }
+        }
+
+        /// <summary>Every line logged so far, as the console shows them.</summary>
+        public static IReadOnlyList<string> Lines
+        {
+            get { lock (Kept) return Kept.Select(e => e.ToString()).ToArray(); }
+        }
+
+        internal static void Write(LogEventArgs e)
+        {
+            lock (Kept) Kept.Add(e);
+            if (WriteToConsole) Console.WriteLine(e.ToString());
+        }
+    }
+}
+
+namespace BepInEx.Configuration
+{
+    /// <summary>
+    /// A plugin's config file: "[Section]" headers, "# " comments and "Key = Value" lines. Bind
+    /// reads an entry's value from the file (or takes the default) and writes the file back.
+    /// </summary>
+    public class ConfigFile
+    {
+        private readonly Dictionary<(string Section, string Key), ConfigEntryBase> _entries = new();
+        // Values read from the file for keys not bound yet.
+        private readonly Dictionary<(string Section, string Key), string> _orphans = new();
+
+        public string ConfigFilePath { get; }
+        public bool SaveOnConfigSet { get; set; } = true;
+        public BepInPlugin OwnerMetadata { get; }
+
+        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
+
+        public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
+        {
+            ConfigFilePath = Path.GetFullPath(configPath);
+            OwnerMetadata = ownerMetadata;
+            if (File.Exists(ConfigFilePath)) Reload();
+            else if (saveOnInit) Save();
+        }
+
+        public IEnumerable<ConfigEntryBase> Entries
+        {
+            get { lock (_entries) return _entries.Values.ToArray(); }
+        }
+
+        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description = null)
+        {
+            ConfigEntry<T> entry;
+            lock (_entries)
+            {
+                if (_entries.TryGetValue((section, key), out var existing))
+                    return (ConfigEntry<T>)existing;
+                entry = new ConfigEntry<T>(this, section, key, defaultValue, description);
+                _entries[(section, key)] = entry;
+                if (_orphans.Remove((section, key), out var text))
+                    entry.SetSerializedValue(text, raise: false);
+            }
+            if (SaveOnConfigSet) Save();
+            return entry;
+        }
+
+        /// <summary>Reads the file again; entries whose value changed raise SettingChanged.</summary>
+        public void Reload()
+        {
+            string section = "";
+            foreach (var raw in File.ReadAllLines(ConfigFilePath))
+            {
+                var line = raw.Trim();
+                if (line.Length == 0 || line.StartsWith('#')) continue;
+                if (line.StartsWith('[') && line.EndsWith(']'))
+                {
+                    section = line[1..^1].Trim();
+                    continue;
+                }
+                int eq = line.IndexOf('=');
+                if (eq < 0) continue;
+                string key = line[..eq].Trim(), value = line[(eq + 1)..].Trim();
+                ConfigEntryBase entry;
+                lock (_entries)
+                {
+                    if (!_entries.TryGetValue((section, key), out entry))
+                    {
+                        _orphans[(section, key)] = value;
+                        continue;
+                    }
+                }
+                entry.SetSerializedValue(value, raise: true);
+            }
+        }
+
+        /// <summary>Writes every bound entry (and values read for unbound ones) to the file.</summary>
+        public void Save()
+        {
+            var text = new StringBuilder();
+            if (OwnerMetadata != null)
+                text.AppendLine($"## Settings file was created by plugin {OwnerMetadata.Name} v{OwnerMetadata.Version}")
+                    .AppendLine($"## Plugin GUID: {OwnerMetadata.GUID}").AppendLine();
+
+            List<(string Section, string Key, ConfigEntryBase Entry, string Value)> all;
+            lock (_entries)
+            {
+                all = _entries.Select(p => (p.Key.Section, p.Key.Key, p.Value, p.Value.GetSerializedValue()))
+                    .Concat(_orphans.Select(p => (p.Key.Section, p.Key.Key, (ConfigEntryBase)null, p.Value)))
+                    .ToList();
+            }
+            foreach (var group in all.GroupBy(e => e.Section).OrderBy(g => g.Key, StringComparer.Ordinal))
+            {
+                text.AppendLine($"[{group.Key}]").AppendLine();
+                foreach (var e in group)
+                {
+                    if (e.Entry != null)
+                    {
+                        if (!string.IsNullOrEmpty(e.Entry.Description))
+                            foreach (var d in e.Entry.Description.Split('\n'))
+                                text.AppendLine("## " + d.TrimEnd('\r'));
+                        text.AppendLine($"# Setting type: {e.Entry.SettingType.Name}");
+                        text.AppendLine($"# Default value: {ConfigEntryBase.Serialize(e.Entry.DefaultValue, e.Entry.SettingType)}");
+                    }
+                    text.AppendLine($"{e.Key} = {e.Value}").AppendLine();
+                }
+            }
+            Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath)!);
+            File.WriteAllText(ConfigFilePath, text.ToString());
+        }
+    }
+
+    public abstract class ConfigEntryBase
+    {
+        public ConfigFile ConfigFile { get; }
+        public string Section { get; }
+        public string Key { get; }
+        public string Description { get; }
+        public abstract Type SettingType { get; }
+        public object DefaultValue { get; }
+        public abstract object BoxedValue { get; set; }
+
+        protected ConfigEntryBase(ConfigFile file, string section, string key, object defaultValue, string description)
+        {
+            ConfigFile = file;
+            DefaultValue = defaultValue;
+            Section = section;
+            Key = key;
+            Description = description;
+        }
+
+        public string GetSerializedValue() => Serialize(BoxedValue, SettingType);
+
+        internal void SetSerializedValue(string text, bool raise)
+        {
+            object value;
+            try { value = Deserialize(text, SettingType); }
+            catch (FormatException) { return; }   // a value that does not parse keeps the current one
+            catch (OverflowException) { return; }
+            catch (ArgumentException) { return; }
+            Set(value, raise, save: false);
+        }
+
+        internal abstract void Set(object value, bool raise, bool save);
+
+        internal static string Serialize(object value, Type type) => value switch
+        {
+            null => "",
+            bool b => b ? "true" : "false",
+            IFormattable f => f.ToString(null, CultureInfo.InvariantCulture),
+            _ => value.ToString(),
+        };
+
+        internal static object Deserialize(string text, Type type)
+        {
+            if (type == typeof(string)) return text;
+            if (type.IsEnum) return Enum.Parse(type, text, true);
+            return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
+        }
+    }
+
+    /// <summary>One setting; setting Value saves the file and raises SettingChanged.</summary>
+    public sealed class ConfigEntry<T> : ConfigEntryBase
+    {
+        private T _value;
+
+        public new T DefaultValue => (T)base.DefaultValue;
+        public override Type SettingType => typeof(T);
+        public event EventHandler SettingChanged;
+
+        internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, string description)
+            : base(file, section, key, defaultValue, description)
+        {
+            _value = defaultValue;
+        }
+
+        public T Value
+        {
+            get => _value;
+            set => Set(value, raise: true, save: ConfigFile.SaveOnConfigSet);
+        }
+
+        public override object BoxedValue
+        {
+            get => Value;
+            set => Value = (T)value;
+        }
+
+        internal override void Set(object value, bool raise, bool save)
+        {
+            var v = (T)value;
+            if (EqualityComparer<T>.Default.Equals(v, _value)) return;
+            _value = v;
+            if (save) ConfigFile.Save();
+            if (raise) SettingChanged?.Invoke(this, EventArgs.Empty);
+        }
+    }
+}

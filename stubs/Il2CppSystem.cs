@@ -1,0 +1,340 @@
+// Stand-in for Il2CppSystem, the game's own copy of the .NET base library as Il2CppInterop wraps it:
+// every type here is a wrapper over an unmanaged block (Il2CppObjectBase). Delegates keep the
+// managed handlers they were made from; the stand-in game raises them through Invoke.
+using System.Runtime.InteropServices;
+using Il2CppInterop.Runtime;
+using Il2CppInterop.Runtime.InteropTypes;
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
+
+namespace Il2CppSystem
+{
+    public class Object : Il2CppObjectBase
+    {
+        public Object() { }
+        public Object(IntPtr pointer) : base(pointer) { }
+
+        /// <summary>
+        /// A value boxed as IL2CPP boxes it: the header's class pointer is
+        /// Il2CppClassPointerStore&lt;T&gt;.NativeClassPtr and the value sits at +16.
+        /// </summary>
+        public static Object Box<T>(T value) where T : unmanaged => new Boxed<T>(value);
+
+        private sealed class Boxed<T> : Object where T : unmanaged
+        {
+            public unsafe Boxed(T value)
+            {
+                Marshal.WriteIntPtr(Pointer, Il2CppClassPointerStore<T>.NativeClassPtr);
+                *(T*)((byte*)Pointer + 16) = value;
+            }
+
+            public override string ToString() => Unbox<T>().ToString();
+        }
+    }
+
+    /// <summary>An IL2CPP string; the text is kept managed.</summary>
+    public sealed class String : Object
+    {
+        private readonly string _value;
+
+        public String(string value) { _value = value; }
+        public String(IntPtr pointer) : base(pointer) { }
+
+        public string Value => (Self as String)?._value;
+
+        public override string ToString() => Value;
+
+        public static implicit operator String(string value) => value == null ? null : new String(value);
+        public static implicit operator string(String value) => value?.Value;
+    }
+
+    /// <summary>
+    /// An IL2CPP delegate: the managed handlers it was made from or combined of, in order.
+    /// </summary>
+    public class Delegate : Object
+    {
+        private System.Delegate[] _handlers = System.Array.Empty<System.Delegate>();
+
+        public Delegate() { }
+        public Delegate(IntPtr pointer) : base(pointer) { }
+
+        /// <summary>The managed handlers, in call order (of the object, if this is a view).</summary>
+        public System.Delegate[] Handlers
+        {
+            get => (Self as Delegate ?? this)._handlers;
+            internal set => (Self as Delegate ?? this)._handlers = value ?? System.Array.Empty<System.Delegate>();
+        }
+
+        /// <summary>A delegate of the same type calling a's handlers, then b's; null when both are null.</summary>
+        public static Delegate Combine(Delegate a, Delegate b)
+        {
+            if (a == null) return b;
+            if (b == null) return a;
+            var combined = (Delegate)Activator.CreateInstance((a.Self as Delegate ?? a).GetType());
+            combined.Handlers = a.Handlers.Concat(b.Handlers).ToArray();
+            return combined;
+        }
+
+        /// <summary>a without the last run of b's handlers; null when nothing is left.</summary>
+        public static Delegate Remove(Delegate a, Delegate b)
+        {
+            if (a == null || b == null) return a;
+            var list = a.Handlers.ToList();
+            var remove = b.Handlers;
+            for (int i = list.Count - remove.Length; i >= 0; i--)
+            {
+                bool match = true;
+                for (int j = 0; j < remove.Length && match; j++)
+                    match = Equals(list[i + j], remove[j]);
+                if (!match) continue;
+                list.RemoveRange(i, remove.Length);
+                if (list.Count == 0) return null;
+                var rest = (Delegate)Activator.CreateInstance((a.Self as Delegate ?? a).GetType());
+                rest.Handlers = list.ToArray();
+                return rest;
+            }
+            return a;
+        }
+
+        /// <summary>Calls every handler in order with the given arguments.</summary>
+        public void DynamicInvoke(params object[] args)
+        {
+            foreach (var h in Handlers) h.DynamicInvoke(args);
+        }
+
+        internal static T Join<T>(T a, T b) where T : Delegate => Combine(a, b)?.Cast<T>();
+        internal static T Drop<T>(T a, T b) where T : Delegate => Remove(a, b)?.Cast<T>();
+    }
+
+    public class MulticastDelegate : Delegate
+    {
+        public MulticastDelegate() { }
+        public MulticastDelegate(IntPtr pointer) : base(pointer) { }
+    }
+
+    public sealed class Action : MulticastDelegate
+    {
+        public Action() { }
+        public Action(IntPtr pointer) : base(pointer) { }
+
+        public void Invoke()
+        {
+            foreach (var h in Handlers)
+                if (h is System.Action a) a(); else h.DynamicInvoke();
+        }
+
+        public static Action operator +(Action a, Action b) => Join(a, b);
+        public static Action operator -(Action a, Action b) => Drop(a, b);
+    }
+
+    public sealed class Action<T> : MulticastDelegate
+    {
+        public Action() { }
+        public Action(IntPtr pointer) : base(pointer) { }
+
+        public void Invoke(T arg)
+        {
+            foreach (var h in Handlers)
+                if (h is System.Action<T> a) a(arg); else h.DynamicInvoke(arg);
+        }
+
+        public static Action<T> operator +(Action<T> a, Action<T> b) => Join(a, b);
+        public static Action<T> operator -(Action<T> a, Action<T> b) => Drop(a, b);
+    }
+
+    public sealed class Action<T1, T2> : MulticastDelegate
+    {
+        public Action() { }
+        public Action(IntPtr pointer) : base(pointer) { }
+
+        public void Invoke(T1 arg1, T2 arg2)
+        {
+            foreach (var h in Handlers)
+                if (h is System.Action<T1, T2> a) a(arg1, arg2); else h.DynamicInvoke(arg1, arg2);
+        }
+
+        public static Action<T1, T2> operator +(Action<T1, T2> a, Action<T1, T2> b) => Join(a, b);
+        public static Action<T1, T2> operator -(Action<T1, T2> a, Action<T1, T2> b) => Drop(a, b);
+    }
+
+    public sealed class Action<T1, T2, T3> : MulticastDelegate
+    {
+        public Action() { }
+        public Action(IntPtr pointer) : base(pointer) { }
+
+        public void Invoke(T1 arg1, T2 arg2, T3 arg3)
+        {
+            foreach (var h in Handlers)
+                if (h is System.Action<T1, T2, T3> a) a(arg1, arg2, arg3); else h.DynamicInvoke(arg1, arg2, arg3);
+        }
+
+        public static Action<T1, T2, T3> operator +(Action<T1, T2, T3> a, Action<T1, T2, T3> b) => Join(a, b);
+        public static Action<T1, T2, T3> operator -(Action<T1, T2, T3> a, Action<T1, T2, T3> b) => Drop(a, b);
+    }
+
+    /// <summary>A composite format string and its boxed arguments.</summary>
+    public class FormattableString : Object
+    {
+        private string _format;
+        private Il2CppReferenceArray<Object> _arguments;
+
+        public FormattableString() { }
+        public FormattableString(IntPtr pointer) : base(pointer) { }
+
+        internal FormattableString(string format, Il2CppReferenceArray<Object> arguments)
+        {
+            _format = format;
+            _arguments = arguments ?? new Il2CppReferenceArray<Object>(0);
+        }
+
+        private FormattableString Own => Self as FormattableString ?? this;
+
+        public string Format => Own._format;
+        public int ArgumentCount => Own._arguments.Length;
+        public Object GetArgument(int index) => Own._arguments[index];
+        public Il2CppReferenceArray<Object> GetArguments() => Own._arguments;
+
+        /// <summary>The format filled in with its arguments' texts.</summary>
+        public override string ToString() =>
+            string.Format(Format, GetArguments().Select(a => (object)a?.ToString()).ToArray());
+    }
+}
+
+namespace Il2CppSystem.Runtime.CompilerServices
+{
+    using Il2CppInterop.Runtime.InteropTypes.Arrays;
+
+    public static class FormattableStringFactory
+    {
+        public static FormattableString Create(string format, Il2CppReferenceArray<Object> arguments) =>
+            new FormattableString(format, arguments);
+    }
+}
+
+namespace Il2CppSystem.Collections
+{
+    /// <summary>
+    /// IL2CPP's IEnumerator, a class here as Il2CppInterop makes interfaces. A stand-in enumerator
+    /// derives from it (overriding MoveNext/Current/Reset) or, if it derives from something else,
+    /// implements System.Collections.IEnumerator; a view made by Cast reaches either.
+    /// </summary>
+    public class IEnumerator : Object
+    {
+        public IEnumerator() { }
+        public IEnumerator(IntPtr pointer) : base(pointer) { }
+
+        private object Target => Self != this ? Self : null;
+
+        public virtual bool MoveNext() => Target switch
+        {
+            IEnumerator e => e.MoveNext(),
+            System.Collections.IEnumerator m => m.MoveNext(),
+            _ => throw new NotSupportedException(GetType().Name + ".MoveNext"),
+        };
+
+        public virtual Object Current => Target switch
+        {
+            IEnumerator e => e.Current,
+            System.Collections.IEnumerator m => m.Current as Object,
+            _ => throw new NotSupportedException(GetType().Name + ".Current"),
+        };
+
+        public virtual void Reset()
+        {
+            switch (Target)
+            {
+                case IEnumerator e: e.Reset(); break;
+                case System.Collections.IEnumerator m: m.Reset(); break;
+                default: throw new NotSupportedException(GetType().Name + ".Reset");
+            }
+        }
+    }
+}
+
+namespace Il2CppSystem.Collections.Generic
+{
+    /// <summary>IL2CPP's IEnumerator&lt;T&gt; over a managed enumerator.</summary>
+    public class IEnumerator<T> : Il2CppSystem.Collections.IEnumerator
+    {
+        private readonly System.Collections.Generic.IEnumerator<T> _inner;
+
+        public IEnumerator(System.Collections.Generic.IEnumerator<T> inner) { _inner = inner; }
+        public IEnumerator(IntPtr pointer) : base(pointer) { }
+
+        private System.Collections.Generic.IEnumerator<T> Inner => (Self as IEnumerator<T> ?? this)._inner;
+
+        public override bool MoveNext() => Inner.MoveNext();
+        public new T Current => Inner.Current;
+        public override void Reset() => Inner.Reset();
+    }
+
+    /// <summary>IL2CPP's IEnumerable&lt;T&gt; over a managed sequence.</summary>
+    public class IEnumerable<T> : Object
+    {
+        private readonly System.Collections.Generic.IEnumerable<T> _inner;
+
+        public IEnumerable(System.Collections.Generic.IEnumerable<T> inner) { _inner = inner; }
+        public IEnumerable(IntPtr pointer) : base(pointer) { }
+
+        public IEnumerator<T> GetEnumerator() =>
+            new IEnumerator<T>((Self as IEnumerable<T> ?? this)._inner.GetEnumerator());
+    }
+
+    /// <summary>IL2CPP's List&lt;T&gt;; the items are kept managed.</summary>
+    public class List<T> : Object, System.Collections.Generic.IEnumerable<T>
+    {
+        private readonly System.Collections.Generic.List<T> _items = new();
+
+        public List() { }
+        public List(IntPtr pointer) : base(pointer) { }
+
+        private System.Collections.Generic.List<T> Items => (Self as List<T> ?? this)._items;
+
+        public int Count => Items.Count;
+
+        public T this[int index]
+        {
+            get => Items[index];
+            set => Items[index] = value;
+        }
+
+        public void Add(T item) => Items.Add(item);
+        public bool Remove(T item) => Items.Remove(item);
+        public bool Contains(T item) => Items.Contains(item);
+        public void Clear() => Items.Clear();
+
+        public System.Collections.Generic.IEnumerator<T> GetEnumerator() => Items.GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+}
+
+namespace Il2CppSystem.IO
+{
+    /// <summary>IL2CPP's Stream: bytes read and written one at a time.</summary>
+    public abstract class Stream : Object
+    {
+        protected Stream() { }
+        protected Stream(IntPtr pointer) : base(pointer) { }
+
+        /// <summary>The next byte, or -1 at the end.</summary>
+        public abstract int ReadByte();
+        public abstract void WriteByte(byte value);
+        public abstract long Position { get; set; }
+    }
+
+    /// <summary>A stream over a growable byte buffer.</summary>
+    public sealed class MemoryStream : Stream
+    {
+        private readonly System.IO.MemoryStream _inner;
+
+        public MemoryStream() { _inner = new System.IO.MemoryStream(); }
+        public MemoryStream(byte[] buffer) { _inner = new System.IO.MemoryStream(buffer); }
+        public MemoryStream(IntPtr pointer) : base(pointer) { }
+
+        private System.IO.MemoryStream Inner => (Self as MemoryStream ?? this)._inner;
+
+        public override int ReadByte() => Inner.ReadByte();
+        public override void WriteByte(byte value) => Inner.WriteByte(value);
+        public override long Position { get => Inner.Position; set => Inner.Position = value; }
+        public byte[] ToArray() => Inner.ToArray();
+    }
+}
