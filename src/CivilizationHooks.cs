@@ -362,6 +362,9 @@ namespace MelsaNex.ModCore
             if (id < 0 || id > (int)Civilization.Mongols)
             {
                 if (CivilizationRegistry.TryGetSkinsLike(id, out like)) original = id;
+                // In a lobby with a civilization table the number is the table's: built as Europe
+                // (like is 0 here), the skins keep it for the table's postfix to map.
+                else if (CivilizationTable.Active) original = id;
                 else
                 {
                     // Unknown ids fall back to Europe and keep Europe as their id, since original

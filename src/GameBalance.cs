@@ -136,10 +136,10 @@ internal static class GameBalance
             {
                 foreach (var type in types)
                     if (type is not null && mod.Buildings.TryGetValue((int)type.name, out var change))
-                        Apply(type.Pointer, change);
+                        Apply(type.Pointer, change, Original<BuildingValues>(type.Pointer, ReadBuilding));
                 foreach (var tech in techs)
                     if (tech is not null && mod.TechCosts.TryGetValue((int)tech.name, out var cost))
-                        Apply(tech.Pointer, TechCost, cost);
+                        Apply(tech.Pointer, TechCost, cost, Original<ResourceValues>(tech.Pointer, p => ReadRes(p, TechCost)));
             }
 
             var applied = string.Join(", ", active.Select(m => m.Key));
@@ -188,23 +188,27 @@ internal static class GameBalance
         for (int i = 0; i < all.Length; i++) Tools.Mem.WriteInt(ptr, offset + 4 * i, all[i]);
     }
 
-    // A change writes only the numbers it gives.
-    private static void Apply(nint ptr, BuildingChange c)
+    // A change writes only the numbers it gives: health and the tower's numbers as given, each
+    // resource as the game's own amount changed by the amount given.
+    private static void Apply(nint ptr, BuildingChange c, BuildingValues game)
     {
-        Apply(ptr, Cost, c.Cost);
-        Apply(ptr, Storage, c.StorageCapacity);
-        Apply(ptr, Pillage, c.PillageReward);
-        Apply(ptr, Remains, c.RemainsReward);
+        Apply(ptr, Cost, c.Cost, game.Cost);
+        Apply(ptr, Storage, c.StorageCapacity, game.StorageCapacity);
+        Apply(ptr, Pillage, c.PillageReward, game.PillageReward);
+        Apply(ptr, Remains, c.RemainsReward, game.RemainsReward);
         if (c.Health is { } health) Tools.Mem.WriteInt(ptr, Health, health);
         if (c.TowerRange is { } range) Tools.Mem.WriteInt(ptr, TowerRange, range);
         if (c.TowerPeriod is { } period) Tools.Mem.WriteInt(ptr, TowerPeriod, period);
     }
 
-    private static void Apply(nint ptr, int offset, ResourceChange r)
+    // Changed from the game's amount, not from what a lower priority wrote, so the highest
+    // priority's change replaces the others rather than adding to them.
+    private static void Apply(nint ptr, int offset, ResourceChange r, ResourceValues game)
     {
         if (r == null) return;
         var all = r.All;
+        int[] from = { game.Food, game.Wood, game.Stone, game.Gold, game.Hammer, game.Culture, game.Military, game.Disaster };
         for (int i = 0; i < all.Length; i++)
-            if (all[i] is { } v) Tools.Mem.WriteInt(ptr, offset + 4 * i, v);
+            if (all[i] is { } v) Tools.Mem.WriteInt(ptr, offset + 4 * i, from[i] + v);
     }
 }

@@ -401,6 +401,7 @@ internal static class LobbyState
         MemberBuilds.Clear();
         CivilizationTable.Clear();
         LobbyRuleRegistry.ReevaluateAll();
+        GameBalance.Recompute("lobby left");
         ModCore.Lobby.RaiseChanged();
     }
 

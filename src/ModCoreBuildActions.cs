@@ -16,14 +16,9 @@ public static partial class ModCore
             // Only a repair action carries a building id at ActionBuildingId.
             if (action != IntPtr.Zero && Marshal.ReadInt32(action, ActionType) == RepairAction) {
                 int marked = Marshal.ReadInt32(action, ActionBuildingId);
-                if ((marked & Marker) != 0) {
-                    int code = (marked >> CodeShift) & MaxCode;
-                    // A marked id is no building of the game's, so it never reaches the game, not
-                    // even when this player has no handler for its code.
-                    if (!Handlers.TryGetValue(code, out var handler)) {
-                        CoreLog.Once("buildactions:code" + code, "build actions: no handler for code " + code + "; its actions are dropped");
-                        return 0;
-                    }
+                int code = (marked >> CodeShift) & MaxCode;
+                // A marked action whose code has no handler here goes to the game like any other.
+                if ((marked & Marker) != 0 && Handlers.TryGetValue(code, out var handler)) {
                     // An exception must not escape into the game's native code: it is logged and
                     // the action reported as failed.
                     try {

@@ -57,6 +57,7 @@ internal static class WalkableRegions
 
     private const int BuildingsLayer = 264;
     private const int RemainsLayer = 280;
+    private const int LabelsLayer = 296;
     private const int GroundLayer = 312;
 
     private static bool[] _passableGround;
@@ -100,5 +101,60 @@ internal static class WalkableRegions
         var c = p.Count;
         p.Count = c + 1;
         todo[c] = next;
+    }
+
+    /// <summary>
+    /// Labels every walkable tile with the (x, y) of its region's first tile in row order, and
+    /// (-1, -1) every other tile, in place of the game's own computation.
+    /// </summary>
+    [HarmonyPrefix]
+    public static unsafe bool Prefix(CombatPhase __instance)
+    {
+        var a = new Job { PassableGround = PassableGround() };
+        Raw labels;
+        try
+        {
+            var self = (byte*)__instance.Pointer;
+            // A missing layer, or layers of different sizes, leave the work to the game.
+            foreach (var offset in new[] { BuildingsLayer, RemainsLayer, LabelsLayer, GroundLayer })
+                if (*(IntPtr*)(self + offset) == IntPtr.Zero)
+                    throw new InvalidOperationException("unexpected layer layout");
+            a.Ground = new Raw(*(IntPtr*)(self + GroundLayer));
+            a.Buildings = new Raw(*(IntPtr*)(self + BuildingsLayer));
+            a.Remains = new Raw(*(IntPtr*)(self + RemainsLayer));
+            labels = new Raw(*(IntPtr*)(self + LabelsLayer));
+            foreach (var layer in new[] { a.Buildings, a.Remains, labels })
+                if (layer.Width != a.Ground.Width || layer.Height != a.Ground.Height)
+                    throw new InvalidOperationException("layers of different sizes");
+        }
+        catch (InvalidOperationException e)
+        {
+            CoreLog.Once("walkable:layout", "walkable regions: " + e.Message + "; the game computes them");
+            return true;
+        }
+        a.Labels = (int2*)labels.Data;
+
+        int width = a.Ground.Width, height = a.Ground.Height, tiles = width * height;
+        // Each tile is pushed at most once, so a stack of one slot per tile never overflows.
+        if (_todo.Length < tiles) _todo = new int[tiles];
+        for (var i = 0; i < tiles; i++) a.Labels[i] = new int2(-1, -1);
+
+        var p = new Pending();
+        for (var i = 0; i < tiles; i++)
+        {
+            // An unlabelled walkable tile met in row order starts a region named after it.
+            p.Label = new int2(i % width, i / width);
+            Push(i, ref a, ref p);
+            while (p.Count > 0)
+            {
+                var at = _todo[--p.Count];
+                int x = at % width, y = at / width;
+                if (x > 0) Push(at - 1, ref a, ref p);
+                if (x + 1 < width) Push(at + 1, ref a, ref p);
+                if (y > 0) Push(at - width, ref a, ref p);
+                if (y + 1 < height) Push(at + width, ref a, ref p);
+            }
+        }
+        return false;
     }
 }

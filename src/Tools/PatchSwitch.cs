@@ -18,7 +18,7 @@ public sealed class PatchSwitch
     private readonly ManualLogSource _log;
     private bool _on;
 
-    internal PatchSwitch(Harmony harmony, MethodBase target,
+    public PatchSwitch(Harmony harmony, MethodBase target,
         MethodInfo prefix, MethodInfo postfix, string label, ManualLogSource log)
     { _harmony = harmony; _target = target; _prefix = prefix; _postfix = postfix; _label = label; _log = log; }
 

@@ -1,7 +1,8 @@
 // Stand-in for the game's start-up: the one call that loads the game's assets, as the game does
 // when it starts (its building types, technologies and the five civilizations' trees, unit stats,
-// player colours, the input action asset, the default text sprite asset, the text table and the
-// selected language), the skin registry last, whose waking tells that the game's data is there.
+// player colours, the input action asset, the default text sprite asset, the text table with the
+// civilizations', units' and buildings' names, and the selected language), the skin registry
+// last, whose waking tells that the game's data is there.
 using DiceKingdoms.Game;
 using DiceKingdoms.Interface;
 using TMPro;
@@ -26,6 +27,10 @@ namespace DiceKingdoms
             var table = ScriptableObject.CreateInstance<TextTable>();
             foreach (Civilization civilization in Enum.GetValues<Civilization>())
                 table.Set("en", "civilization." + civilization + ".name", civilization.ToString().Replace('_', ' '));
+            foreach (Unit.Type unit in Enum.GetValues<Unit.Type>())
+                table.Set("en", "unit." + unit + ".name", unit.ToString());
+            foreach (BuildingTypeName building in Enum.GetValues<BuildingTypeName>())
+                table.Set("en", "building." + building + ".name", building.ToString());
             Assets.Add(table);
             TextTable.Current = table;
 

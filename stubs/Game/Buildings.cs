@@ -200,7 +200,7 @@ namespace DiceKingdoms.Game
 
         /// <summary>Whether the island may build this type: it is the game's and the island can pay.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public bool CanBuildType(BuildingType type) => type != null && Island != null && CanAfford(type);
+        public bool CanBuildType(BuildingType type) => type != null && Island != null && Stock.Covers(type.cost);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool CanAfford(BuildingType type) => type != null && Stock.Covers(type.cost);
@@ -216,7 +216,7 @@ namespace DiceKingdoms.Game
             var island = Island;
             if (island?.grid == null || buildings == null || buildings.Length == 0) return false;
             var type = buildings[0].type;
-            if (!CanAffordBulk(type, buildings.Length)) return false;
+            if (type == null || !Stock.Covers(type.cost * buildings.Length)) return false;
             foreach (var building in buildings)
             {
                 island.statistics.resources -= building.type.cost;

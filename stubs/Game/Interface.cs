@@ -70,7 +70,7 @@ namespace DiceKingdoms.Interface
         /// <summary>The build data of the island the bar is for.</summary>
         public BuildData Data { get => Own._data; set => Own._data = value; }
 
-        /// <summary>A button can be clicked when its building may be built and is affordable.</summary>
+        /// <summary>A button can be clicked when its building is affordable.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void RefreshBuildingButtons()
         {
@@ -82,7 +82,7 @@ namespace DiceKingdoms.Interface
             {
                 var button = buttons[i]?.button;
                 if (button != null && types[i] != null)
-                    button.Interactable = data.CanBuildType(types[i]) && data.CanAfford(types[i]);
+                    button.Interactable = data.CanAfford(types[i]);
             }
         }
 

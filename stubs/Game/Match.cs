@@ -53,6 +53,16 @@ namespace DiceKingdoms.Game
         public GamePhase(IntPtr pointer) : base(pointer) { }
     }
 
+    // How a run plays a match on this stand-in:
+    //   var game = new GameObject("Game").AddComponent<GameState>();  // Awake: ModCore listens to it
+    //   game.Players.Add(player); game.OwnerClientId = hostId; game.log.IsServer = true (on the host);
+    //   game.SpawnIslands();                        // rules freeze, IslandsSpawned
+    //   game.StartGame();                           // Match.Running, Started
+    //   game.EnterPhase(game.startPhase); ...       // Phase, Turn (the start phase counts a turn)
+    //   game.EndGame();                             // GameOver (the match still runs)
+    //   game.FullReset();                           // the match ends: Reset, Ended, rules unfreeze
+    //   Object.DestroyImmediate(game.gameObject);   // ModCore then sees no game (Destroy: after the frame)
+    // A new GameState waking also ends a match left running.
     public class GameState : MonoBehaviour
     {
         public Il2CppSystem.Collections.Generic.List<Player> Players = new();

@@ -66,7 +66,7 @@ namespace DiceKingdoms.Meta
 
 namespace DiceKingdoms.Generated
 {
-    /// <summary>How well an AI seat plays.</summary>
+    /// <summary>How well an AI seat plays (kept in the AI state at 0x40, see Player.AIState).</summary>
     public enum AiDifficulty
     {
         Beginner = 0,
@@ -77,7 +77,7 @@ namespace DiceKingdoms.Generated
         Master = 5,
     }
 
-    /// <summary>How an AI seat picks its strategy.</summary>
+    /// <summary>How an AI seat picks its strategy (kept in the AI state at 0x44).</summary>
     public enum AiStrategy
     {
         Random = 0,

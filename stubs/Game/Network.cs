@@ -1,7 +1,8 @@
 // Stand-in for the game's networking of skins (namespace DiceKingdoms.Network):
 // PlayerSkinsSerialization writes a player's skins as their civilization, one signed byte, and reads
 // them back as skins built from its skin registry, with MLAPI's bit writer and reader; the two
-// stream methods are the lambdas its OnEnable hands the network variables. Not the game's code.
+// stream methods are the lambdas its OnEnable hands the network variables, each doing the same
+// byte on its own (not through the two methods above). Not the game's code.
 using System.Runtime.CompilerServices;
 using DiceKingdoms.Game;
 using DiceKingdoms.Interface;
@@ -31,7 +32,7 @@ namespace DiceKingdoms.Network
         public void _OnEnable_b__5_0(Il2CppSystem.IO.Stream stream, PlayerSkins skins)
         {
             using var writer = PooledBitWriter.Get(stream);
-            WritePlayerSkins(writer, skins);
+            writer.WriteSByte((sbyte)skins.civilization);
         }
 
         /// <summary>Reads skins from a stream (the network variable's decoder).</summary>
@@ -39,7 +40,7 @@ namespace DiceKingdoms.Network
         public PlayerSkins _OnEnable_b__5_1(Il2CppSystem.IO.Stream stream)
         {
             using var reader = PooledBitReader.Get(stream);
-            return ReadPlayerSkins(reader);
+            return new PlayerSkins((Civilization)reader.ReadSByte(), skinRegistry);
         }
     }
 }

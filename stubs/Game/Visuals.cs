@@ -2,7 +2,8 @@
 // names BuildingVisual under DiceKingdoms.Game, and the others sit beside it) and for the plain
 // prefabs its asset load makes of them. A building prefab is shared by the civilizations: one mesh
 // group per civilization (children named "<type>-<civilization>-mesh_LOD0" with a MeshFilter), the big
-// flag ("flag-big") and one icon per player colour. Not the game's models: boxes.
+// flag ("flag-big") and one icon per player colour. Every part is drawn with one material whose
+// _ColorPalette texture gives its colours. Not the game's models: boxes.
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
 
@@ -88,7 +89,25 @@ namespace DiceKingdoms.Game
             var part = new GameObject(name);
             part.transform.SetParent(parent.transform, false);
             part.AddComponent<MeshFilter>().sharedMesh = Box(name);
-            part.AddComponent<MeshRenderer>();
+            part.AddComponent<MeshRenderer>().sharedMaterial = Palette;
+        }
+
+        // The models' one material: its colours from a palette of 8 x 8 cells, as the islands' ground.
+        private static Material _palette;
+        private static Material Palette
+        {
+            get
+            {
+                if (_palette != null) return _palette;
+                var texture = new Texture2D(64, 64) { name = "models palette" };
+                for (int x = 0; x < 64; x++)
+                    for (int y = 0; y < 64; y++)
+                        texture.SetPixel(x, y, new Color(0.3f + x / 8 * 0.08f, 0.4f + y / 8 * 0.08f, 0.5f));
+                texture.Apply();
+                _palette = new Material { name = "models" };
+                _palette.SetTexture("_ColorPalette", texture);
+                return _palette;
+            }
         }
 
         private static Mesh Box(string name)

@@ -26,10 +26,13 @@ public class StartTests
             AccessTools.Method(typeof(GameState), "Awake"),
             AccessTools.Method(typeof(Technologies), nameof(Technologies.TechTree)),
             AccessTools.Method(typeof(SkinRegistry), "Awake"),
+            AccessTools.Method(typeof(CombatPhase), "ComputeConnectedComponents"),
         })
             Assert.NotNull(Harmony.GetPatchInfo(method));
         Assert.True(MelsaNex.ModCore.ModCore.Texts.ByAssembly["MelsaNex.ModCore"].Has("buildings.limit"));
+        // Nothing the installers logged before "ModCore ready" tells of a failure.
+        var start = BepInEx.Logging.Logger.Lines.TakeWhile(line => !line.Contains("ModCore ready")).ToList();
         Assert.True(Host.Logged("ModCore ready"));
-        Assert.False(Host.Logged("failed"));
+        Assert.DoesNotContain(start, line => line.Contains("failed") || line.StartsWith("[Error"));
     }
 }
