@@ -23,7 +23,6 @@ namespace BepInEx
         public static string CachePath => Path.Combine(BepInExRootPath, "cache");
         public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
         public static string PatcherPluginPath => Path.Combine(BepInExRootPath, "patchers");
-        public static string BepInExConfigPath => Path.Combine(ConfigPath, "BepInEx.cfg");
 
         /// <summary>Creates the loader's folders, as an installed loader has them.</summary>
         public static void CreateFolders()
@@ -55,9 +54,6 @@ namespace BepInEx
         public BepInPlugin Metadata { get; internal set; }
         public string Location { get; internal set; }
         public object Instance { get; internal set; }
-        public string TypeName { get; internal set; }
-
-        public override string ToString() => $"{Metadata?.Name} {Metadata?.Version}";
     }
 }
 
@@ -77,8 +73,6 @@ namespace BepInEx.Unity.IL2CPP
         }
 
         public abstract void Load();
-
-        public virtual bool Unload() => false;
     }
 
     /// <summary>Finds, builds and starts plugins; keeps the list of those loaded.</summary>
@@ -103,7 +97,6 @@ namespace BepInEx.Unity.IL2CPP
             {
                 Metadata = meta,
                 Location = pluginType.Assembly.Location,
-                TypeName = pluginType.FullName,
             };
             Plugins[meta.GUID] = info;
             var plugin = (BasePlugin)Activator.CreateInstance(pluginType);
@@ -111,13 +104,6 @@ namespace BepInEx.Unity.IL2CPP
             plugin.Load();
             return plugin;
         }
-
-        /// <summary>Loads every plugin class of an assembly.</summary>
-        public List<BasePlugin> LoadPlugins(Assembly assembly) =>
-            assembly.GetTypes()
-                .Where(t => !t.IsAbstract && typeof(BasePlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null)
-                .Select(LoadPlugin)
-                .ToList();
     }
 }
 
@@ -195,25 +181,13 @@ namespace BepInEx.Unity.IL2CPP.Hook
 
         internal static void Redirect(IntPtr target, IntPtr to)
         {
-            lock (Detours)
-            {
-                if (to == target) Detours.Remove(target);
-                else Detours[target] = to;
-            }
+            lock (Detours) Detours[target] = to;
         }
     }
 
     /// <summary>A detour of a native function to a managed delegate.</summary>
-    public interface INativeDetour : IDisposable
+    public interface INativeDetour
     {
-        IntPtr OriginalMethodPtr { get; }
-        IntPtr DetourMethodPtr { get; }
-        IntPtr TrampolinePtr { get; }
-        bool IsApplied { get; }
-
-        void Apply();
-        void Undo();
-
         /// <summary>
         /// Redirects calls of the function at <paramref name="original"/> to <paramref name="target"/>;
         /// <paramref name="trampoline"/> calls what the function did before (the game's own code,
@@ -221,76 +195,32 @@ namespace BepInEx.Unity.IL2CPP.Hook
         /// </summary>
         static INativeDetour CreateAndApply<T>(IntPtr original, T target, out T trampoline) where T : Delegate
         {
-            var detour = new NativeDetour(original, NativeFunctions.PointerOf(target));
-            detour.Apply();
-            trampoline = NativeFunctions.AsDelegate<T>(detour.TrampolinePtr);
-            return detour;
+            var trampolinePtr = NativeFunctions.Resolve(original);
+            NativeFunctions.Redirect(original, NativeFunctions.PointerOf(target));
+            trampoline = NativeFunctions.AsDelegate<T>(trampolinePtr);
+            return new NativeDetour();
         }
     }
 
-    internal sealed class NativeDetour : INativeDetour
-    {
-        public IntPtr OriginalMethodPtr { get; }
-        public IntPtr DetourMethodPtr { get; }
-        public IntPtr TrampolinePtr { get; private set; }
-        public bool IsApplied { get; private set; }
-
-        public NativeDetour(IntPtr original, IntPtr detour)
-        {
-            OriginalMethodPtr = original;
-            DetourMethodPtr = detour;
-            TrampolinePtr = original;
-        }
-
-        public void Apply()
-        {
-            if (IsApplied) return;
-            TrampolinePtr = NativeFunctions.Resolve(OriginalMethodPtr);
-            NativeFunctions.Redirect(OriginalMethodPtr, DetourMethodPtr);
-            IsApplied = true;
-        }
-
-        public void Undo()
-        {
-            if (!IsApplied) return;
-            // Only the latest detour can be taken off cleanly; an earlier one stays in the chain.
-            if (NativeFunctions.Resolve(OriginalMethodPtr) == DetourMethodPtr)
-                NativeFunctions.Redirect(OriginalMethodPtr, TrampolinePtr);
-            IsApplied = false;
-        }
-
-        public void Dispose() => Undo();
-    }
+    internal sealed class NativeDetour : INativeDetour { }
 }
 
 namespace BepInEx.Logging
 {
-    [Flags]
     public enum LogLevel
     {
-        None = 0,
-        Fatal = 1,
         Error = 2,
         Warning = 4,
-        Message = 8,
         Info = 16,
-        Debug = 32,
-        All = Fatal | Error | Warning | Message | Info | Debug,
-    }
-
-    public interface ILogSource : IDisposable
-    {
-        string SourceName { get; }
-        event EventHandler<LogEventArgs> LogEvent;
     }
 
     public class LogEventArgs : EventArgs
     {
         public object Data { get; }
         public LogLevel Level { get; }
-        public ILogSource Source { get; }
+        public ManualLogSource Source { get; }
 
-        public LogEventArgs(object data, LogLevel level, ILogSource source)
+        public LogEventArgs(object data, LogLevel level, ManualLogSource source)
         {
             Data = data;
             Level = level;
@@ -302,55 +232,34 @@ namespace BepInEx.Logging
     }
 
     /// <summary>A named log source; its lines go to Logger.</summary>
-    public class ManualLogSource : ILogSource
+    public class ManualLogSource
     {
         public string SourceName { get; }
-        public event EventHandler<LogEventArgs> LogEvent;
 
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
 
         public void Log(LogLevel level, object data)
         {
-            var e = new LogEventArgs(data, level, this);
-            LogEvent?.Invoke(this, e);
-            Logger.Write(e);
+            Logger.Write(new LogEventArgs(data, level, this));
         }
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
-
-        public void Dispose() => Logger.Sources.Remove(this);
     }
 
     /// <summary>
     /// The loader's log: every line of every source is written to the console and kept in
-    /// Events/Lines for a test or run to read.
+    /// Lines for a test or run to read.
     /// </summary>
     public static class Logger
     {
         private static readonly List<LogEventArgs> Kept = new();
 
-        public static List<ILogSource> Sources { get; } = new();
-
         /// <summary>Whether lines are also written to the console (on by default).</summary>
         public static bool WriteToConsole { get; set; } = true;
 
-        public static ManualLogSource CreateLogSource(string sourceName)
-        {
-            var source = new ManualLogSource(sourceName);
-            lock (Sources) Sources.Add(source);
-            return source;
-        }
-
-        /// <summary>Every event logged so far, in order.</summary>
-        public static IReadOnlyList<LogEventArgs> Events
-        {
-            get { lock (Kept) return Kept.ToArray(); }
-        }
+        public static ManualLogSource CreateLogSource(string sourceName) => new(sourceName);
 
         /// <summary>Every line logged so far, as the console shows them.</summary>
         public static IReadOnlyList<string> Lines
@@ -379,7 +288,6 @@ namespace BepInEx.Configuration
         private readonly Dictionary<(string Section, string Key), string> _orphans = new();
 
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
         public BepInPlugin OwnerMetadata { get; }
 
         public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
@@ -392,11 +300,6 @@ namespace BepInEx.Configuration
             else if (saveOnInit) Save();
         }
 
-        public IEnumerable<ConfigEntryBase> Entries
-        {
-            get { lock (_entries) return _entries.Values.ToArray(); }
-        }
-
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description = null)
         {
             ConfigEntry<T> entry;
@@ -404,12 +307,12 @@ namespace BepInEx.Configuration
             {
                 if (_entries.TryGetValue((section, key), out var existing))
                     return (ConfigEntry<T>)existing;
-                entry = new ConfigEntry<T>(this, section, key, defaultValue, description);
+                entry = new ConfigEntry<T>(this, defaultValue, description);
                 _entries[(section, key)] = entry;
                 if (_orphans.Remove((section, key), out var text))
                     entry.SetSerializedValue(text, raise: false);
             }
-            if (SaveOnConfigSet) Save();
+            Save();
             return entry;
         }
 
@@ -481,19 +384,15 @@ namespace BepInEx.Configuration
     public abstract class ConfigEntryBase
     {
         public ConfigFile ConfigFile { get; }
-        public string Section { get; }
-        public string Key { get; }
         public string Description { get; }
         public abstract Type SettingType { get; }
         public object DefaultValue { get; }
-        public abstract object BoxedValue { get; set; }
+        public abstract object BoxedValue { get; }
 
-        protected ConfigEntryBase(ConfigFile file, string section, string key, object defaultValue, string description)
+        protected ConfigEntryBase(ConfigFile file, object defaultValue, string description)
         {
             ConfigFile = file;
             DefaultValue = defaultValue;
-            Section = section;
-            Key = key;
             Description = description;
         }
 
@@ -532,12 +431,11 @@ namespace BepInEx.Configuration
     {
         private T _value;
 
-        public new T DefaultValue => (T)base.DefaultValue;
         public override Type SettingType => typeof(T);
         public event EventHandler SettingChanged;
 
-        internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, string description)
-            : base(file, section, key, defaultValue, description)
+        internal ConfigEntry(ConfigFile file, T defaultValue, string description)
+            : base(file, defaultValue, description)
         {
             _value = defaultValue;
         }
@@ -545,14 +443,10 @@ namespace BepInEx.Configuration
         public T Value
         {
             get => _value;
-            set => Set(value, raise: true, save: ConfigFile.SaveOnConfigSet);
+            set => Set(value, raise: true, save: true);
         }
 
-        public override object BoxedValue
-        {
-            get => Value;
-            set => Value = (T)value;
-        }
+        public override object BoxedValue => Value;
 
         internal override void Set(object value, bool raise, bool save)
         {

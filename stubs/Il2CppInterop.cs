@@ -72,8 +72,6 @@ namespace Il2CppInterop.Runtime.InteropTypes
 
         public static int ReadInt(IntPtr p, int offset) => *(int*)((byte*)p + offset);
         public static void WriteInt(IntPtr p, int offset, int value) => *(int*)((byte*)p + offset) = value;
-        public static float ReadFloat(IntPtr p, int offset) => *(float*)((byte*)p + offset);
-        public static void WriteFloat(IntPtr p, int offset, float value) => *(float*)((byte*)p + offset) = value;
         public static IntPtr ReadPtr(IntPtr p, int offset) => *(IntPtr*)((byte*)p + offset);
         public static void WritePtr(IntPtr p, int offset, IntPtr value) => *(IntPtr*)((byte*)p + offset) = value;
 
@@ -131,7 +129,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         protected Il2CppArrayBase(IntPtr pointer) : base(pointer) { }
 
         public int Length => Memory.ReadInt(Pointer, 24);
-        public int Count => Length;
 
         public abstract T this[int index] { get; set; }
 
@@ -221,51 +218,28 @@ namespace Il2CppInterop.Runtime.Injection
 {
     /// <summary>
     /// Managed classes made known to the game (MonoBehaviours a mod defines). Here a registry of
-    /// types; stand-ins may ask IsTypeRegisteredInIl2Cpp(type) before they accept one.
+    /// types.
     /// </summary>
     public static class ClassInjector
     {
         private static readonly HashSet<Type> Registered = new();
 
-        public static bool IsTypeRegisteredInIl2Cpp<T>() where T : class => IsTypeRegisteredInIl2Cpp(typeof(T));
-
-        public static bool IsTypeRegisteredInIl2Cpp(Type type)
+        public static bool IsTypeRegisteredInIl2Cpp<T>() where T : class
         {
-            lock (Registered) return Registered.Contains(type);
+            lock (Registered) return Registered.Contains(typeof(T));
         }
 
-        public static void RegisterTypeInIl2Cpp<T>() where T : class => RegisterTypeInIl2Cpp(typeof(T));
-
-        public static void RegisterTypeInIl2Cpp(Type type)
+        public static void RegisterTypeInIl2Cpp<T>() where T : class
         {
-            lock (Registered) Registered.Add(type);
+            lock (Registered) Registered.Add(typeof(T));
         }
     }
 }
 
 namespace Il2CppInterop.Runtime.InteropTypes.Fields
 {
-    /// <summary>
-    /// A value field of an injected class, kept at a byte offset of its object's block. (src/ only
-    /// imports this namespace.)
-    /// </summary>
-    public sealed class Il2CppValueField<T> where T : unmanaged
-    {
-        private readonly Il2CppObjectBase _owner;
-        private readonly int _offset;
-
-        public Il2CppValueField(Il2CppObjectBase owner, int offset)
-        {
-            _owner = owner;
-            _offset = offset;
-        }
-
-        public unsafe T Value
-        {
-            get => *(T*)((byte*)_owner.Pointer + _offset);
-            set => *(T*)((byte*)_owner.Pointer + _offset) = value;
-        }
-    }
+    /// <summary>A value field of an injected class. (src/ only imports this namespace.)</summary>
+    public sealed class Il2CppValueField<T> where T : unmanaged { }
 }
 
 namespace Il2CppInterop.Common

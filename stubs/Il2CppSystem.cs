@@ -44,7 +44,7 @@ namespace Il2CppSystem
         public override string ToString() => Value;
 
         public static implicit operator String(string value) => value == null ? null : new String(value);
-        public static implicit operator string(String value) => value?.Value;
+
     }
 
     /// <summary>
@@ -95,23 +95,11 @@ namespace Il2CppSystem
             return a;
         }
 
-        /// <summary>Calls every handler in order with the given arguments.</summary>
-        public void DynamicInvoke(params object[] args)
-        {
-            foreach (var h in Handlers) h.DynamicInvoke(args);
-        }
-
         internal static T Join<T>(T a, T b) where T : Delegate => Combine(a, b)?.Cast<T>();
         internal static T Drop<T>(T a, T b) where T : Delegate => Remove(a, b)?.Cast<T>();
     }
 
-    public class MulticastDelegate : Delegate
-    {
-        public MulticastDelegate() { }
-        public MulticastDelegate(IntPtr pointer) : base(pointer) { }
-    }
-
-    public sealed class Action : MulticastDelegate
+    public sealed class Action : Delegate
     {
         public Action() { }
         public Action(IntPtr pointer) : base(pointer) { }
@@ -126,7 +114,7 @@ namespace Il2CppSystem
         public static Action operator -(Action a, Action b) => Drop(a, b);
     }
 
-    public sealed class Action<T> : MulticastDelegate
+    public sealed class Action<T> : Delegate
     {
         public Action() { }
         public Action(IntPtr pointer) : base(pointer) { }
@@ -138,10 +126,9 @@ namespace Il2CppSystem
         }
 
         public static Action<T> operator +(Action<T> a, Action<T> b) => Join(a, b);
-        public static Action<T> operator -(Action<T> a, Action<T> b) => Drop(a, b);
     }
 
-    public sealed class Action<T1, T2> : MulticastDelegate
+    public sealed class Action<T1, T2> : Delegate
     {
         public Action() { }
         public Action(IntPtr pointer) : base(pointer) { }
@@ -153,10 +140,9 @@ namespace Il2CppSystem
         }
 
         public static Action<T1, T2> operator +(Action<T1, T2> a, Action<T1, T2> b) => Join(a, b);
-        public static Action<T1, T2> operator -(Action<T1, T2> a, Action<T1, T2> b) => Drop(a, b);
     }
 
-    public sealed class Action<T1, T2, T3> : MulticastDelegate
+    public sealed class Action<T1, T2, T3> : Delegate
     {
         public Action() { }
         public Action(IntPtr pointer) : base(pointer) { }
@@ -168,7 +154,6 @@ namespace Il2CppSystem
         }
 
         public static Action<T1, T2, T3> operator +(Action<T1, T2, T3> a, Action<T1, T2, T3> b) => Join(a, b);
-        public static Action<T1, T2, T3> operator -(Action<T1, T2, T3> a, Action<T1, T2, T3> b) => Drop(a, b);
     }
 
     /// <summary>A composite format string and its boxed arguments.</summary>
@@ -189,8 +174,6 @@ namespace Il2CppSystem
         private FormattableString Own => Self as FormattableString ?? this;
 
         public string Format => Own._format;
-        public int ArgumentCount => Own._arguments.Length;
-        public Object GetArgument(int index) => Own._arguments[index];
         public Il2CppReferenceArray<Object> GetArguments() => Own._arguments;
 
         /// <summary>The format filled in with its arguments' texts.</summary>
@@ -214,7 +197,7 @@ namespace Il2CppSystem.Collections
 {
     /// <summary>
     /// IL2CPP's IEnumerator, a class here as Il2CppInterop makes interfaces. A stand-in enumerator
-    /// derives from it (overriding MoveNext/Current/Reset) or, if it derives from something else,
+    /// derives from it (overriding MoveNext) or, if it derives from something else,
     /// implements System.Collections.IEnumerator; a view made by Cast reaches either.
     /// </summary>
     public class IEnumerator : Object
@@ -230,23 +213,6 @@ namespace Il2CppSystem.Collections
             System.Collections.IEnumerator m => m.MoveNext(),
             _ => throw new NotSupportedException(GetType().Name + ".MoveNext"),
         };
-
-        public virtual Object Current => Target switch
-        {
-            IEnumerator e => e.Current,
-            System.Collections.IEnumerator m => m.Current as Object,
-            _ => throw new NotSupportedException(GetType().Name + ".Current"),
-        };
-
-        public virtual void Reset()
-        {
-            switch (Target)
-            {
-                case IEnumerator e: e.Reset(); break;
-                case System.Collections.IEnumerator m: m.Reset(); break;
-                default: throw new NotSupportedException(GetType().Name + ".Reset");
-            }
-        }
     }
 }
 
@@ -263,8 +229,7 @@ namespace Il2CppSystem.Collections.Generic
         private System.Collections.Generic.IEnumerator<T> Inner => (Self as IEnumerator<T> ?? this)._inner;
 
         public override bool MoveNext() => Inner.MoveNext();
-        public new T Current => Inner.Current;
-        public override void Reset() => Inner.Reset();
+        public T Current => Inner.Current;
     }
 
     /// <summary>IL2CPP's IEnumerable&lt;T&gt; over a managed sequence.</summary>
@@ -294,13 +259,10 @@ namespace Il2CppSystem.Collections.Generic
         public T this[int index]
         {
             get => Items[index];
-            set => Items[index] = value;
         }
 
         public void Add(T item) => Items.Add(item);
         public bool Remove(T item) => Items.Remove(item);
-        public bool Contains(T item) => Items.Contains(item);
-        public void Clear() => Items.Clear();
 
         public System.Collections.Generic.IEnumerator<T> GetEnumerator() => Items.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
@@ -335,6 +297,5 @@ namespace Il2CppSystem.IO
         public override int ReadByte() => Inner.ReadByte();
         public override void WriteByte(byte value) => Inner.WriteByte(value);
         public override long Position { get => Inner.Position; set => Inner.Position = value; }
-        public byte[] ToArray() => Inner.ToArray();
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for MLAPI.Serialization, the game's network serializer: a reader and a writer over an
-// IL2CPP stream, plus the pooled reader/writer the game borrows and hands back. Whole bytes only,
+// IL2CPP stream, plus the pooled reader/writer the game borrows and hands back. Signed bytes only,
 // which is all the code reads and writes.
 using Stream = Il2CppSystem.IO.Stream;
 
@@ -16,18 +16,14 @@ namespace MLAPI.Serialization
 
         private BitReader Own => Self as BitReader ?? this;
 
-        public Stream Source => Own._source;
-
         public void SetStream(Stream stream) => Own._source = stream;
 
-        public byte ReadByteDirect()
+        public sbyte ReadSByte()
         {
-            int b = Source.ReadByte();
+            int b = Own._source.ReadByte();
             if (b < 0) throw new System.IO.EndOfStreamException("BitReader: end of stream");
-            return (byte)b;
+            return (sbyte)(byte)b;
         }
-
-        public sbyte ReadSByte() => (sbyte)ReadByteDirect();
     }
 
     /// <summary>Writes values to a stream.</summary>
@@ -41,22 +37,26 @@ namespace MLAPI.Serialization
 
         private BitWriter Own => Self as BitWriter ?? this;
 
-        public Stream Sink => Own._sink;
-
         public void SetStream(Stream stream) => Own._sink = stream;
 
-        public void WriteByte(byte value) => Sink.WriteByte(value);
-
-        public void WriteSByte(sbyte value) => Sink.WriteByte((byte)value);
+        public void WriteSByte(sbyte value) => Own._sink.WriteByte((byte)value);
     }
 }
 
 namespace MLAPI.Serialization.Pooled
 {
+    /// <summary>The free readers or writers of one kind.</summary>
+    internal static class Pool<T> where T : new()
+    {
+        private static readonly Stack<T> Free = new();
+
+        public static T Take() { lock (Free) return Free.Count > 0 ? Free.Pop() : new T(); }
+        public static void Give(T item) { lock (Free) Free.Push(item); }
+    }
+
     /// <summary>A reader lent from a pool; disposing it gives it back.</summary>
     public sealed class PooledBitReader : BitReader, IDisposable
     {
-        private static readonly Stack<PooledBitReader> Pool = new();
         private bool _lent;
 
         public PooledBitReader() { }
@@ -64,8 +64,7 @@ namespace MLAPI.Serialization.Pooled
 
         public static PooledBitReader Get(Stream stream)
         {
-            PooledBitReader reader;
-            lock (Pool) reader = Pool.Count > 0 ? Pool.Pop() : new PooledBitReader();
+            var reader = Pool<PooledBitReader>.Take();
             reader.SetStream(stream);
             reader._lent = true;
             return reader;
@@ -76,14 +75,13 @@ namespace MLAPI.Serialization.Pooled
             if (!_lent) return;
             _lent = false;
             SetStream(null);
-            lock (Pool) Pool.Push(this);
+            Pool<PooledBitReader>.Give(this);
         }
     }
 
     /// <summary>A writer lent from a pool; disposing it gives it back.</summary>
     public sealed class PooledBitWriter : BitWriter, IDisposable
     {
-        private static readonly Stack<PooledBitWriter> Pool = new();
         private bool _lent;
 
         public PooledBitWriter() { }
@@ -91,8 +89,7 @@ namespace MLAPI.Serialization.Pooled
 
         public static PooledBitWriter Get(Stream stream)
         {
-            PooledBitWriter writer;
-            lock (Pool) writer = Pool.Count > 0 ? Pool.Pop() : new PooledBitWriter();
+            var writer = Pool<PooledBitWriter>.Take();
             writer.SetStream(stream);
             writer._lent = true;
             return writer;
@@ -103,7 +100,7 @@ namespace MLAPI.Serialization.Pooled
             if (!_lent) return;
             _lent = false;
             SetStream(null);
-            lock (Pool) Pool.Push(this);
+            Pool<PooledBitWriter>.Give(this);
         }
     }
 }

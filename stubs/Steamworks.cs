@@ -54,12 +54,6 @@ namespace Steamworks
 
         /// <summary>Raises the callbacks Steam has queued for this client.</summary>
         public static void RunCallbacks() => SteamMatchmaking.Run();
-
-        public static void Shutdown()
-        {
-            _valid = false;
-            SteamMatchmaking.Drop();
-        }
     }
 
     /// <summary>
@@ -89,9 +83,6 @@ namespace Steamworks
 
         /// <summary>Queues a callback for the next run of the queue.</summary>
         internal static void Post(Action callback) => Pending.Enqueue(callback);
-
-        /// <summary>Drops what is queued, as a client shutting down never sees it.</summary>
-        internal static void Drop() => Pending.Clear();
 
         /// <summary>Queues a callback and runs the queue.</summary>
         internal static void Raise(Action callback)

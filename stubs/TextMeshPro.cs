@@ -79,7 +79,6 @@ namespace TMPro
     /// <summary>A sprite of a sprite asset: found in text by its name or its character.</summary>
     public class TMP_SpriteCharacter : Il2CppSystem.Object
     {
-        private uint _unicode;
         private string _name;
         private Glyph _glyph;
         private uint _glyphIndex;
@@ -90,14 +89,12 @@ namespace TMPro
 
         public TMP_SpriteCharacter(uint unicode, TMP_SpriteGlyph glyph)
         {
-            _unicode = unicode;
             _glyph = glyph;
             _glyphIndex = glyph?.index ?? 0;
         }
 
         private TMP_SpriteCharacter Own => Self as TMP_SpriteCharacter ?? this;
 
-        public uint unicode { get => Own._unicode; set => Own._unicode = value; }
         public string name { get => Own._name; set => Own._name = value; }
         public Glyph glyph { get => Own._glyph; set => Own._glyph = value; }
         public uint glyphIndex { get => Own._glyphIndex; set => Own._glyphIndex = value; }
@@ -198,27 +195,10 @@ namespace TMPro
         }
     }
 
-    /// <summary>TMP's text input field: focused from activation until its object is deselected.</summary>
+    /// <summary>TMP's text input field: focused as the legacy one is (the logic is Selectable's).</summary>
     public class TMP_InputField : Selectable
     {
-        private bool _active;
-
         public TMP_InputField() { }
         public TMP_InputField(IntPtr pointer) : base(pointer) { }
-
-        private TMP_InputField Own => Self as TMP_InputField ?? this;
-
-        public bool isFocused => Own._active && IsSelected();
-
-        /// <summary>Selects the field and lets the player type into it.</summary>
-        public void ActivateInputField()
-        {
-            Select();
-            Own._active = IsSelected();
-        }
-
-        public void DeactivateInputField() => Own._active = false;
-
-        internal override void OnDeselect() => DeactivateInputField();
     }
 }

@@ -218,56 +218,15 @@ namespace UnityEngine
             Put(0, x, y, color);
         }
 
-        public Il2CppStructArray<Color32> GetPixels32() => GetPixels32(0);
-
-        public Il2CppStructArray<Color32> GetPixels32(int miplevel)
+        public void SetPixels32(Il2CppStructArray<Color32> colors)
         {
             CheckReadable();
-            int w = LevelWidth(miplevel), h = LevelHeight(miplevel);
-            var pixels = new Il2CppStructArray<Color32>(w * h);
-            for (int y = 0; y < h; y++)
-            for (int x = 0; x < w; x++)
-                pixels[y * w + x] = Get(miplevel, x, y);
-            return pixels;
-        }
-
-        public void SetPixels32(Il2CppStructArray<Color32> colors) => SetPixels32(colors, 0);
-
-        public void SetPixels32(Il2CppStructArray<Color32> colors, int miplevel)
-        {
-            CheckReadable();
-            int w = LevelWidth(miplevel), h = LevelHeight(miplevel);
+            int w = LevelWidth(0), h = LevelHeight(0);
             if (colors == null || colors.Length != w * h)
                 throw new ArgumentException("Array size must be at least width*height");
             for (int y = 0; y < h; y++)
             for (int x = 0; x < w; x++)
-                Put(miplevel, x, y, colors[y * w + x]);
-        }
-
-        public Il2CppStructArray<Color> GetPixels() => GetPixels(0);
-
-        public Il2CppStructArray<Color> GetPixels(int miplevel)
-        {
-            CheckReadable();
-            int w = LevelWidth(miplevel), h = LevelHeight(miplevel);
-            var pixels = new Il2CppStructArray<Color>(w * h);
-            for (int y = 0; y < h; y++)
-            for (int x = 0; x < w; x++)
-                pixels[y * w + x] = Get(miplevel, x, y);
-            return pixels;
-        }
-
-        public void SetPixels(Il2CppStructArray<Color> colors) => SetPixels(colors, 0);
-
-        public void SetPixels(Il2CppStructArray<Color> colors, int miplevel)
-        {
-            CheckReadable();
-            int w = LevelWidth(miplevel), h = LevelHeight(miplevel);
-            if (colors == null || colors.Length != w * h)
-                throw new ArgumentException("Array size must be at least width*height");
-            for (int y = 0; y < h; y++)
-            for (int x = 0; x < w; x++)
-                Put(miplevel, x, y, colors[y * w + x]);
+                Put(0, x, y, colors[y * w + x]);
         }
 
         /// <summary>A copy of the texture's bytes, every mip level, in an IL2CPP array block.</summary>
@@ -842,7 +801,6 @@ namespace UnityEngine
         public int cullingMask { get => _cullingMask; set => _cullingMask = value; }
         public bool orthographic { get => _orthographic; set => _orthographic = value; }
         public float orthographicSize { get => _orthographicSize; set => _orthographicSize = value; }
-        public float fieldOfView { get => _fieldOfView; set => _fieldOfView = value; }
         public float nearClipPlane { get => _nearClipPlane; set => _nearClipPlane = value; }
         public float farClipPlane { get => _farClipPlane; set => _farClipPlane = value; }
         public bool allowHDR { get => _allowHDR; set => _allowHDR = value; }

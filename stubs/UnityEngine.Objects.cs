@@ -364,7 +364,6 @@ namespace UnityEngine
             set => _layer = value;
         }
 
-        public bool activeSelf => _activeSelf;
 
         public bool activeInHierarchy =>
             _activeSelf && (transform?.parent == null || transform.parent.gameObject.activeInHierarchy);
@@ -509,7 +508,6 @@ namespace UnityEngine
             }
         }
 
-        public bool isActiveAndEnabled => _enabled && owner != null && owner.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
@@ -615,7 +613,6 @@ namespace UnityEngine
 
         public Vector3 localPosition { get => _localPosition; set => _localPosition = value; }
         public Quaternion localRotation { get => _localRotation; set => _localRotation = value; }
-        public Vector3 localScale { get => _localScale; set => _localScale = value; }
 
         public Vector3 position
         {
@@ -658,9 +655,7 @@ namespace UnityEngine
 
         public Transform root => _parent == null ? this : _parent.root;
 
-        public int childCount => children.Count;
 
-        public Transform GetChild(int index) => children[index];
 
         public void SetParent(Transform parent) => SetParent(parent, true);
 

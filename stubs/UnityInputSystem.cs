@@ -230,7 +230,6 @@ namespace UnityEngine.InputSystem
         public InputActionAsset() { }
         public InputActionAsset(IntPtr pointer) : base(pointer) { }
 
-        public IReadOnlyList<InputActionMap> actionMaps => Maps;
         internal List<InputActionMap> Maps => (Self as InputActionAsset ?? this)._maps;
 
         /// <summary>"Map/Action", or an action's name in any map.</summary>
@@ -295,50 +294,6 @@ namespace UnityEngine.InputSystem
             }
             return Encoding.UTF8.GetString(stream.ToArray());
         }
-
-        /// <summary>An asset from the JSON that <see cref="ToJson"/> writes.</summary>
-        public static InputActionAsset FromJson(string json)
-        {
-            var asset = ScriptableObject.CreateInstance<InputActionAsset>();
-            using var doc = JsonDocument.Parse(json);
-            var root = doc.RootElement;
-            if (root.TryGetProperty("name", out var n)) asset.name = n.GetString();
-            if (!root.TryGetProperty("maps", out var maps)) return asset;
-            foreach (var m in maps.EnumerateArray())
-            {
-                var map = asset.AddActionMap(Str(m, "name"));
-                if (Str(m, "id") is { Length: > 0 } mapId) map.id = mapId;
-                if (m.TryGetProperty("actions", out var actions))
-                    foreach (var a in actions.EnumerateArray())
-                    {
-                        var type = Enum.TryParse<InputActionType>(Str(a, "type"), true, out var t) ? t : InputActionType.Value;
-                        var action = map.AddAction(Str(a, "name"), type);
-                        if (Str(a, "id") is { Length: > 0 } actionId) action.id = actionId;
-                    }
-                if (m.TryGetProperty("bindings", out var bindings))
-                    foreach (var b in bindings.EnumerateArray())
-                    {
-                        var action = map.FindAction(Str(b, "action"));
-                        if (action == null) continue;
-                        action.Bindings.Add(new InputBinding
-                        {
-                            name = Str(b, "name"),
-                            id = Str(b, "id") is { Length: > 0 } bindingId ? bindingId : Guid.NewGuid().ToString(),
-                            path = Str(b, "path"),
-                            action = action.name,
-                            isComposite = Bool(b, "isComposite"),
-                            isPartOfComposite = Bool(b, "isPartOfComposite"),
-                        });
-                    }
-            }
-            return asset;
-        }
-
-        private static string Str(JsonElement e, string name) =>
-            e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : "";
-
-        private static bool Bool(JsonElement e, string name) =>
-            e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.True;
     }
 
     /// <summary>
@@ -416,22 +371,6 @@ namespace UnityEngine.InputSystem
             return Encoding.UTF8.GetString(stream.ToArray());
         }
 
-        /// <summary>Lays saved overrides over the bindings, matched by binding id.</summary>
-        public static void LoadBindingOverridesFromJson(this IInputActionCollection2 actions, string json, bool removeExisting = true)
-        {
-            var all = actions.Actions.ToList();
-            if (removeExisting) foreach (var a in all) a.RemoveAllBindingOverrides();
-            using var doc = JsonDocument.Parse(json);
-            if (!doc.RootElement.TryGetProperty("bindings", out var list)) return;
-            foreach (var o in list.EnumerateArray())
-            {
-                var id = o.TryGetProperty("id", out var i) ? i.GetString() : null;
-                var path = o.TryGetProperty("path", out var p) ? p.GetString() : null;
-                foreach (var a in all)
-                    for (int k = 0; k < a.Bindings.Count; k++)
-                        if (a.Bindings[k].id == id) a.ApplyBindingOverride(k, path);
-            }
-        }
     }
 
     /// <summary>

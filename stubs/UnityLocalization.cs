@@ -8,8 +8,6 @@ namespace UnityEngine.Localization
         public LocaleIdentifier(string code) { Code = code; }
 
         public string Code { get; }
-
-        public override string ToString() => Code;
     }
 
     /// <summary>A language the game can show its texts in.</summary>
@@ -28,13 +26,11 @@ namespace UnityEngine.Localization
             set => Own._identifier = value;
         }
 
-        public static Locale CreateLocale(string code) => CreateLocale(new LocaleIdentifier(code));
-
-        public static Locale CreateLocale(LocaleIdentifier identifier)
+        public static Locale CreateLocale(string code)
         {
             var locale = ScriptableObject.CreateInstance<Locale>();
-            locale.Identifier = identifier;
-            locale.name = identifier.Code;
+            locale.Identifier = new LocaleIdentifier(code);
+            locale.name = code;
             return locale;
         }
     }

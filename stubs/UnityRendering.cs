@@ -18,15 +18,11 @@ namespace UnityEngine.Rendering.HighDefinition
         {
             Sky = 0,
             Color = 1,
-            None = 2,
         }
 
         public enum AntialiasingMode
         {
             None = 0,
-            FastApproximateAntialiasing = 1,
-            TemporalAntialiasing = 2,
-            SubpixelMorphologicalAntiAliasing = 3,
         }
 
         public ClearColorMode clearColorMode = ClearColorMode.Sky;

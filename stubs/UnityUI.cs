@@ -44,7 +44,7 @@ namespace UnityEngine.EventSystems
             own._selected = selected;
             if (old != null)
                 foreach (var s in old.GetComponents<Selectable>())
-                    s.OnDeselect();
+                    s.DeactivateInputField();
         }
     }
 }
@@ -53,47 +53,40 @@ namespace UnityEngine.UI
 {
     using UnityEngine.EventSystems;
 
-    /// <summary>A UI element the event system can select.</summary>
+    /// <summary>A UI element the event system can select; the input fields share its focus logic.</summary>
     public class Selectable : MonoBehaviour
     {
         public Selectable() { }
         public Selectable(IntPtr pointer) : base(pointer) { }
 
-        /// <summary>Selects this element's object in the current event system.</summary>
-        public void Select() => EventSystem.current?.SetSelectedGameObject(gameObject);
+        private bool _active;
 
-        /// <summary>Whether this element's object is the current event system's selection.</summary>
-        internal bool IsSelected()
+        private Selectable Own => Self as Selectable ?? this;
+
+        /// <summary>Whether the field is activated and its object is the current event system's selection.</summary>
+        public bool isFocused
         {
-            var system = EventSystem.current;
-            return system != null && system.currentSelectedGameObject == gameObject;
+            get
+            {
+                var system = EventSystem.current;
+                return Own._active && system != null && system.currentSelectedGameObject == gameObject;
+            }
         }
 
-        /// <summary>The event system selected another object.</summary>
-        internal virtual void OnDeselect() { }
+        /// <summary>Selects the field's object and lets the player type into it.</summary>
+        public void ActivateInputField()
+        {
+            EventSystem.current?.SetSelectedGameObject(gameObject);
+            Own._active = EventSystem.current != null;
+        }
+
+        public void DeactivateInputField() => Own._active = false;
     }
 
     /// <summary>The legacy text input field: focused from activation until its object is deselected.</summary>
     public class InputField : Selectable
     {
-        private bool _active;
-
         public InputField() { }
         public InputField(IntPtr pointer) : base(pointer) { }
-
-        private InputField Own => Self as InputField ?? this;
-
-        public bool isFocused => Own._active && IsSelected();
-
-        /// <summary>Selects the field and lets the player type into it.</summary>
-        public void ActivateInputField()
-        {
-            Select();
-            Own._active = IsSelected();
-        }
-
-        public void DeactivateInputField() => Own._active = false;
-
-        internal override void OnDeselect() => DeactivateInputField();
     }
 }

@@ -27,7 +27,6 @@ namespace DiceKingdoms.Game
         GuardTower,
         StoneTower,
         Temple,
-        Wonder,
     }
 
     /// <summary>An amount of each resource, as the game lays it out: eight ints.</summary>

@@ -13,7 +13,6 @@ namespace DiceKingdoms.Game
         Forest,
         Rocks,
         Mountain,
-        Bush,
     }
 
     public class Island : MonoBehaviour

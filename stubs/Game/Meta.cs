@@ -69,10 +69,7 @@ namespace DiceKingdoms.Generated
     /// <summary>How well an AI seat plays (kept in the AI state at 0x40, see Player.AIState).</summary>
     public enum AiDifficulty
     {
-        Beginner = 0,
-        Easy = 1,
         Normal = 2,
-        Hard = 3,
         Expert = 4,
         Master = 5,
     }
