@@ -21,13 +21,11 @@ namespace BepInEx
         public static string BepInExRootPath => Path.Combine(GameRootPath, "BepInEx");
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
         public static string CachePath => Path.Combine(BepInExRootPath, "cache");
-        public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
-        public static string PatcherPluginPath => Path.Combine(BepInExRootPath, "patchers");
 
-        /// <summary>Creates the loader's folders, as an installed loader has them.</summary>
+        /// <summary>Creates the loader's config and cache folders, as an installed loader has them.</summary>
         public static void CreateFolders()
         {
-            foreach (var dir in new[] { ConfigPath, CachePath, PluginPath, PatcherPluginPath })
+            foreach (var dir in new[] { ConfigPath, CachePath })
                 Directory.CreateDirectory(dir);
         }
     }
@@ -53,7 +51,6 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; internal set; }
         public string Location { get; internal set; }
-        public object Instance { get; internal set; }
     }
 }
 
@@ -68,8 +65,8 @@ namespace BepInEx.Unity.IL2CPP
         protected BasePlugin()
         {
             var meta = GetType().GetCustomAttribute<BepInPlugin>();
-            Log = Logger.CreateLogSource(meta?.Name ?? GetType().Name);
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, (meta?.GUID ?? GetType().FullName) + ".cfg"), false, meta);
+            Log = Logger.CreateLogSource(meta.Name);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), false);
         }
 
         public abstract void Load();
@@ -82,25 +79,12 @@ namespace BepInEx.Unity.IL2CPP
 
         public Dictionary<string, PluginInfo> Plugins { get; } = new();
 
-        /// <summary>
-        /// Loads one plugin class as the loader does: lists it under its GUID, builds it and calls
-        /// Load(). A GUID already loaded is not loaded again.
-        /// </summary>
+        /// <summary>Loads one plugin class as the loader does: lists it under its GUID, builds it and calls Load().</summary>
         public BasePlugin LoadPlugin(Type pluginType)
         {
-            var meta = pluginType.GetCustomAttribute<BepInPlugin>()
-                ?? throw new ArgumentException(pluginType.FullName + " has no BepInPlugin attribute");
-            if (Plugins.TryGetValue(meta.GUID, out var loaded))
-                return loaded.Instance as BasePlugin;
-
-            var info = new PluginInfo
-            {
-                Metadata = meta,
-                Location = pluginType.Assembly.Location,
-            };
-            Plugins[meta.GUID] = info;
+            var meta = pluginType.GetCustomAttribute<BepInPlugin>();
+            Plugins[meta.GUID] = new PluginInfo { Metadata = meta, Location = pluginType.Assembly.Location };
             var plugin = (BasePlugin)Activator.CreateInstance(pluginType);
-            info.Instance = plugin;
             plugin.Load();
             return plugin;
         }
@@ -279,7 +263,7 @@ namespace BepInEx.Configuration
 {
     /// <summary>
     /// A plugin's config file: "[Section]" headers, "# " comments and "Key = Value" lines. Bind
-    /// reads an entry's value from the file (or takes the default) and writes the file back.
+    /// reads an entry's value from the file (or takes the default) and writes the file back (values only).
     /// </summary>
     public class ConfigFile
     {
@@ -288,14 +272,10 @@ namespace BepInEx.Configuration
         private readonly Dictionary<(string Section, string Key), string> _orphans = new();
 
         public string ConfigFilePath { get; }
-        public BepInPlugin OwnerMetadata { get; }
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
-
-        public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
+        public ConfigFile(string configPath, bool saveOnInit)
         {
             ConfigFilePath = Path.GetFullPath(configPath);
-            OwnerMetadata = ownerMetadata;
             if (File.Exists(ConfigFilePath)) Reload();
             else if (saveOnInit) Save();
         }
@@ -307,7 +287,7 @@ namespace BepInEx.Configuration
             {
                 if (_entries.TryGetValue((section, key), out var existing))
                     return (ConfigEntry<T>)existing;
-                entry = new ConfigEntry<T>(this, defaultValue, description);
+                entry = new ConfigEntry<T>(this, defaultValue);
                 _entries[(section, key)] = entry;
                 if (_orphans.Remove((section, key), out var text))
                     entry.SetSerializedValue(text, raise: false);
@@ -349,32 +329,17 @@ namespace BepInEx.Configuration
         public void Save()
         {
             var text = new StringBuilder();
-            if (OwnerMetadata != null)
-                text.AppendLine($"## Settings file was created by plugin {OwnerMetadata.Name} v{OwnerMetadata.Version}")
-                    .AppendLine($"## Plugin GUID: {OwnerMetadata.GUID}").AppendLine();
-
-            List<(string Section, string Key, ConfigEntryBase Entry, string Value)> all;
+            List<(string Section, string Key, string Value)> all;
             lock (_entries)
             {
-                all = _entries.Select(p => (p.Key.Section, p.Key.Key, p.Value, p.Value.GetSerializedValue()))
-                    .Concat(_orphans.Select(p => (p.Key.Section, p.Key.Key, (ConfigEntryBase)null, p.Value)))
+                all = _entries.Select(p => (p.Key.Section, p.Key.Key, p.Value.GetSerializedValue()))
+                    .Concat(_orphans.Select(p => (p.Key.Section, p.Key.Key, p.Value)))
                     .ToList();
             }
             foreach (var group in all.GroupBy(e => e.Section).OrderBy(g => g.Key, StringComparer.Ordinal))
             {
                 text.AppendLine($"[{group.Key}]").AppendLine();
-                foreach (var e in group)
-                {
-                    if (e.Entry != null)
-                    {
-                        if (!string.IsNullOrEmpty(e.Entry.Description))
-                            foreach (var d in e.Entry.Description.Split('\n'))
-                                text.AppendLine("## " + d.TrimEnd('\r'));
-                        text.AppendLine($"# Setting type: {e.Entry.SettingType.Name}");
-                        text.AppendLine($"# Default value: {ConfigEntryBase.Serialize(e.Entry.DefaultValue, e.Entry.SettingType)}");
-                    }
-                    text.AppendLine($"{e.Key} = {e.Value}").AppendLine();
-                }
+                foreach (var e in group) text.AppendLine($"{e.Key} = {e.Value}").AppendLine();
             }
             Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath)!);
             File.WriteAllText(ConfigFilePath, text.ToString());
@@ -384,46 +349,28 @@ namespace BepInEx.Configuration
     public abstract class ConfigEntryBase
     {
         public ConfigFile ConfigFile { get; }
-        public string Description { get; }
         public abstract Type SettingType { get; }
-        public object DefaultValue { get; }
         public abstract object BoxedValue { get; }
 
-        protected ConfigEntryBase(ConfigFile file, object defaultValue, string description)
-        {
-            ConfigFile = file;
-            DefaultValue = defaultValue;
-            Description = description;
-        }
+        protected ConfigEntryBase(ConfigFile file) { ConfigFile = file; }
 
-        public string GetSerializedValue() => Serialize(BoxedValue, SettingType);
+        /// <summary>The value as the file holds it (the settings are strings and bools).</summary>
+        public string GetSerializedValue() => BoxedValue switch
+        {
+            null => "",
+            bool b => b ? "true" : "false",
+            var value => value.ToString(),
+        };
 
         internal void SetSerializedValue(string text, bool raise)
         {
             object value;
-            try { value = Deserialize(text, SettingType); }
+            try { value = SettingType == typeof(string) ? text : Convert.ChangeType(text, SettingType, CultureInfo.InvariantCulture); }
             catch (FormatException) { return; }   // a value that does not parse keeps the current one
-            catch (OverflowException) { return; }
-            catch (ArgumentException) { return; }
             Set(value, raise, save: false);
         }
 
         internal abstract void Set(object value, bool raise, bool save);
-
-        internal static string Serialize(object value, Type type) => value switch
-        {
-            null => "",
-            bool b => b ? "true" : "false",
-            IFormattable f => f.ToString(null, CultureInfo.InvariantCulture),
-            _ => value.ToString(),
-        };
-
-        internal static object Deserialize(string text, Type type)
-        {
-            if (type == typeof(string)) return text;
-            if (type.IsEnum) return Enum.Parse(type, text, true);
-            return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
-        }
     }
 
     /// <summary>One setting; setting Value saves the file and raises SettingChanged.</summary>
@@ -434,8 +381,8 @@ namespace BepInEx.Configuration
         public override Type SettingType => typeof(T);
         public event EventHandler SettingChanged;
 
-        internal ConfigEntry(ConfigFile file, T defaultValue, string description)
-            : base(file, defaultValue, description)
+        internal ConfigEntry(ConfigFile file, T defaultValue)
+            : base(file)
         {
             _value = defaultValue;
         }

@@ -33,21 +33,13 @@ namespace Utility.Pooling
         /// <summary>A copy of the prefab under the parent, switched on.</summary>
         public static T Allocate<T>(T prefab, Transform parent) where T : Component
         {
-            if (prefab == null)
-                throw new ArgumentNullException(nameof(prefab));
             var source = prefab.gameObject;
-            if (Freed.TryGetValue(source, out var free))
+            if (Freed.TryGetValue(source, out var free) && free.Count > 0)
             {
-                while (free.Count > 0)
-                {
-                    var reused = free.Pop();
-                    // A freed copy destroyed since is dropped.
-                    if (reused == null)
-                        continue;
-                    reused.transform.SetParent(parent, false);
-                    reused.SetActive(true);
-                    return reused.GetComponent<T>();
-                }
+                var reused = free.Pop();
+                reused.transform.SetParent(parent, false);
+                reused.SetActive(true);
+                return reused.GetComponent<T>();
             }
             var copy = UnityEngine.Object.Instantiate(prefab, parent);
             MadeFrom[copy.gameObject] = source;
@@ -57,8 +49,6 @@ namespace Utility.Pooling
         /// <summary>Takes an object back: switched off and kept for reuse, or destroyed if not the pool's.</summary>
         public static void Free(GameObject obj)
         {
-            if (obj == null)
-                return;
             if (!MadeFrom.TryGetValue(obj, out var source))
             {
                 UnityEngine.Object.Destroy(obj);
@@ -68,8 +58,7 @@ namespace Utility.Pooling
             obj.transform.SetParent(null, false);
             if (!Freed.TryGetValue(source, out var free))
                 Freed[source] = free = new Stack<GameObject>();
-            if (!free.Contains(obj))
-                free.Push(obj);
+            free.Push(obj);
         }
     }
 }

@@ -37,9 +37,8 @@ namespace Il2CppSystem
         private readonly string _value;
 
         public String(string value) { _value = value; }
-        public String(IntPtr pointer) : base(pointer) { }
 
-        public string Value => (Self as String)?._value;
+        public string Value => _value;
 
         public override string ToString() => Value;
 
@@ -55,13 +54,12 @@ namespace Il2CppSystem
         private System.Delegate[] _handlers = System.Array.Empty<System.Delegate>();
 
         public Delegate() { }
-        public Delegate(IntPtr pointer) : base(pointer) { }
 
-        /// <summary>The managed handlers, in call order (of the object, if this is a view).</summary>
+        /// <summary>The managed handlers, in call order.</summary>
         public System.Delegate[] Handlers
         {
-            get => (Self as Delegate ?? this)._handlers;
-            internal set => (Self as Delegate ?? this)._handlers = value ?? System.Array.Empty<System.Delegate>();
+            get => _handlers;
+            internal set => _handlers = value;
         }
 
         /// <summary>A delegate of the same type calling a's handlers, then b's; null when both are null.</summary>
@@ -69,7 +67,7 @@ namespace Il2CppSystem
         {
             if (a == null) return b;
             if (b == null) return a;
-            var combined = (Delegate)Activator.CreateInstance((a.Self as Delegate ?? a).GetType());
+            var combined = (Delegate)Activator.CreateInstance(a.GetType());
             combined.Handlers = a.Handlers.Concat(b.Handlers).ToArray();
             return combined;
         }
@@ -88,7 +86,7 @@ namespace Il2CppSystem
                 if (!match) continue;
                 list.RemoveRange(i, remove.Length);
                 if (list.Count == 0) return null;
-                var rest = (Delegate)Activator.CreateInstance((a.Self as Delegate ?? a).GetType());
+                var rest = (Delegate)Activator.CreateInstance(a.GetType());
                 rest.Handlers = list.ToArray();
                 return rest;
             }
@@ -102,7 +100,6 @@ namespace Il2CppSystem
     public sealed class Action : Delegate
     {
         public Action() { }
-        public Action(IntPtr pointer) : base(pointer) { }
 
         public void Invoke()
         {
@@ -117,7 +114,6 @@ namespace Il2CppSystem
     public sealed class Action<T> : Delegate
     {
         public Action() { }
-        public Action(IntPtr pointer) : base(pointer) { }
 
         public void Invoke(T arg)
         {
@@ -131,7 +127,6 @@ namespace Il2CppSystem
     public sealed class Action<T1, T2> : Delegate
     {
         public Action() { }
-        public Action(IntPtr pointer) : base(pointer) { }
 
         public void Invoke(T1 arg1, T2 arg2)
         {
@@ -145,7 +140,6 @@ namespace Il2CppSystem
     public sealed class Action<T1, T2, T3> : Delegate
     {
         public Action() { }
-        public Action(IntPtr pointer) : base(pointer) { }
 
         public void Invoke(T1 arg1, T2 arg2, T3 arg3)
         {
@@ -162,8 +156,6 @@ namespace Il2CppSystem
         private string _format;
         private Il2CppReferenceArray<Object> _arguments;
 
-        public FormattableString() { }
-        public FormattableString(IntPtr pointer) : base(pointer) { }
 
         internal FormattableString(string format, Il2CppReferenceArray<Object> arguments)
         {
@@ -171,10 +163,8 @@ namespace Il2CppSystem
             _arguments = arguments ?? new Il2CppReferenceArray<Object>(0);
         }
 
-        private FormattableString Own => Self as FormattableString ?? this;
-
-        public string Format => Own._format;
-        public Il2CppReferenceArray<Object> GetArguments() => Own._arguments;
+        public string Format => _format;
+        public Il2CppReferenceArray<Object> GetArguments() => _arguments;
 
         /// <summary>The format filled in with its arguments' texts.</summary>
         public override string ToString() =>
@@ -195,24 +185,10 @@ namespace Il2CppSystem.Runtime.CompilerServices
 
 namespace Il2CppSystem.Collections
 {
-    /// <summary>
-    /// IL2CPP's IEnumerator, a class here as Il2CppInterop makes interfaces. A stand-in enumerator
-    /// derives from it (overriding MoveNext) or, if it derives from something else,
-    /// implements System.Collections.IEnumerator; a view made by Cast reaches either.
-    /// </summary>
-    public class IEnumerator : Object
+    /// <summary>IL2CPP's IEnumerator, a class here as Il2CppInterop makes interfaces; a stand-in enumerator derives from it.</summary>
+    public abstract class IEnumerator : Object
     {
-        public IEnumerator() { }
-        public IEnumerator(IntPtr pointer) : base(pointer) { }
-
-        private object Target => Self != this ? Self : null;
-
-        public virtual bool MoveNext() => Target switch
-        {
-            IEnumerator e => e.MoveNext(),
-            System.Collections.IEnumerator m => m.MoveNext(),
-            _ => throw new NotSupportedException(GetType().Name + ".MoveNext"),
-        };
+        public abstract bool MoveNext();
     }
 }
 
@@ -224,12 +200,9 @@ namespace Il2CppSystem.Collections.Generic
         private readonly System.Collections.Generic.IEnumerator<T> _inner;
 
         public IEnumerator(System.Collections.Generic.IEnumerator<T> inner) { _inner = inner; }
-        public IEnumerator(IntPtr pointer) : base(pointer) { }
 
-        private System.Collections.Generic.IEnumerator<T> Inner => (Self as IEnumerator<T> ?? this)._inner;
-
-        public override bool MoveNext() => Inner.MoveNext();
-        public T Current => Inner.Current;
+        public override bool MoveNext() => _inner.MoveNext();
+        public T Current => _inner.Current;
     }
 
     /// <summary>IL2CPP's IEnumerable&lt;T&gt; over a managed sequence.</summary>
@@ -238,10 +211,8 @@ namespace Il2CppSystem.Collections.Generic
         private readonly System.Collections.Generic.IEnumerable<T> _inner;
 
         public IEnumerable(System.Collections.Generic.IEnumerable<T> inner) { _inner = inner; }
-        public IEnumerable(IntPtr pointer) : base(pointer) { }
 
-        public IEnumerator<T> GetEnumerator() =>
-            new IEnumerator<T>((Self as IEnumerable<T> ?? this)._inner.GetEnumerator());
+        public IEnumerator<T> GetEnumerator() => new IEnumerator<T>(_inner.GetEnumerator());
     }
 
     /// <summary>IL2CPP's List&lt;T&gt;; the items are kept managed.</summary>
@@ -250,9 +221,8 @@ namespace Il2CppSystem.Collections.Generic
         private readonly System.Collections.Generic.List<T> _items = new();
 
         public List() { }
-        public List(IntPtr pointer) : base(pointer) { }
 
-        private System.Collections.Generic.List<T> Items => (Self as List<T> ?? this)._items;
+        private System.Collections.Generic.List<T> Items => _items;
 
         public int Count => Items.Count;
 
@@ -275,7 +245,6 @@ namespace Il2CppSystem.IO
     public abstract class Stream : Object
     {
         protected Stream() { }
-        protected Stream(IntPtr pointer) : base(pointer) { }
 
         /// <summary>The next byte, or -1 at the end.</summary>
         public abstract int ReadByte();
@@ -290,9 +259,8 @@ namespace Il2CppSystem.IO
 
         public MemoryStream() { _inner = new System.IO.MemoryStream(); }
         public MemoryStream(byte[] buffer) { _inner = new System.IO.MemoryStream(buffer); }
-        public MemoryStream(IntPtr pointer) : base(pointer) { }
 
-        private System.IO.MemoryStream Inner => (Self as MemoryStream ?? this)._inner;
+        private System.IO.MemoryStream Inner => _inner;
 
         public override int ReadByte() => Inner.ReadByte();
         public override void WriteByte(byte value) => Inner.WriteByte(value);

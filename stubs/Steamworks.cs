@@ -40,9 +40,6 @@ namespace Steamworks
         /// <summary>The signed-in user's id (0 when no one is signed in).</summary>
         public static SteamId SteamId => new SteamId(SteamHost.LocalId);
 
-        /// <summary>The signed-in user's persona name.</summary>
-        public static string Name => SteamHost.NameOf(SteamHost.LocalId);
-
         /// <summary>Connects to the running Steam client; throws when it is not running (no one signed in).</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Init(uint appid, bool asyncCallbacks = true)
@@ -143,8 +140,6 @@ namespace Steamworks
         /// <summary>The user the Steam client runs as. Call before SteamClient.Init.</summary>
         public static void SignIn(ulong steamId, string name)
         {
-            if (steamId == 0)
-                throw new ArgumentException("a Steam id is never 0", nameof(steamId));
             LocalId = steamId;
             Names[steamId] = name ?? "";
         }
@@ -155,7 +150,6 @@ namespace Steamworks
         /// </summary>
         public static Lobby CreateLobby()
         {
-            RequireClient();
             LeaveCurrent();
             Room = new LobbyRoom(_nextLobby++, LocalId);
             var lobby = CurrentLobby.Value;
@@ -169,8 +163,6 @@ namespace Steamworks
         /// </summary>
         public static Lobby OpenLobby(ulong ownerId, string ownerName)
         {
-            if (ownerId == 0 || ownerId == LocalId)
-                throw new ArgumentException("the owner is another player", nameof(ownerId));
             LeaveCurrent();
             Names[ownerId] = ownerName ?? "";
             Room = new LobbyRoom(_nextLobby++, ownerId);
@@ -180,11 +172,7 @@ namespace Steamworks
         /// <summary>The local player joins the lobby as a client: OnLobbyEntered.</summary>
         public static void Enter()
         {
-            RequireClient();
-            var room = RequireRoom();
-            if (room.Members.Contains(LocalId))
-                throw new InvalidOperationException("the local player is already in the lobby");
-            room.Members.Add(LocalId);
+            RequireRoom().Members.Add(LocalId);
             var lobby = CurrentLobby.Value;
             SteamMatchmaking.Raise(() => SteamMatchmaking.OnLobbyEntered?.Invoke(lobby));
         }
@@ -193,12 +181,6 @@ namespace Steamworks
         public static void Join(ulong steamId, string name)
         {
             var room = RequireRoom();
-            if (steamId == 0 || steamId == LocalId)
-                throw new ArgumentException("another player joins here; the local player uses Enter", nameof(steamId));
-            if (room.Members.Contains(steamId))
-                throw new InvalidOperationException(steamId + " is already in the lobby");
-            if (room.Banned.Contains(steamId))
-                throw new InvalidOperationException(steamId + " is banned from the lobby");
             Names[steamId] = name ?? "";
             bool told = LocalInLobby;
             room.Members.Add(steamId);
@@ -209,12 +191,8 @@ namespace Steamworks
         }
 
         /// <summary>A member leaves: OnLobbyMemberLeave (the local player leaves through Lobby.Leave).</summary>
-        public static void Leave(ulong steamId)
-        {
-            if (steamId == LocalId)
-                throw new ArgumentException("the local player leaves through Lobby.Leave", nameof(steamId));
+        public static void Leave(ulong steamId) =>
             Remove(steamId, (lobby, member) => SteamMatchmaking.OnLobbyMemberLeave?.Invoke(lobby, member));
-        }
 
         /// <summary>A member loses their connection: OnLobbyMemberDisconnected.</summary>
         public static void Disconnect(ulong steamId) =>
@@ -227,11 +205,10 @@ namespace Steamworks
             Remove(steamId, (lobby, member) => SteamMatchmaking.OnLobbyMemberKicked?.Invoke(lobby, member, admin));
         }
 
-        /// <summary>A member is banned by another and may not join again: OnLobbyMemberBanned.</summary>
+        /// <summary>A member is banned by another: OnLobbyMemberBanned.</summary>
         public static void Ban(ulong steamId, ulong byId)
         {
             var admin = new Friend(new SteamId(byId));
-            RequireRoom().Banned.Add(steamId);
             Remove(steamId, (lobby, member) => SteamMatchmaking.OnLobbyMemberBanned?.Invoke(lobby, member, admin));
         }
 
@@ -239,8 +216,6 @@ namespace Steamworks
         public static void SetOwner(ulong steamId)
         {
             var room = RequireRoom();
-            if (!room.Members.Contains(steamId))
-                throw new InvalidOperationException(steamId + " is not in the lobby");
             if (room.Owner == steamId)
                 return;
             room.Owner = steamId;
@@ -260,18 +235,13 @@ namespace Steamworks
         /// </summary>
         public static void SetMemberData(ulong steamId, string key, string value)
         {
-            var room = RequireRoom();
-            if (steamId == LocalId)
-                throw new ArgumentException("the local player's data is set through Lobby.SetMemberData", nameof(steamId));
-            if (!room.Members.Contains(steamId))
-                throw new InvalidOperationException(steamId + " is not in the lobby");
-            if (room.WriteMember(steamId, key, value))
+            if (RequireRoom().WriteMember(steamId, key, value))
                 RaiseMemberDataChanged(steamId);
         }
 
         /// <summary>Any member's data (the local player's too), "" when unset; for reading back.</summary>
         public static string MemberData(ulong steamId, string key) =>
-            Room != null && key != null && Room.MemberData.TryGetValue(steamId, out var data)
+            Room != null && Room.MemberData.TryGetValue(steamId, out var data)
             && data.TryGetValue(key, out var value) ? value : "";
 
         // ----- What the Lobby struct and the others share -----
@@ -302,8 +272,6 @@ namespace Steamworks
         internal static void Remove(ulong steamId, Action<Lobby, Friend> report)
         {
             var room = RequireRoom();
-            if (!room.Members.Contains(steamId))
-                throw new InvalidOperationException(steamId + " is not in the lobby");
             bool told = LocalInLobby;
             bool stillTold = told && steamId != LocalId;
             room.Members.Remove(steamId);
@@ -330,12 +298,6 @@ namespace Steamworks
         private static LobbyRoom RequireRoom() =>
             Room ?? throw new InvalidOperationException("there is no lobby: CreateLobby or OpenLobby first");
 
-        private static void RequireClient()
-        {
-            if (!SteamClient.IsValid)
-                throw new InvalidOperationException("Steam is not initialized: SignIn, then SteamClient.Init");
-        }
-
         private static void LeaveCurrent()
         {
             if (LocalInLobby)
@@ -349,7 +311,6 @@ namespace Steamworks
         public readonly ulong Id;
         public ulong Owner;
         public readonly List<ulong> Members = new();
-        public readonly HashSet<ulong> Banned = new();
         public readonly Dictionary<string, string> Data = new();
         public readonly Dictionary<ulong, Dictionary<string, string>> MemberData = new();
 
@@ -372,8 +333,6 @@ namespace Steamworks
 
         private static bool Write(Dictionary<string, string> data, string key, string value)
         {
-            if (string.IsNullOrEmpty(key))
-                throw new ArgumentException("a lobby data key is not empty", nameof(key));
             value ??= "";
             data.TryGetValue(key, out var before);
             if ((before ?? "") == value)
@@ -411,13 +370,13 @@ namespace Steamworks.Data
 
         /// <summary>A lobby value, "" when unset.</summary>
         public string GetData(string key) =>
-            Joined is { } room && key != null && room.Data.TryGetValue(key, out var value) ? value : "";
+            Joined is { } room && room.Data.TryGetValue(key, out var value) ? value : "";
 
         /// <summary>Sets a lobby value; only the owner may, anyone else gets false.</summary>
         public bool SetData(string key, string value)
         {
             var room = Joined;
-            if (room == null || room.Owner != SteamHost.LocalId || string.IsNullOrEmpty(key))
+            if (room == null || room.Owner != SteamHost.LocalId)
                 return false;
             if (room.Write(key, value))
                 SteamHost.RaiseDataChanged(now: false);
@@ -426,14 +385,14 @@ namespace Steamworks.Data
 
         /// <summary>A member's value, "" when unset or when they are not in the lobby.</summary>
         public string GetMemberData(Friend member, string key) =>
-            Joined is { } room && key != null && room.MemberData.TryGetValue(member.Id.Value, out var data)
+            Joined is { } room && room.MemberData.TryGetValue(member.Id.Value, out var data)
             && data.TryGetValue(key, out var value) ? value : "";
 
         /// <summary>Sets one of the local player's own member values.</summary>
         public void SetMemberData(string key, string value)
         {
             var room = Joined;
-            if (room == null || string.IsNullOrEmpty(key))
+            if (room == null)
                 return;
             if (room.WriteMember(SteamHost.LocalId, key, value))
                 SteamHost.RaiseMemberDataChanged(SteamHost.LocalId, now: false);

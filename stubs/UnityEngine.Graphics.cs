@@ -3,7 +3,7 @@
 // StbImageSharp / StbImageWriteSharp), Graphics.Blit/CopyTexture, Sprite, Mesh, MeshFilter,
 // renderers, Material (properties by name or Shader.PropertyToID id), MaterialPropertyBlock, Camera,
 // Light, Animator, LayerMask. The renderer is not rebuilt: a camera's Render clears its target
-// texture to its background colour and draws nothing else. Texture rows run from the bottom, as in
+// texture to its HDRP clear colour and draws nothing else. Texture rows run from the bottom, as in
 // Unity; image files are turned over on the way in and out.
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine.Rendering;
@@ -13,17 +13,12 @@ namespace UnityEngine
 {
     public enum TextureFormat
     {
-        Alpha8 = 1,
-        RGB24 = 3,
         RGBA32 = 4,
         ARGB32 = 5,
-        BGRA32 = 14,
-        R8 = 63,
     }
 
     public enum FilterMode
     {
-        Point = 0,
         Bilinear = 1,
         Trilinear = 2,
     }
@@ -32,8 +27,6 @@ namespace UnityEngine
     {
         Repeat = 0,
         Clamp = 1,
-        Mirror = 2,
-        MirrorOnce = 3,
     }
 
     public enum RenderTextureFormat
@@ -43,33 +36,23 @@ namespace UnityEngine
 
     public enum RenderTextureReadWrite
     {
-        Default = 0,
-        Linear = 1,
         sRGB = 2,
     }
 
     public enum CameraClearFlags
     {
-        Skybox = 1,
         SolidColor = 2,
-        Depth = 3,
-        Nothing = 4,
     }
 
     public enum LightType
     {
-        Spot = 0,
         Directional = 1,
-        Point = 2,
     }
 
     public struct LayerMask
     {
         private int m_Mask;
 
-        public int value { get => m_Mask; set => m_Mask = value; }
-
-        public static implicit operator int(LayerMask mask) => mask.m_Mask;
         public static implicit operator LayerMask(int mask) => new LayerMask { m_Mask = mask };
     }
 
@@ -82,9 +65,8 @@ namespace UnityEngine
         public Texture() { }
         public Texture(IntPtr pointer) : base(pointer) { }
 
-        public virtual int width { get; set; }
-        public virtual int height { get; set; }
-        public virtual bool isReadable => false;
+        public virtual int width => 0;
+        public virtual int height => 0;
 
         public FilterMode filterMode { get => _filterMode; set => _filterMode = value; }
         public TextureWrapMode wrapMode { get => _wrapMode; set => _wrapMode = value; }
@@ -124,33 +106,19 @@ namespace UnityEngine
             _data = new byte[LevelOffset(mipmapCount)];
         }
 
-        public override int width
-        {
-            get => _width;
-            set => throw new UnityException("Can't set width of a Texture2D; use Reinitialize");
-        }
-
-        public override int height
-        {
-            get => _height;
-            set => throw new UnityException("Can't set height of a Texture2D; use Reinitialize");
-        }
+        public override int width => _width;
+        public override int height => _height;
 
         public TextureFormat format => _format;
 
         public int mipmapCount => _mipChain ? (int)Math.Log2(Math.Max(_width, _height)) + 1 : 1;
 
-        public override bool isReadable => _readable;
+        public bool isReadable => _readable;
 
         // ---- layout ----
 
-        private static int BytesPerPixel(TextureFormat format) => format switch
-        {
-            TextureFormat.Alpha8 or TextureFormat.R8 => 1,
-            TextureFormat.RGB24 => 3,
-            TextureFormat.RGBA32 or TextureFormat.ARGB32 or TextureFormat.BGRA32 => 4,
-            _ => throw new ArgumentException("unsupported texture format " + format),
-        };
+        private static int BytesPerPixel(TextureFormat format) =>
+            format == TextureFormat.RGBA32 ? 4 : throw new ArgumentException("unsupported texture format " + format);
 
         private int LevelWidth(int level) => Math.Max(1, _width >> level);
         private int LevelHeight(int level) => Math.Max(1, _height >> level);
@@ -172,30 +140,14 @@ namespace UnityEngine
         {
             var p = LevelOffset(level) + (y * LevelWidth(level) + x) * BytesPerPixel(_format);
             var d = _data;
-            return _format switch
-            {
-                TextureFormat.Alpha8 => new Color32(255, 255, 255, d[p]),
-                TextureFormat.R8 => new Color32(d[p], 0, 0, 255),
-                TextureFormat.RGB24 => new Color32(d[p], d[p + 1], d[p + 2], 255),
-                TextureFormat.RGBA32 => new Color32(d[p], d[p + 1], d[p + 2], d[p + 3]),
-                TextureFormat.ARGB32 => new Color32(d[p + 1], d[p + 2], d[p + 3], d[p]),
-                _ => new Color32(d[p + 2], d[p + 1], d[p], d[p + 3]),
-            };
+            return new Color32(d[p], d[p + 1], d[p + 2], d[p + 3]);
         }
 
         private void Put(int level, int x, int y, Color32 c)
         {
             var p = LevelOffset(level) + (y * LevelWidth(level) + x) * BytesPerPixel(_format);
             var d = _data;
-            switch (_format)
-            {
-                case TextureFormat.Alpha8: d[p] = c.a; break;
-                case TextureFormat.R8: d[p] = c.r; break;
-                case TextureFormat.RGB24: d[p] = c.r; d[p + 1] = c.g; d[p + 2] = c.b; break;
-                case TextureFormat.RGBA32: d[p] = c.r; d[p + 1] = c.g; d[p + 2] = c.b; d[p + 3] = c.a; break;
-                case TextureFormat.ARGB32: d[p] = c.a; d[p + 1] = c.r; d[p + 2] = c.g; d[p + 3] = c.b; break;
-                default: d[p] = c.b; d[p + 1] = c.g; d[p + 2] = c.r; d[p + 3] = c.a; break;
-            }
+            d[p] = c.r; d[p + 1] = c.g; d[p + 2] = c.b; d[p + 3] = c.a;
         }
 
         internal override Color32 Texel(int x, int y) => Get(0, x, y);
@@ -205,11 +157,8 @@ namespace UnityEngine
         public Color GetPixel(int x, int y)
         {
             CheckReadable();
-            return Get(0, Wrap(x, _width), Wrap(y, _height));
+            return Get(0, x, y);
         }
-
-        private int Wrap(int i, int size) =>
-            wrapMode == TextureWrapMode.Clamp ? Math.Clamp(i, 0, size - 1) : ((i % size) + size) % size;
 
         public void SetPixel(int x, int y, Color color)
         {
@@ -222,8 +171,6 @@ namespace UnityEngine
         {
             CheckReadable();
             int w = LevelWidth(0), h = LevelHeight(0);
-            if (colors == null || colors.Length != w * h)
-                throw new ArgumentException("Array size must be at least width*height");
             for (int y = 0; y < h; y++)
             for (int x = 0; x < w; x++)
                 Put(0, x, y, colors[y * w + x]);
@@ -271,15 +218,6 @@ namespace UnityEngine
             if (makeNoLongerReadable) _readable = false;
         }
 
-        /// <summary>New size and format; the contents are undefined (cleared).</summary>
-        public bool Resize(int width, int height, TextureFormat format, bool hasMipMap)
-        {
-            Reinit(width, height, format, hasMipMap);
-            return true;
-        }
-
-        public bool Resize(int width, int height) => Resize(width, height, _format, _mipChain);
-
         /// <summary>Reads a rectangle of RenderTexture.active into the top level at (destX, destY).</summary>
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps)
         {
@@ -296,8 +234,6 @@ namespace UnityEngine
                 Put(0, tx, ty, from.Texel(fx, fy));
             }
         }
-
-        public void ReadPixels(Rect source, int destX, int destY) => ReadPixels(source, destX, destY, true);
 
         // ---- used by ImageConversion and Graphics ----
 
@@ -324,15 +260,7 @@ namespace UnityEngine
 
         internal void CopyFrom(Texture2D source)
         {
-            if (source._width != _width || source._height != _height || source._format != _format)
-                throw new ArgumentException("CopyTexture: the textures differ in size or format");
             Array.Copy(source._data, _data, Math.Min(source._data.Length, _data.Length));
-        }
-
-        protected override void CopyStateFrom(Object original, IReadOnlyDictionary<Object, Object> clones)
-        {
-            base.CopyStateFrom(original, clones);
-            _data = (byte[])((Texture2D)original)._data.Clone();
         }
     }
 
@@ -341,22 +269,18 @@ namespace UnityEngine
         private readonly int _width;
         private readonly int _height;
         private Color32[] _pixels;
-        private int _antiAliasing = 1;
+        private int _antiAliasing;
 
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite)
         {
             _width = width;
             _height = height;
-            this.depth = depth;
-            this.format = format;
         }
 
         public RenderTexture(IntPtr pointer) : base(pointer) { }
 
-        public override int width { get => _width; set => throw new UnityException("Can't set the size of a created RenderTexture"); }
-        public override int height { get => _height; set => throw new UnityException("Can't set the size of a created RenderTexture"); }
-        public int depth { get; }
-        public RenderTextureFormat format { get; }
+        public override int width => _width;
+        public override int height => _height;
         public int antiAliasing { get => _antiAliasing; set => _antiAliasing = value; }
 
         /// <summary>The one render target reads go to; null is the screen, which the stand-in has not.</summary>
@@ -381,29 +305,10 @@ namespace UnityEngine
 
         internal override Color32 Texel(int x, int y) => Pixels[y * _width + x];
 
-        private static readonly List<RenderTexture> Pool = new();
-
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format,
-            RenderTextureReadWrite readWrite)
-        {
-            lock (Pool)
-            {
-                var reused = Pool.FirstOrDefault(t => t != null && t._width == width && t._height == height
-                                                      && t.depth == depthBuffer && t.format == format);
-                if (reused != null)
-                {
-                    Pool.Remove(reused);
-                    return reused;
-                }
-            }
-            return new RenderTexture(width, height, depthBuffer, format, readWrite) { name = "TempBuffer" };
-        }
+            RenderTextureReadWrite readWrite) => new RenderTexture(width, height, depthBuffer, format, readWrite);
 
-        public static void ReleaseTemporary(RenderTexture temp)
-        {
-            if (temp == null) return;
-            lock (Pool) Pool.Add(temp);
-        }
+        public static void ReleaseTemporary(RenderTexture temp) { }
     }
 
     public static class Graphics
@@ -432,8 +337,7 @@ namespace UnityEngine
         /// <summary>A GPU copy: every mip level both have, whether or not the textures are readable.</summary>
         public static void CopyTexture(Texture src, Texture dst)
         {
-            if (src is Texture2D from && dst is Texture2D to) to.CopyFrom(from);
-            else throw new ArgumentException("CopyTexture: only between Texture2Ds in the stand-in");
+            ((Texture2D)dst).CopyFrom((Texture2D)src);
         }
     }
 
@@ -445,7 +349,6 @@ namespace UnityEngine
         /// </summary>
         public static bool LoadImage(Texture2D tex, Il2CppStructArray<byte> data, bool markNonReadable)
         {
-            if (tex == null || data == null) return false;
             StbImageSharp.ImageResult image;
             try
             {
@@ -464,7 +367,6 @@ namespace UnityEngine
 
         public static Il2CppStructArray<byte> EncodeToPNG(Texture2D tex)
         {
-            if (!tex.isReadable) throw new UnityException("Texture '" + tex.name + "' is not readable");
             using var stream = new MemoryStream();
             new StbImageWriteSharp.ImageWriter().WritePng(tex.TopLevelRgba(), tex.width, tex.height,
                 StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, stream);
@@ -473,45 +375,28 @@ namespace UnityEngine
 
         public static Il2CppStructArray<byte> EncodeToJPG(Texture2D tex, int quality)
         {
-            if (!tex.isReadable) throw new UnityException("Texture '" + tex.name + "' is not readable");
             using var stream = new MemoryStream();
             new StbImageWriteSharp.ImageWriter().WriteJpg(tex.TopLevelRgba(), tex.width, tex.height,
                 StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, stream, quality);
             return stream.ToArray();
         }
-
-        public static Il2CppStructArray<byte> EncodeToJPG(Texture2D tex) => EncodeToJPG(tex, 75);
     }
 
     public sealed class Sprite : Object
     {
         private Texture2D _texture;
         private Rect _rect;
-        private Vector2 _pivot;
-        private float _pixelsPerUnit;
 
         public Sprite() { }
         public Sprite(IntPtr pointer) : base(pointer) { }
 
-        /// <summary>A sprite over a rectangle of the texture; pivot is given as a fraction of the rectangle.</summary>
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
-        {
-            if (texture == null) throw new ArgumentNullException(nameof(texture));
-            if (rect.x < 0 || rect.y < 0 || rect.xMax > texture.width || rect.yMax > texture.height)
-                throw new ArgumentException("Could not create sprite: the rectangle lies outside the texture");
-            return new Sprite
-            {
-                _texture = texture, _rect = rect, _pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
-                _pixelsPerUnit = pixelsPerUnit,
-            };
-        }
+        /// <summary>A sprite over a rectangle of the texture.</summary>
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
+            new Sprite { _texture = texture, _rect = rect };
 
         public Texture2D texture => _texture;
         public Rect rect => _rect;
         public Rect textureRect => _rect;
-        /// <summary>In pixels from the rectangle's corner.</summary>
-        public Vector2 pivot => _pivot;
-        public float pixelsPerUnit => _pixelsPerUnit;
     }
 
     public sealed class Mesh : Object
@@ -544,51 +429,22 @@ namespace UnityEngine
         public Il2CppStructArray<Vector3> normals
         {
             get => _normals;
-            set
-            {
-                var given = value?.ToArray() ?? Array.Empty<Vector3>();
-                if (given.Length != 0 && given.Length != _vertices.Length)
-                {
-                    Debug.LogError("Mesh.normals is out of bounds. The supplied array needs to be the same size as the Mesh.vertices array.");
-                    return;
-                }
-                _normals = given;
-            }
+            set => _normals = value?.ToArray() ?? Array.Empty<Vector3>();
         }
 
         public Il2CppStructArray<Vector2> uv
         {
             get => _uv;
-            set
-            {
-                var given = value?.ToArray() ?? Array.Empty<Vector2>();
-                if (given.Length != 0 && given.Length != _vertices.Length)
-                {
-                    Debug.LogError("Mesh.uv is out of bounds. The supplied array needs to be the same size as the Mesh.vertices array.");
-                    return;
-                }
-                _uv = given;
-            }
+            set => _uv = value?.ToArray() ?? Array.Empty<Vector2>();
         }
 
-        /// <summary>Indices past the vertices, or a count not a multiple of 3, are refused (logged), as Unity does.</summary>
         public Il2CppStructArray<int> triangles
         {
             get => _triangles;
-            set
-            {
-                var given = value?.ToArray() ?? Array.Empty<int>();
-                if (given.Length % 3 != 0 || given.Any(i => i < 0 || i >= _vertices.Length))
-                {
-                    Debug.LogError("Failed setting triangles. Some indices are referencing out of bounds vertices.");
-                    return;
-                }
-                _triangles = given;
-                RecalculateBounds();
-            }
+            set => _triangles = value?.ToArray() ?? Array.Empty<int>();
         }
 
-        public Bounds bounds { get => _bounds; set => _bounds = value; }
+        public Bounds bounds => _bounds;
 
         public void RecalculateBounds()
         {
@@ -606,16 +462,6 @@ namespace UnityEngine
             var b = new Bounds();
             b.SetMinMax(min, max);
             _bounds = b;
-        }
-
-        protected override void CopyStateFrom(Object original, IReadOnlyDictionary<Object, Object> clones)
-        {
-            base.CopyStateFrom(original, clones);
-            var o = (Mesh)original;
-            _vertices = (Vector3[])o._vertices.Clone();
-            _normals = (Vector3[])o._normals.Clone();
-            _uv = (Vector2[])o._uv.Clone();
-            _triangles = (int[])o._triangles.Clone();
         }
     }
 
@@ -664,12 +510,6 @@ namespace UnityEngine
         public Texture GetTexture(int nameID) => _textures.TryGetValue(nameID, out var t) ? t : null;
         public void SetTexture(int nameID, Texture value) => _textures[nameID] = value;
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
-
-        protected override void CopyStateFrom(Object original, IReadOnlyDictionary<Object, Object> clones)
-        {
-            base.CopyStateFrom(original, clones);
-            _textures = new Dictionary<int, Texture>(((Material)original)._textures);
-        }
     }
 
     public sealed class MaterialPropertyBlock : Il2CppSystem.Object
@@ -681,7 +521,6 @@ namespace UnityEngine
 
         public Texture GetTexture(int nameID) => textures.TryGetValue(nameID, out var t) ? t : null;
         public void SetTexture(int nameID, Texture value) => textures[nameID] = value;
-        public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
     }
 
     public class Renderer : Component
@@ -780,17 +619,16 @@ namespace UnityEngine
     public sealed class Camera : Behaviour
     {
         private RenderTexture _targetTexture;
-        private Color _backgroundColor = new Color(0.19f, 0.3f, 0.47f, 0f);
-        private CameraClearFlags _clearFlags = CameraClearFlags.Skybox;
-        private int _cullingMask = -1;
+        private Color _backgroundColor;
+        private CameraClearFlags _clearFlags;
+        private int _cullingMask;
         private bool _orthographic;
-        private float _orthographicSize = 5f;
-        private float _fieldOfView = 60f;
-        private float _aspect = -1f;
-        private float _nearClipPlane = 0.3f;
-        private float _farClipPlane = 1000f;
-        private bool _allowHDR = true;
-        private bool _allowMSAA = true;
+        private float _orthographicSize;
+        private float _aspect;
+        private float _nearClipPlane;
+        private float _farClipPlane;
+        private bool _allowHDR;
+        private bool _allowMSAA;
 
         public Camera() { }
         public Camera(IntPtr pointer) : base(pointer) { }
@@ -806,42 +644,31 @@ namespace UnityEngine
         public bool allowHDR { get => _allowHDR; set => _allowHDR = value; }
         public bool allowMSAA { get => _allowMSAA; set => _allowMSAA = value; }
 
-        /// <summary>Width over height: as set, else the target texture's.</summary>
-        public float aspect
-        {
-            get => _aspect > 0f ? _aspect
-                : _targetTexture != null ? (float)_targetTexture.width / _targetTexture.height : 16f / 9f;
-            set => _aspect = value;
-        }
+        public float aspect { get => _aspect; set => _aspect = value; }
 
         /// <summary>
-        /// Renders into the target texture: clears it to the background colour (the scene is not drawn).
-        /// Under HDRP (HDAdditionalCameraData on the object) its clear mode and colour rule instead.
+        /// Renders into the target texture: clears it as its HDAdditionalCameraData's clear mode and
+        /// colour say (the scene is not drawn).
         /// </summary>
         public void Render()
         {
-            if (_targetTexture == null) return;
             var hd = GetComponent<HDAdditionalCameraData>();
-            if (hd != null ? hd.clearColorMode != HDAdditionalCameraData.ClearColorMode.Color
-                           : _clearFlags != CameraClearFlags.SolidColor) return;
-            Array.Fill(_targetTexture.Pixels, (Color32)(hd != null ? hd.backgroundColorHDR : _backgroundColor));
+            if (hd.clearColorMode == HDAdditionalCameraData.ClearColorMode.Color)
+                Array.Fill(_targetTexture.Pixels, (Color32)hd.backgroundColorHDR);
         }
 
-        /// <summary>0..1 across the view from the lower left; z is the distance in front of the camera.</summary>
+        /// <summary>0..1 across the orthographic view from the lower left; z is the distance in front of the camera.</summary>
         public Vector3 WorldToViewportPoint(Vector3 position)
         {
             var t = transform;
             var local = Quaternion.Inverse(t.rotation) * (position - t.position);
-            var halfHeight = _orthographic
-                ? _orthographicSize
-                : local.z * (float)Math.Tan(_fieldOfView * Mathf.Deg2Rad / 2f);
-            return new Vector3(0.5f + local.x / (2f * halfHeight * aspect), 0.5f + local.y / (2f * halfHeight), local.z);
+            return new Vector3(0.5f + local.x / (2f * _orthographicSize * _aspect), 0.5f + local.y / (2f * _orthographicSize), local.z);
         }
     }
 
     public sealed class Light : Behaviour
     {
-        private LightType _type = LightType.Point;
+        private LightType _type;
 
         public Light() { }
         public Light(IntPtr pointer) : base(pointer) { }

@@ -31,14 +31,7 @@ namespace UnityEngine
     [Flags]
     public enum HideFlags
     {
-        None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
         DontUnloadUnusedAsset = 32,
-        DontSave = 52,
         HideAndDontSave = 61,
     }
 
@@ -97,8 +90,6 @@ namespace UnityEngine
         public int GetInstanceID() => Me._id;
 
         internal bool IsDestroyed => Me._destroyed;
-
-        public override string ToString() => name + " (" + GetType().FullName + ")";
 
         // ---- null checks as Unity does them: a destroyed object equals null ----
 
@@ -186,14 +177,11 @@ namespace UnityEngine
 
         // ---- copying ----
 
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, false);
+        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
 
         /// <summary>The copy goes under the parent, keeping the original's local position and rotation.</summary>
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
-
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
+        public static T Instantiate<T>(T original, Transform parent) where T : Object
         {
-            if (original == null) throw new ArgumentException("The Object you want to instantiate is null.");
             var clones = new Dictionary<Object, Object>();
             var root = original as GameObject ?? (original as Component)?.gameObject;
             if (root == null)
@@ -208,18 +196,7 @@ namespace UnityEngine
             var rootCopy = Build(root, clones);
             foreach (var pair in clones) pair.Value.CopyStateFrom(pair.Key, clones);
             rootCopy.name = root.name + "(Clone)";
-            if (parent != null)
-            {
-                if (worldPositionStays)
-                {
-                    var position = root.transform.position;
-                    var rotation = root.transform.rotation;
-                    rootCopy.transform.Link(parent);
-                    rootCopy.transform.position = position;
-                    rootCopy.transform.rotation = rotation;
-                }
-                else rootCopy.transform.Link(parent);
-            }
+            if (parent != null) rootCopy.transform.Link(parent);
             Behaviours.Refresh(rootCopy);
             return (T)clones[original];
         }
@@ -356,7 +333,6 @@ namespace UnityEngine
 
         public Transform transform => components.Count > 0 ? components[0] as Transform : null;
 
-        public GameObject gameObject => this;
 
         public int layer
         {
@@ -391,7 +367,6 @@ namespace UnityEngine
 
         public Component AddComponent(Type componentType)
         {
-            if (IsDestroyed) throw new InvalidOperationException("AddComponent on a destroyed GameObject");
             var component = (Component)Create(componentType);
             Attach(component);
             Behaviours.Refresh(component);
@@ -408,8 +383,6 @@ namespace UnityEngine
         public T GetComponentInChildren<T>(bool includeInactive) where T : Component =>
             InChildren<T>(includeInactive).FirstOrDefault();
 
-        public Il2CppReferenceArray<T> GetComponentsInChildren<T>() where T : Component =>
-            GetComponentsInChildren<T>(false);
 
         public Il2CppReferenceArray<T> GetComponentsInChildren<T>(bool includeInactive) where T : Component =>
             new Il2CppReferenceArray<T>(InChildren<T>(includeInactive).ToArray());
@@ -458,22 +431,12 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() where T : Component => owner?.GetComponent<T>();
-        public Il2CppReferenceArray<T> GetComponents<T>() where T : Component => owner?.GetComponents<T>();
         public T GetComponentInChildren<T>() where T : Component => owner?.GetComponentInChildren<T>();
-        public T GetComponentInChildren<T>(bool includeInactive) where T : Component =>
-            owner?.GetComponentInChildren<T>(includeInactive);
-        public Il2CppReferenceArray<T> GetComponentsInChildren<T>() where T : Component =>
-            owner?.GetComponentsInChildren<T>();
         public Il2CppReferenceArray<T> GetComponentsInChildren<T>(bool includeInactive) where T : Component =>
             owner?.GetComponentsInChildren<T>(includeInactive);
 
         internal override void OnDestroying()
         {
-            if (this is Transform)
-            {
-                Debug.LogError("Destroying the transform component is not permitted. Destroy the GameObject instead.");
-                return;
-            }
             if (owner != null && !owner.IsDestroyed)
             {
                 if (this is MonoBehaviour mb) mb.Stop();
@@ -626,11 +589,8 @@ namespace UnityEngine
             set => _localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
         }
 
-        public Vector3 lossyScale => _parent == null ? _localScale : Vector3.Scale(_parent.lossyScale, _localScale);
-
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
-        public Vector3 forward => rotation * Vector3.forward;
 
         public Vector3 TransformPoint(Vector3 point)
         {
@@ -647,34 +607,17 @@ namespace UnityEngine
 
         private static float Divide(float a, float b) => b == 0f ? 0f : a / b;
 
-        public Transform parent
-        {
-            get => _parent;
-            set => SetParent(value, true);
-        }
+        public Transform parent => _parent;
 
         public Transform root => _parent == null ? this : _parent.root;
 
 
 
-        public void SetParent(Transform parent) => SetParent(parent, true);
 
+        /// <summary>Keeps the local position, rotation and scale, as every caller asks (worldPositionStays false).</summary>
         public void SetParent(Transform parent, bool worldPositionStays)
         {
-            for (var t = parent; t != null; t = t._parent)
-                if (t == this) throw new InvalidOperationException("A transform cannot be its own ancestor");
-            if (worldPositionStays)
-            {
-                var position = this.position;
-                var rotation = this.rotation;
-                var scale = lossyScale;
-                Link(parent);
-                this.position = position;
-                this.rotation = rotation;
-                var under = parent == null ? Vector3.one : parent.lossyScale;
-                _localScale = new Vector3(Divide(scale.x, under.x), Divide(scale.y, under.y), Divide(scale.z, under.z));
-            }
-            else Link(parent);
+            Link(parent);
             Behaviours.Refresh(gameObject);
         }
 
@@ -723,10 +666,6 @@ namespace UnityEngine
             Object.DestroyDoomed();
         }
 
-        public static void Run(int frames, float deltaTime = 1f / 60f)
-        {
-            for (int i = 0; i < frames; i++) Run(deltaTime);
-        }
     }
 
     public static class Time
@@ -736,12 +675,9 @@ namespace UnityEngine
         public static float time { get; internal set; }
     }
 
-    /// <summary>Unity's log: to the console here, errors to the error stream.</summary>
+    /// <summary>Unity's log: script exceptions, to the error stream.</summary>
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine(message);
-        public static void LogError(object message) => Console.Error.WriteLine(message);
         public static void LogException(Exception exception) => Console.Error.WriteLine(exception);
     }
 

@@ -1,7 +1,8 @@
-// Stand-in for Unity's Input System package (UnityEngine.InputSystem): one keyboard whose keys a
-// test or run presses as chords, actions bound to keyboard paths, input action assets with their
-// maps, their JSON and the player's binding overrides, and the per-frame update that turns queued
-// key presses into action changes (InputSystem.onActionChange) and then runs onAfterUpdate.
+// Stand-in for Unity's Input System package (UnityEngine.InputSystem): one keyboard (letters, digits,
+// modifiers, Space, Escape, F1-F12) whose keys a test or run presses as chords, actions bound to
+// keyboard paths, input action assets with their maps, their JSON and the player's binding
+// overrides, and the per-frame update that turns queued key presses into performed actions
+// (InputSystem.onActionChange) and then runs onAfterUpdate.
 using System.Text;
 using System.Text.Json;
 using UnityEngine.InputSystem.Controls;
@@ -12,24 +13,18 @@ namespace UnityEngine.InputSystem
     public enum Key
     {
         None,
-        Space, Enter, Tab, Backquote, Quote, Semicolon, Comma, Period, Slash, Backslash,
-        LeftBracket, RightBracket, Minus, Equals,
+        Space,
         A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
         Digit1, Digit2, Digit3, Digit4, Digit5, Digit6, Digit7, Digit8, Digit9, Digit0,
         LeftShift, RightShift, LeftAlt, RightAlt, LeftCtrl, RightCtrl,
-        LeftMeta, RightMeta, ContextMenu, Escape,
-        LeftArrow, RightArrow, UpArrow, DownArrow,
-        Backspace, PageDown, PageUp, Home, End, Insert, Delete,
-        CapsLock, NumLock, PrintScreen, ScrollLock, Pause,
-        NumpadEnter, NumpadDivide, NumpadMultiply, NumpadPlus, NumpadMinus, NumpadPeriod, NumpadEquals,
-        Numpad0, Numpad1, Numpad2, Numpad3, Numpad4, Numpad5, Numpad6, Numpad7, Numpad8, Numpad9,
+        Escape,
         F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
     }
 
-    public enum InputActionType { Value, Button, PassThrough }
+    public enum InputActionType { Button = 1, PassThrough = 2 }
 
     /// <summary>What happened to an action, as InputSystem.onActionChange reports it.</summary>
-    public enum InputActionChange { ActionStarted, ActionPerformed, ActionCanceled }
+    public enum InputActionChange { ActionPerformed = 1 }
 
     /// <summary>A control of a device, named as binding paths name it.</summary>
     public class InputControl : Il2CppSystem.Object
@@ -38,12 +33,9 @@ namespace UnityEngine.InputSystem
         private InputControl _parent;
 
         public InputControl() { }
-        public InputControl(IntPtr pointer) : base(pointer) { }
 
-        private InputControl Own => Self as InputControl ?? this;
-
-        public string name { get => Own._name; internal set => Own._name = value; }
-        public InputControl parent { get => Own._parent; internal set => Own._parent = value; }
+        public string name { get => _name; internal set => _name = value; }
+        public InputControl parent { get => _parent; internal set => _parent = value; }
     }
 
     /// <summary>
@@ -68,22 +60,19 @@ namespace UnityEngine.InputSystem
             _alt = new ButtonControl { name = "alt", parent = this };
         }
 
-        public Keyboard(IntPtr pointer) : base(pointer) { }
 
-        private Keyboard Own => Self as Keyboard ?? this;
-
-        public KeyControl this[Key key] => Own._keys.TryGetValue(key, out var k) ? k : throw new ArgumentOutOfRangeException(nameof(key));
+        public KeyControl this[Key key] => _keys[key];
 
         /// <summary>Held while either Ctrl key is.</summary>
-        public ButtonControl ctrlKey => Own._ctrl;
-        public ButtonControl shiftKey => Own._shift;
-        public ButtonControl altKey => Own._alt;
+        public ButtonControl ctrlKey => _ctrl;
+        public ButtonControl shiftKey => _shift;
+        public ButtonControl altKey => _alt;
 
         /// <summary>
         /// Presses a chord, e.g. <c>Press(Key.LeftCtrl, Key.H)</c>: on the next update all its keys go
         /// down (the actions bound to them fire, in the order given), on the update after they are let go.
         /// </summary>
-        public void Press(params Key[] keys) => InputSystem.Queue(Own, keys, true);
+        public void Press(params Key[] keys) => InputSystem.Queue(this, keys, true);
 
         internal void SetKey(KeyControl key, bool down, int update)
         {
@@ -97,14 +86,10 @@ namespace UnityEngine.InputSystem
     /// <summary>A binding of an action to a control path, with the player's override.</summary>
     public struct InputBinding
     {
-        public string name { get; set; }
         public string id { get; set; }
         public string path { get; set; }
         /// <summary>The player's rebinding; null when there is none.</summary>
         public string overridePath { get; set; }
-        public string action { get; set; }
-        public bool isComposite { get; set; }
-        public bool isPartOfComposite { get; set; }
         public string effectivePath => overridePath ?? path;
     }
 
@@ -114,65 +99,47 @@ namespace UnityEngine.InputSystem
         private readonly List<InputBinding> _bindings = new();
         private string _name;
         private InputActionType _type;
-        private string _id;
-        private InputActionMap _map;
         private bool _enabled;
         private InputControl _active;
         private InputControl _held;
 
-        public InputAction(IntPtr pointer) : base(pointer) { }
 
-        public InputAction(string name = null, InputActionType type = default, string binding = null)
+        public InputAction(string name, InputActionType type, string binding)
         {
             _name = name;
             _type = type;
-            _id = Guid.NewGuid().ToString();
-            if (binding != null)
-                _bindings.Add(new InputBinding { id = Guid.NewGuid().ToString(), path = binding, action = name });
+            _bindings.Add(new InputBinding { id = Guid.NewGuid().ToString(), path = binding });
         }
 
-        private InputAction Own => Self as InputAction ?? this;
-
-        public string name => Own._name;
-        public InputActionType type => Own._type;
-        public string id { get => Own._id; internal set => Own._id = value; }
-        public InputActionMap actionMap { get => Own._map; internal set => Own._map = value; }
-        public bool enabled => Own._enabled;
-        public IReadOnlyList<InputBinding> bindings => Own._bindings;
-        internal List<InputBinding> Bindings => Own._bindings;
+        public string name => _name;
+        public bool enabled => _enabled;
+        internal List<InputBinding> Bindings => _bindings;
 
         /// <summary>The control that last drove the action.</summary>
-        public InputControl activeControl => Own._active;
+        public InputControl activeControl => _active;
 
         public void Enable()
         {
-            var own = Own;
-            if (own._enabled) return;
-            own._enabled = true;
-            InputSystem.Enabled.Add(own);
+            if (_enabled) return;
+            _enabled = true;
+            InputSystem.Enabled.Add(this);
         }
 
         public void Disable()
         {
-            var own = Own;
-            if (!own._enabled) return;
-            own._enabled = false;
-            own._held = null;
-            InputSystem.Enabled.Remove(own);
+            if (!_enabled) return;
+            _enabled = false;
+            _held = null;
+            InputSystem.Enabled.Remove(this);
         }
 
-        public void Dispose()
-        {
-            var own = Own;
-            own.Disable();
-            own._map?.Actions.Remove(own);
-            own._map = null;
-        }
+        /// <summary>The actions disposed are ModCore's own, which belong to no map.</summary>
+        public void Dispose() => Disable();
 
         /// <summary>A key changed; reports what that does to this action (called on the action's object).</summary>
         internal void OnControl(ButtonControl control)
         {
-            if (!_bindings.Any(b => !b.isComposite && InputSystem.Matches(b.effectivePath, control))) return;
+            if (!_bindings.Any(b => InputSystem.Matches(b.effectivePath, control))) return;
             if (_type == InputActionType.PassThrough)
             {
                 _active = control;
@@ -182,17 +149,10 @@ namespace UnityEngine.InputSystem
             {
                 _held = control;
                 _active = control;
-                InputSystem.RaiseActionChange(this, InputActionChange.ActionStarted);
                 InputSystem.RaiseActionChange(this, InputActionChange.ActionPerformed);
             }
-            else if (!control.isPressed && _held == control)
-            {
-                _held = null;
-                InputSystem.RaiseActionChange(this, InputActionChange.ActionCanceled);
-            }
+            else if (!control.isPressed && _held == control) _held = null;
         }
-
-        public override string ToString() => (actionMap != null ? actionMap.name + "/" : "") + name;
     }
 
     /// <summary>A named set of actions within an asset.</summary>
@@ -200,26 +160,15 @@ namespace UnityEngine.InputSystem
     {
         private readonly List<InputAction> _actions = new();
         private string _name;
-        private string _id;
-        private InputActionAsset _asset;
 
-        public InputActionMap() : this(null) { }
-        public InputActionMap(IntPtr pointer) : base(pointer) { }
-        public InputActionMap(string name) { _name = name; _id = Guid.NewGuid().ToString(); }
+        public InputActionMap(string name) { _name = name; }
 
-        private InputActionMap Own => Self as InputActionMap ?? this;
+        public string name => _name;
+        internal List<InputAction> Actions => _actions;
 
-        public string name => Own._name;
-        public string id { get => Own._id; internal set => Own._id = value; }
-        public InputActionAsset asset { get => Own._asset; internal set => Own._asset = value; }
-        public IReadOnlyList<InputAction> actions => Own._actions;
-        internal List<InputAction> Actions => Own._actions;
+        public InputAction FindAction(string name) =>
+            Actions.FirstOrDefault(a => string.Equals(a.name, name, StringComparison.OrdinalIgnoreCase));
 
-        public InputAction FindAction(string nameOrId) =>
-            Actions.FirstOrDefault(a => string.Equals(a.name, nameOrId, StringComparison.OrdinalIgnoreCase) || a.id == nameOrId);
-
-        public void Enable() { foreach (var a in Actions) a.Enable(); }
-        public void Disable() { foreach (var a in Actions) a.Disable(); }
     }
 
     /// <summary>An asset of action maps, as the game keeps its controls; reads and writes its JSON.</summary>
@@ -228,22 +177,17 @@ namespace UnityEngine.InputSystem
         private readonly List<InputActionMap> _maps = new();
 
         public InputActionAsset() { }
-        public InputActionAsset(IntPtr pointer) : base(pointer) { }
 
         internal List<InputActionMap> Maps => (Self as InputActionAsset ?? this)._maps;
 
-        /// <summary>"Map/Action", or an action's name in any map.</summary>
+        /// <summary>"Map/Action".</summary>
         public InputAction FindAction(string actionNameOrId)
         {
             var slash = actionNameOrId.IndexOf('/');
-            if (slash > 0)
-                return Maps.FirstOrDefault(m => string.Equals(m.name, actionNameOrId[..slash], StringComparison.OrdinalIgnoreCase))
-                    ?.FindAction(actionNameOrId[(slash + 1)..]);
-            return Maps.Select(m => m.FindAction(actionNameOrId)).FirstOrDefault(a => a != null);
+            return Maps.FirstOrDefault(m => string.Equals(m.name, actionNameOrId[..slash], StringComparison.OrdinalIgnoreCase))
+                ?.FindAction(actionNameOrId[(slash + 1)..]);
         }
 
-        public void Enable() { foreach (var m in Maps) m.Enable(); }
-        public void Disable() { foreach (var m in Maps) m.Disable(); }
 
         // Paths keep their angle brackets as written.
         internal static readonly System.Text.Encodings.Web.JavaScriptEncoder Plain =
@@ -256,34 +200,19 @@ namespace UnityEngine.InputSystem
             using (var w = new Utf8JsonWriter(stream, new JsonWriterOptions { Indented = true, Encoder = Plain }))
             {
                 w.WriteStartObject();
-                w.WriteString("name", name);
                 w.WriteStartArray("maps");
                 foreach (var map in Maps)
                 {
                     w.WriteStartObject();
                     w.WriteString("name", map.name);
-                    w.WriteString("id", map.id);
-                    w.WriteStartArray("actions");
-                    foreach (var a in map.Actions)
-                    {
-                        w.WriteStartObject();
-                        w.WriteString("name", a.name);
-                        w.WriteString("type", a.type.ToString());
-                        w.WriteString("id", a.id);
-                        w.WriteEndObject();
-                    }
-                    w.WriteEndArray();
                     w.WriteStartArray("bindings");
                     foreach (var a in map.Actions)
                         foreach (var b in a.Bindings)
                         {
                             w.WriteStartObject();
-                            w.WriteString("name", b.name ?? "");
                             w.WriteString("id", b.id);
-                            w.WriteString("path", b.path ?? "");
+                            w.WriteString("path", b.path);
                             w.WriteString("action", a.name);
-                            w.WriteBoolean("isComposite", b.isComposite);
-                            w.WriteBoolean("isPartOfComposite", b.isPartOfComposite);
                             w.WriteEndObject();
                         }
                     w.WriteEndArray();
@@ -318,14 +247,14 @@ namespace UnityEngine.InputSystem
     {
         public static InputActionMap AddActionMap(this InputActionAsset asset, string name)
         {
-            var map = new InputActionMap(name) { asset = asset };
+            var map = new InputActionMap(name);
             asset.Maps.Add(map);
             return map;
         }
 
-        public static InputAction AddAction(this InputActionMap map, string name, InputActionType type = default, string binding = null)
+        public static InputAction AddAction(this InputActionMap map, string name, InputActionType type, string binding)
         {
-            var action = new InputAction(name, type, binding) { actionMap = map };
+            var action = new InputAction(name, type, binding);
             map.Actions.Add(action);
             return action;
         }
@@ -346,7 +275,7 @@ namespace UnityEngine.InputSystem
             for (int i = 0; i < action.Bindings.Count; i++) action.ApplyBindingOverride(i, null);
         }
 
-        /// <summary>The overrides, as <c>{"bindings":[{"action":"Map/Action","id":..,"path":..}]}</c>.</summary>
+        /// <summary>The overrides, as <c>{"bindings":[{"id":..,"path":..}]}</c>.</summary>
         public static string SaveBindingOverridesAsJson(this IInputActionCollection2 actions)
         {
             using var stream = new MemoryStream();
@@ -358,11 +287,8 @@ namespace UnityEngine.InputSystem
                     foreach (var b in a.Bindings.Where(b => b.overridePath != null))
                     {
                         w.WriteStartObject();
-                        w.WriteString("action", a.ToString());
                         w.WriteString("id", b.id);
                         w.WriteString("path", b.overridePath);
-                        w.WriteString("interactions", "");
-                        w.WriteString("processors", "");
                         w.WriteEndObject();
                     }
                 w.WriteEndArray();
@@ -417,11 +343,8 @@ namespace UnityEngine.InputSystem
 
         internal static int UpdateCount => _updates;
 
-        internal static void RaiseActionChange(InputAction action, InputActionChange change)
-        {
-            try { onActionChange?.Invoke(action, change); }
-            catch (Exception e) { Debug.LogException(e); }
-        }
+        internal static void RaiseActionChange(InputAction action, InputActionChange change) =>
+            onActionChange?.Invoke(action, change);
 
         /// <summary>Whether a binding path (e.g. <c>&lt;Keyboard&gt;/h</c>, <c>&lt;Keyboard&gt;/&lt;Key&gt;</c>) names a control.</summary>
         internal static bool Matches(string path, InputControl control)
@@ -443,22 +366,18 @@ namespace UnityEngine.InputSystem.Controls
     public class ButtonControl : InputControl
     {
         private bool _pressed;
-        private int _pressedIn = -1;
+        private int _pressedIn;
 
         public ButtonControl() { }
-        public ButtonControl(IntPtr pointer) : base(pointer) { }
 
-        private ButtonControl Own => Self as ButtonControl ?? this;
-
-        public bool isPressed => Own._pressed;
-        public bool wasPressedThisFrame => Own._pressed && Own._pressedIn == InputSystem.UpdateCount;
+        public bool isPressed => _pressed;
+        public bool wasPressedThisFrame => _pressed && _pressedIn == InputSystem.UpdateCount;
 
         internal void Set(bool down, int update)
         {
-            var own = Own;
-            if (down == own._pressed) return;
-            own._pressed = down;
-            if (down) own._pressedIn = update;
+            if (down == _pressed) return;
+            _pressed = down;
+            if (down) _pressedIn = update;
         }
     }
 
@@ -467,8 +386,6 @@ namespace UnityEngine.InputSystem.Controls
     {
         private Key _keyCode;
 
-        public KeyControl() { }
-        public KeyControl(IntPtr pointer) : base(pointer) { }
 
         internal KeyControl(Key key)
         {
@@ -477,6 +394,6 @@ namespace UnityEngine.InputSystem.Controls
             name = key >= Key.Digit1 && key <= Key.Digit0 ? s[5..] : char.ToLowerInvariant(s[0]) + s[1..];
         }
 
-        public Key keyCode => (Self as KeyControl ?? this)._keyCode;
+        public Key keyCode => _keyCode;
     }
 }

@@ -49,7 +49,6 @@ namespace DiceKingdoms.Game
         /// <summary>Read instead of the game's orders when the file is there.</summary>
         public string customBuildOrdersPath = Path.Combine(AppContext.BaseDirectory, "custom-build-orders.txt");
         public Il2CppSystem.Collections.Generic.List<BuildOrder> buildOrders;
-        public BuildingTypes buildingTypes;
         public System.Random random = new();
 
         public AIPlay() { }
@@ -101,9 +100,8 @@ namespace DiceKingdoms.Game
         /// <summary>The building type of a name in a build order; null for a name the game lacks.</summary>
         public BuildingType ParseBuildingType(string name)
         {
-            if (!Enum.TryParse(name, out BuildingTypeName type) || int.TryParse(name, out _)) return null;
-            var types = buildingTypes ?? UnityEngine.Resources.FindObjectsOfTypeAll<BuildingTypes>().FirstOrDefault();
-            return types?.Get(type);
+            if (!Enum.TryParse(name, out BuildingTypeName type)) return null;
+            return UnityEngine.Resources.FindObjectsOfTypeAll<BuildingTypes>().FirstOrDefault()?.Get(type);
         }
     }
 }

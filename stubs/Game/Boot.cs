@@ -1,7 +1,7 @@
 // Stand-in for the game's start-up: the one call that loads the game's assets, as the game does
 // when it starts (its building types, technologies and the five civilizations' trees, unit stats,
 // player colours, the input action asset, the default text sprite asset, the text table with the
-// civilizations', units' and buildings' names, and the selected language), the skin registry
+// civilizations' and buildings' names, and the selected language), the skin registry
 // last, whose waking tells that the game's data is there.
 using DiceKingdoms.Game;
 using DiceKingdoms.Interface;
@@ -15,20 +15,13 @@ namespace DiceKingdoms
 {
     public static class GameBoot
     {
-        public static bool Loaded { get; private set; }
-
-        /// <summary>Loads the game's assets once; later calls do nothing.</summary>
+        /// <summary>Loads the game's assets.</summary>
         public static void Load()
         {
-            if (Loaded) return;
-            Loaded = true;
-
             LocalizationSettings.SelectedLocale = Locale.CreateLocale("en");
             var table = ScriptableObject.CreateInstance<TextTable>();
             foreach (Civilization civilization in Enum.GetValues<Civilization>())
                 table.Set("en", "civilization." + civilization + ".name", civilization.ToString().Replace('_', ' '));
-            foreach (Unit.Type unit in Enum.GetValues<Unit.Type>())
-                table.Set("en", "unit." + unit + ".name", unit.ToString());
             foreach (BuildingTypeName building in Enum.GetValues<BuildingTypeName>())
                 table.Set("en", "building." + building + ".name", building.ToString());
             Assets.Add(table);
@@ -45,7 +38,7 @@ namespace DiceKingdoms
             camera.AddAction("Centre", InputActionType.Button, "<Keyboard>/space");
             Assets.Add(input);
 
-            TMP_Settings.defaultSpriteAsset = SpriteAsset("Default Sprite Asset", "gold", "wood", "stone");
+            TMP_Settings.defaultSpriteAsset = SpriteAsset("Default Sprite Asset", "gold");
 
             SkinRegistry.Load();
         }

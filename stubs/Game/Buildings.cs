@@ -137,16 +137,11 @@ namespace DiceKingdoms.Game
     {
         /// <summary>A building's number on its island, 32 bits.</summary>
         [StructLayout(LayoutKind.Sequential)]
-        public struct Id : IEquatable<Id>
+        public struct Id
         {
             public int value;
 
             public Id(int value) { this.value = value; }
-
-            public bool Equals(Id other) => value == other.value;
-            public override bool Equals(object obj) => obj is Id other && Equals(other);
-            public override int GetHashCode() => value;
-            public override string ToString() => value.ToString();
         }
 
         public BuildingType type;
@@ -168,7 +163,6 @@ namespace DiceKingdoms.Game
     public struct BuildAction
     {
         [FieldOffset(0)] public BuildActionType type;
-        [FieldOffset(4)] public int2 position;
         [FieldOffset(12)] public Building.Id buildingId;
     }
 

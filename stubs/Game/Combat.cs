@@ -19,7 +19,6 @@ namespace DiceKingdoms
     {
         public Player Owner;
         public Unit.Type type;
-        public int count = 1;
 
         public Deployment() { }
         public Deployment(IntPtr pointer) : base(pointer) { }
@@ -31,9 +30,7 @@ namespace DiceKingdoms.Game
     public enum GroundTile
     {
         Water,
-        Sand,
         Grass,
-        Dirt,
         Rock,
         Cliff,
     }
@@ -41,23 +38,21 @@ namespace DiceKingdoms.Game
     public static class GroundTileExtensions
     {
         /// <summary>Whether units walk on the ground kind.</summary>
-        public static bool IsPassable(this GroundTile tile) => tile is GroundTile.Sand or GroundTile.Grass or GroundTile.Dirt;
+        public static bool IsPassable(this GroundTile tile) => tile is GroundTile.Grass;
     }
 
     /// <summary>A building's mark on a combat tile (8 bytes).</summary>
-    [StructLayout(LayoutKind.Sequential)]
+    [StructLayout(LayoutKind.Sequential, Size = 8)]
     public struct BuildingTile
     {
         public bool occupied;
-        public Building.Id building;
     }
 
     /// <summary>What a destroyed building left on a combat tile (8 bytes).</summary>
-    [StructLayout(LayoutKind.Sequential)]
+    [StructLayout(LayoutKind.Sequential, Size = 8)]
     public struct RemainsTile
     {
         public bool present;
-        public int amount;
     }
 
     /// <summary>One value per tile of the combat area: the tile array at +16, width +24, height +28.</summary>
@@ -153,12 +148,8 @@ namespace DiceKingdoms.Game
             Spearman,
             Archer,
             Horseman,
-            Catapult,
         }
 
-        public Type type;
-        public Player owner;
-        public int2 position;
         /// <summary>The stats the unit was made with.</summary>
         public UnitStats.Stats stats;
 
@@ -216,13 +207,13 @@ namespace DiceKingdoms.Game
             get => stats[(int)type];
         }
 
-        /// <summary>The game's unit stats loaded; archers and catapults shoot.</summary>
+        /// <summary>The game's unit stats loaded; archers shoot.</summary>
         public static UnitStats Load()
         {
             var all = Enum.GetValues<Unit.Type>().Select(type =>
             {
                 int n = (int)type;
-                bool ranged = type is Unit.Type.Archer or Unit.Type.Catapult;
+                bool ranged = type == Unit.Type.Archer;
                 return new Stats
                 {
                     attackPeriod = 3 + n, attackDelay = n % 2, aggroDistance = 2 + n % 3,
@@ -244,22 +235,16 @@ namespace DiceKingdoms.Game
     public class CombatGrid : Il2CppSystem.Object
     {
         public UnitStats unitStats;
-        public readonly List<Unit> units = new();
 
         public CombatGrid() { }
         public CombatGrid(IntPtr pointer) : base(pointer) { }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public Unit NewUnit(Unit.Type type, Player owner, int2 position) => Make(type, owner, position);
+        public Unit NewUnit(Unit.Type type, Player owner, int2 position) => Make(type);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public Unit NewUnit(Deployment deployment, int2 position) => Make(deployment.type, deployment.Owner, position);
+        public Unit NewUnit(Deployment deployment, int2 position) => Make(deployment.type);
 
-        private Unit Make(Unit.Type type, Player owner, int2 position)
-        {
-            var unit = new Unit { type = type, owner = owner, position = position, stats = unitStats[type] };
-            units.Add(unit);
-            return unit;
-        }
+        private Unit Make(Unit.Type type) => new Unit { stats = unitStats[type] };
     }
 }

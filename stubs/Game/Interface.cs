@@ -118,9 +118,6 @@ namespace DiceKingdoms.Interface
 
         private SkinRegistry Own => Self as SkinRegistry ?? this;
 
-        /// <summary>The skin sets, as the game's assets list them.</summary>
-        public List<CivilizationSkinSet> skinSets => Own._skinSets;
-
         /// <summary>Indexes the skin sets by their civilization.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Awake()
@@ -134,7 +131,6 @@ namespace DiceKingdoms.Interface
         /// <summary>The skin set of a civilization; null for one the registry lacks.</summary>
         public CivilizationSkinSet SkinsOf(Civilization civilization)
         {
-            if (Own._byCivilization == null) Awake();
             return Own._byCivilization.TryGetValue(civilization, out var set) ? set : null;
         }
 
@@ -175,7 +171,7 @@ namespace DiceKingdoms.Interface
                 foreach (var tile in Enum.GetValues<NatureTile>())
                     set.natureTiles[tile] = VisualPrefabs.Make<NatureVisualHub>(token + " " + tile, "nature-" + token);
                 set.ship = VisualPrefabs.Make<ShipVisual>(token + " ship", "ship-" + token);
-                registry.skinSets.Add(set);
+                registry._skinSets.Add(set);
             }
 
             host.SetActive(true);
@@ -207,8 +203,7 @@ namespace DiceKingdoms.Interface
         /// <summary>Gives the renderer the palette through its property block.</summary>
         public void SetColorPalette(Texture2D palette)
         {
-            var target = Own._target ?? GetComponent<Renderer>();
-            if (target == null) return;
+            var target = Own._target;
             var block = new MaterialPropertyBlock();
             target.GetPropertyBlock(block);
             block.SetTexture(PaletteId, palette);

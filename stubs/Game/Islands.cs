@@ -94,7 +94,6 @@ namespace DiceKingdoms.Game
         public void AddBuilding(Building building)
         {
             building.id = new Building.Id(++_nextId);
-            if (building.health == 0 && building.type != null) building.health = building.type.health;
             Buildings.Add(building);
             var prefab = island?.Skins?.GetBuildingVisualPrefab(building.type);
             if (prefab == null) return;

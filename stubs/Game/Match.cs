@@ -12,9 +12,7 @@ namespace DiceKingdoms.Game
 {
     public enum MatchTimerSpeed
     {
-        Fast,
-        Normal,
-        Slow,
+        Slow = 2,
     }
 
     /// <summary>The rules the host sets in the lobby.</summary>
@@ -47,8 +45,6 @@ namespace DiceKingdoms.Game
     /// <summary>One phase of a turn.</summary>
     public class GamePhase : Il2CppSystem.Object
     {
-        public string Name;
-
         public GamePhase() { }
         public GamePhase(IntPtr pointer) : base(pointer) { }
     }
@@ -90,12 +86,12 @@ namespace DiceKingdoms.Game
         {
             log ??= new GameLog();
             LobbySettings ??= new LobbySettings();
-            startPhase ??= new GamePhase { Name = "start" };
-            harvestPhase ??= new GamePhase { Name = "harvest" };
-            disastersPhase ??= new GamePhase { Name = "disasters" };
-            buildPhase ??= new GamePhase { Name = "build" };
-            combatPhase ??= new CombatPhase { Name = "combat" };
-            winPhase ??= new GamePhase { Name = "win" };
+            startPhase ??= new GamePhase();
+            harvestPhase ??= new GamePhase();
+            disastersPhase ??= new GamePhase();
+            buildPhase ??= new GamePhase();
+            combatPhase ??= new CombatPhase();
+            winPhase ??= new GamePhase();
         }
 
         /// <summary>Gives every player without one an island of their own, then says so.</summary>

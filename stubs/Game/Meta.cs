@@ -21,7 +21,7 @@ namespace DiceKingdoms.Meta
         /// <summary>The skins whose civilization the panel shows.</summary>
         public PlayerSkins Skins { get => Own._skins; set => Own._skins = value; }
 
-        /// <summary>Opened; its unit rows, below it, read their units as they show.</summary>
+        /// <summary>Opened.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnEnable() { }
 
@@ -32,7 +32,6 @@ namespace DiceKingdoms.Meta
     /// <summary>One unit's row on the Rules panel: its type and the stats shown for it.</summary>
     public class RulesUnit : MonoBehaviour
     {
-        public UnitStats unitStats;
         private Unit.Type _unitType;
         private UnitStats.Stats _stats;
 
@@ -41,13 +40,10 @@ namespace DiceKingdoms.Meta
 
         private RulesUnit Own => Self as RulesUnit ?? this;
 
-        /// <summary>Shown: reads its unit's stats again.</summary>
-        public void OnEnable() => UnitType = UnitType;
-
         /// <summary>The stats shown, read when the type was set.</summary>
         public UnitStats.Stats Stats => Own._stats;
 
-        /// <summary>Setting the type reads its stats from the unit stats (the loaded ones when none are given).</summary>
+        /// <summary>Setting the type reads its stats from the loaded unit stats.</summary>
         public Unit.Type UnitType
         {
             get => Own._unitType;
@@ -56,8 +52,7 @@ namespace DiceKingdoms.Meta
             {
                 var own = Own;
                 own._unitType = value;
-                var source = own.unitStats != null ? own.unitStats
-                    : Resources.FindObjectsOfTypeAll<UnitStats>().FirstOrDefault();
+                var source = Resources.FindObjectsOfTypeAll<UnitStats>().FirstOrDefault();
                 own._stats = source != null ? source[value] : null;
             }
         }
@@ -69,7 +64,6 @@ namespace DiceKingdoms.Generated
     /// <summary>How well an AI seat plays (kept in the AI state at 0x40, see Player.AIState).</summary>
     public enum AiDifficulty
     {
-        Normal = 2,
         Expert = 4,
         Master = 5,
     }

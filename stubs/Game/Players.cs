@@ -19,7 +19,6 @@ namespace MLAPI.NetworkVariable
         private T _value;
 
         public NetworkVariable() { }
-        public NetworkVariable(T value) { _value = value; }
         public NetworkVariable(IntPtr pointer) : base(pointer) { }
 
         public T Value

@@ -16,14 +16,11 @@ namespace DiceKingdoms.Game
         Agriculture,
         Forestry,
         Masonry,
-        Mining,
         Trade,
         Warfare,
         Archery,
         Fortification,
         UpgradeGuardTower,
-        Religion,
-        Architecture,
         Unlock_Mongols,
     }
 
@@ -119,13 +116,10 @@ namespace DiceKingdoms.Game
             (TechnologyName.Warfare, new TechnologyName[0]),
             (TechnologyName.Forestry, new[] { TechnologyName.Agriculture }),
             (TechnologyName.Masonry, new[] { TechnologyName.Agriculture }),
-            (TechnologyName.Mining, new[] { TechnologyName.Masonry }),
             (TechnologyName.Trade, new[] { TechnologyName.Forestry }),
             (TechnologyName.Archery, new[] { TechnologyName.Warfare }),
             (TechnologyName.Fortification, new[] { TechnologyName.Warfare, TechnologyName.Masonry }),
             (TechnologyName.UpgradeGuardTower, new[] { TechnologyName.Fortification }),
-            (TechnologyName.Religion, new[] { TechnologyName.Trade }),
-            (TechnologyName.Architecture, new[] { TechnologyName.Religion, TechnologyName.Mining }),
         };
 
         /// <summary>

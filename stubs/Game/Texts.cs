@@ -23,8 +23,6 @@ namespace DiceKingdoms.Interface
         /// <summary>The text as it is drawn now.</summary>
         public virtual string Render => "";
 
-        public override string ToString() => Render;
-
         /// <summary>A localization key with its arguments.</summary>
         public sealed class Localized : ITextElement
         {
@@ -79,8 +77,6 @@ namespace DiceKingdoms.Interface
             return text.ToString();
         }
 
-        public override string ToString() => Render();
-
         /// <summary>One text after the other.</summary>
         public static StructuredText operator +(StructuredText a, StructuredText b)
         {
@@ -100,13 +96,11 @@ namespace DiceKingdoms.Interface
                 int.TryParse(m.Groups[1].Value, out int i) && i < elements.Length ? elements[i]?.Render ?? "" : m.Value);
         }
 
-        /// <summary>An argument as the game draws it: a player by name, a text element or text rendered.</summary>
+        /// <summary>An argument as the game draws it: a player by name.</summary>
         private static string Draw(Il2CppSystem.Object argument) => argument switch
         {
             null => "",
             DiceKingdoms.Game.Player player => player.UserName,
-            ITextElement element => element.Render,
-            StructuredText text => text.Render(),
             _ => argument.ToString(),
         };
 
@@ -138,7 +132,7 @@ namespace DiceKingdoms.Interface
     /// <summary>The game's localization table: per language code, the text of each key.</summary>
     public class TextTable : ScriptableObject
     {
-        private readonly Dictionary<string, Dictionary<string, string>> _languages = new(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, Dictionary<string, string>> _languages = new();
 
         public TextTable() { }
         public TextTable(IntPtr pointer) : base(pointer) { }
@@ -155,15 +149,11 @@ namespace DiceKingdoms.Interface
             texts[key] = text;
         }
 
-        /// <summary>The key's text in the language, else in the language without its region ("pt-BR" then "pt").</summary>
+        /// <summary>The key's text in the language.</summary>
         public bool TryGet(string code, string key, out string text)
         {
             text = null;
-            if (key == null) return false;
-            var languages = Own._languages;
-            int dash = (code ?? "").IndexOf('-');
-            return (languages.TryGetValue(code ?? "", out var texts) && texts.TryGetValue(key, out text))
-                || (dash > 0 && languages.TryGetValue(code[..dash], out texts) && texts.TryGetValue(key, out text));
+            return Own._languages.TryGetValue(code, out var texts) && texts.TryGetValue(key, out text);
         }
     }
 }

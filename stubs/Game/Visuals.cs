@@ -48,8 +48,6 @@ namespace DiceKingdoms.Game
         /// <summary>Player colours, one icon each.</summary>
         internal const int Colours = 12;
 
-        private static readonly Dictionary<string, Mesh> Boxes = new();
-
         /// <summary>A prefab: an asset object holding the component T and a box under it.</summary>
         internal static T Make<T>(string name, string part) where T : Component
         {
@@ -112,7 +110,6 @@ namespace DiceKingdoms.Game
 
         private static Mesh Box(string name)
         {
-            if (Boxes.TryGetValue(name, out var known)) return known;
             var mesh = new Mesh { name = name };
             var corners = new Vector3[8];
             for (int i = 0; i < 8; i++)
@@ -124,7 +121,7 @@ namespace DiceKingdoms.Game
                 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5,
             };
             mesh.RecalculateBounds();
-            return Boxes[name] = mesh;
+            return mesh;
         }
     }
 }
