@@ -1,5 +1,5 @@
 // Stand-in for MLAPI.Serialization, the game's network serializer: a reader and a writer over an
-// IL2CPP stream, plus the pooled reader/writer the game borrows and hands back. Signed bytes only,
+// IL2CPP stream, plus the pooled reader the game borrows. Signed bytes only,
 // which is all the code reads and writes.
 using Stream = Il2CppSystem.IO.Stream;
 
@@ -45,62 +45,19 @@ namespace MLAPI.Serialization
 
 namespace MLAPI.Serialization.Pooled
 {
-    /// <summary>The free readers or writers of one kind.</summary>
-    internal static class Pool<T> where T : new()
-    {
-        private static readonly Stack<T> Free = new();
-
-        public static T Take() { lock (Free) return Free.Count > 0 ? Free.Pop() : new T(); }
-        public static void Give(T item) { lock (Free) Free.Push(item); }
-    }
-
-    /// <summary>A reader lent from a pool; disposing it gives it back.</summary>
+    /// <summary>A reader the game borrows for a stream; disposing it lets the stream go.</summary>
     public sealed class PooledBitReader : BitReader, IDisposable
     {
-        private bool _lent;
-
         public PooledBitReader() { }
         public PooledBitReader(IntPtr pointer) : base(pointer) { }
 
         public static PooledBitReader Get(Stream stream)
         {
-            var reader = Pool<PooledBitReader>.Take();
+            var reader = new PooledBitReader();
             reader.SetStream(stream);
-            reader._lent = true;
             return reader;
         }
 
-        public void Dispose()
-        {
-            if (!_lent) return;
-            _lent = false;
-            SetStream(null);
-            Pool<PooledBitReader>.Give(this);
-        }
-    }
-
-    /// <summary>A writer lent from a pool; disposing it gives it back.</summary>
-    public sealed class PooledBitWriter : BitWriter, IDisposable
-    {
-        private bool _lent;
-
-        public PooledBitWriter() { }
-        public PooledBitWriter(IntPtr pointer) : base(pointer) { }
-
-        public static PooledBitWriter Get(Stream stream)
-        {
-            var writer = Pool<PooledBitWriter>.Take();
-            writer.SetStream(stream);
-            writer._lent = true;
-            return writer;
-        }
-
-        public void Dispose()
-        {
-            if (!_lent) return;
-            _lent = false;
-            SetStream(null);
-            Pool<PooledBitWriter>.Give(this);
-        }
+        public void Dispose() => SetStream(null);
     }
 }

@@ -61,25 +61,7 @@ namespace DiceKingdoms.Game
             {
                 var ground = Child("Ground").gameObject;
                 groundMeshFilter = ground.AddComponent<MeshFilter>();
-                ground.AddComponent<MeshRenderer>().sharedMaterial = GroundMaterial;
-            }
-        }
-
-        // The islands' ground: one material, its colours from a palette of 8 x 8 cells.
-        private static Material _groundMaterial;
-        private static Material GroundMaterial
-        {
-            get
-            {
-                if (_groundMaterial != null) return _groundMaterial;
-                var palette = new Texture2D(64, 64) { name = "island palette" };
-                for (int x = 0; x < 64; x++)
-                    for (int y = 0; y < 64; y++)
-                        palette.SetPixel(x, y, new Color(0.2f + x / 8 * 0.1f, 0.6f, 0.2f + y / 8 * 0.1f));
-                palette.Apply();
-                _groundMaterial = new Material { name = "island ground" };
-                _groundMaterial.SetTexture("_ColorPalette", palette);
-                return _groundMaterial;
+                ground.AddComponent<MeshRenderer>().sharedMaterial = VisualPrefabs.Palette;
             }
         }
 

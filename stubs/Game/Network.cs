@@ -31,8 +31,7 @@ namespace DiceKingdoms.Network
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void _OnEnable_b__5_0(Il2CppSystem.IO.Stream stream, PlayerSkins skins)
         {
-            using var writer = PooledBitWriter.Get(stream);
-            writer.WriteSByte((sbyte)skins.civilization);
+            new BitWriter(stream).WriteSByte((sbyte)skins.civilization);
         }
 
         /// <summary>Reads skins from a stream (the network variable's decoder).</summary>

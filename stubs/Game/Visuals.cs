@@ -90,9 +90,9 @@ namespace DiceKingdoms.Game
             part.AddComponent<MeshRenderer>().sharedMaterial = Palette;
         }
 
-        // The models' one material: its colours from a palette of 8 x 8 cells, as the islands' ground.
+        // The models' and the islands' ground's one material: its colours from a palette of 8 x 8 cells.
         private static Material _palette;
-        private static Material Palette
+        internal static Material Palette
         {
             get
             {
