@@ -172,8 +172,21 @@ internal static class IslandColours
 				filterMode = source.filterMode,
 				wrapMode = source.wrapMode,
 			};
-			// Copying first keeps every pixel outside the painted cells.
-			Graphics.CopyTexture(source, copy);
+			// Copying first keeps every pixel outside the painted cells. CopyTexture copies the CPU
+			// pixels only when both textures are readable, and Apply below uploads the CPU pixels, so
+			// an unreadable source, as game textures usually are, is read back through a render texture.
+			if (source.isReadable)
+				Graphics.CopyTexture(source, copy);
+			else {
+				var temp = RenderTexture.GetTemporary(source.width, source.height, 0,
+					RenderTextureFormat.ARGB32, RenderTextureReadWrite.sRGB);
+				var previous = RenderTexture.active;
+				Graphics.Blit(source, temp, new Vector2(1f, 1f), new Vector2(0f, 0f));
+				RenderTexture.active = temp;
+				copy.ReadPixels(new Rect(0f, 0f, source.width, source.height), 0, 0, false);
+				RenderTexture.active = previous;
+				RenderTexture.ReleaseTemporary(temp);
+			}
 			// The palette is read as 8 cells across: a 64-pixel-wide texture gives 8-pixel cells,
 			// so cell (2, 3) covers x 16 to 23 and y 24 to 31. Max keeps side at 1 below 8 pixels.
 			var side = Math.Max(1, source.width / 8);

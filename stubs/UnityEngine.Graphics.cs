@@ -1,5 +1,6 @@
 // Stand-in for Unity's graphics objects: textures (Texture2D keeps its pixels, every mip level, in
-// memory; RenderTexture keeps one RGBA8 colour buffer), ImageConversion (PNG/JPG through
+// memory, and apart from them what the GPU holds, as Apply last uploaded it; RenderTexture keeps
+// one RGBA8 colour buffer), ImageConversion (PNG/JPG through
 // StbImageSharp / StbImageWriteSharp), Graphics.Blit/CopyTexture, Sprite, Mesh, MeshFilter,
 // renderers, Material (properties by name or Shader.PropertyToID id), MaterialPropertyBlock, Camera,
 // Light, Animator, LayerMask. The renderer is not rebuilt: a camera's Render clears its target
@@ -13,6 +14,7 @@ namespace UnityEngine
 {
     public enum TextureFormat
     {
+        RGB24 = 3,
         RGBA32 = 4,
         ARGB32 = 5,
     }
@@ -85,6 +87,8 @@ namespace UnityEngine
         private bool _readable = true;
         // Every mip level, the largest first, each level's rows from the bottom.
         private byte[] _data;
+        // The GPU's copy, which draws and GPU copies (Blit, CopyTexture) read.
+        private byte[] _gpu;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
 
@@ -104,6 +108,7 @@ namespace UnityEngine
             _format = format;
             _mipChain = mipChain;
             _data = new byte[LevelOffset(mipmapCount)];
+            _gpu = new byte[_data.Length];
         }
 
         public override int width => _width;
@@ -118,7 +123,8 @@ namespace UnityEngine
         // ---- layout ----
 
         private static int BytesPerPixel(TextureFormat format) =>
-            format == TextureFormat.RGBA32 ? 4 : throw new ArgumentException("unsupported texture format " + format);
+            format == TextureFormat.RGBA32 ? 4 : format == TextureFormat.RGB24 ? 3
+                : throw new ArgumentException("unsupported texture format " + format);
 
         private int LevelWidth(int level) => Math.Max(1, _width >> level);
         private int LevelHeight(int level) => Math.Max(1, _height >> level);
@@ -136,21 +142,22 @@ namespace UnityEngine
                 throw new UnityException("Texture '" + name + "' is not readable, the texture memory can not be accessed from scripts.");
         }
 
-        private Color32 Get(int level, int x, int y)
+        private Color32 Get(int level, int x, int y, byte[] d = null)
         {
             var p = LevelOffset(level) + (y * LevelWidth(level) + x) * BytesPerPixel(_format);
-            var d = _data;
-            return new Color32(d[p], d[p + 1], d[p + 2], d[p + 3]);
+            d ??= _data;
+            return new Color32(d[p], d[p + 1], d[p + 2], _format == TextureFormat.RGB24 ? (byte)255 : d[p + 3]);
         }
 
         private void Put(int level, int x, int y, Color32 c)
         {
             var p = LevelOffset(level) + (y * LevelWidth(level) + x) * BytesPerPixel(_format);
             var d = _data;
-            d[p] = c.r; d[p + 1] = c.g; d[p + 2] = c.b; d[p + 3] = c.a;
+            d[p] = c.r; d[p + 1] = c.g; d[p + 2] = c.b;
+            if (_format != TextureFormat.RGB24) d[p + 3] = c.a;
         }
 
-        internal override Color32 Texel(int x, int y) => Get(0, x, y);
+        internal override Color32 Texel(int x, int y) => Get(0, x, y, _gpu);
 
         // ---- pixels ----
 
@@ -191,7 +198,10 @@ namespace UnityEngine
             for (int i = 0; i < _data.Length; i++) _data[i] = data[i];
         }
 
-        /// <summary>Rebuilds the smaller mip levels from the top one when asked; makeNoLongerReadable drops CPU access.</summary>
+        /// <summary>
+        /// Rebuilds the smaller mip levels from the top one when asked and uploads the pixels to the
+        /// GPU; makeNoLongerReadable drops CPU access.
+        /// </summary>
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
         {
             CheckReadable();
@@ -215,6 +225,7 @@ namespace UnityEngine
                             (byte)((b + n / 2) / n), (byte)((a + n / 2) / n)));
                     }
                 }
+            Array.Copy(_data, _gpu, _data.Length);
             if (makeNoLongerReadable) _readable = false;
         }
 
@@ -260,7 +271,9 @@ namespace UnityEngine
 
         internal void CopyFrom(Texture2D source)
         {
-            Array.Copy(source._data, _data, Math.Min(source._data.Length, _data.Length));
+            Array.Copy(source._gpu, _gpu, Math.Min(source._gpu.Length, _gpu.Length));
+            if (_readable && source._readable)
+                Array.Copy(source._data, _data, Math.Min(source._data.Length, _data.Length));
         }
     }
 
@@ -334,7 +347,10 @@ namespace UnityEngine
         private static int Wrap(int i, int size, TextureWrapMode mode) =>
             mode == TextureWrapMode.Clamp ? Math.Clamp(i, 0, size - 1) : ((i % size) + size) % size;
 
-        /// <summary>A GPU copy: every mip level both have, whether or not the textures are readable.</summary>
+        /// <summary>
+        /// A GPU copy: every mip level both have, whether or not the textures are readable; the CPU
+        /// pixels too when both are.
+        /// </summary>
         public static void CopyTexture(Texture src, Texture dst)
         {
             ((Texture2D)dst).CopyFrom((Texture2D)src);

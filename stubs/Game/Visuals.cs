@@ -90,7 +90,8 @@ namespace DiceKingdoms.Game
             part.AddComponent<MeshRenderer>().sharedMaterial = Palette;
         }
 
-        // The models' and the islands' ground's one material: its colours from a palette of 8 x 8 cells.
+        // The models' and the islands' ground's one material: its colours from a palette of 8 x 8 cells,
+        // not CPU-readable, as the game's textures are.
         private static Material _palette;
         internal static Material Palette
         {
@@ -101,7 +102,7 @@ namespace DiceKingdoms.Game
                 for (int x = 0; x < 64; x++)
                     for (int y = 0; y < 64; y++)
                         texture.SetPixel(x, y, new Color(0.3f + x / 8 * 0.08f, 0.4f + y / 8 * 0.08f, 0.5f));
-                texture.Apply();
+                texture.Apply(true, true);
                 _palette = new Material { name = "models" };
                 _palette.SetTexture("_ColorPalette", texture);
                 return _palette;

@@ -136,7 +136,7 @@ public class LooksTests
             var grid = state.Players[0].Island.grid;
             var ground = Block(grid.groundMeshFilter);
             Assert.Equal(red, ground.GetPixel(9, 17));
-            Assert.Equal(Source(grid.groundMeshFilter).GetPixel(17, 9), ground.GetPixel(17, 9));
+            Assert.Equal(Pixel(Source(grid.groundMeshFilter), 17, 9), (Color32)ground.GetPixel(17, 9));
             Assert.Null(Block(state.Players[1].Island.grid.groundMeshFilter));
 
             grid.nature[new int2(4, 4)] = NatureTile.Forest;
@@ -145,7 +145,7 @@ public class LooksTests
             var (nature, hill) = (Block(grid.natureVisuals[new int2(4, 4)]), Block(grid.innerCliffVisuals[0]));
             Assert.Equal((green, green), (nature.GetPixel(20, 28), nature.GetPixel(28, 36)));
             Assert.Equal((green, blue), (hill.GetPixel(20, 28), hill.GetPixel(28, 36)));
-            Assert.Equal(Source(grid.innerCliffVisuals[0]).GetPixel(9, 9), hill.GetPixel(9, 9));
+            Assert.Equal(Pixel(Source(grid.innerCliffVisuals[0]), 9, 9), (Color32)hill.GetPixel(9, 9));
             Assert.Null(Block(Registry.GetNatureVisualHub(Civilization.Middle_East, NatureTile.Forest)));
         }
         finally
