@@ -25,9 +25,11 @@ public sealed class MatchPlayer
 
     // The AI state's nullable `Opt<AiDifficulty>` and `Opt<AIStrategySelection>` arrive
     // in the same block, one setting after another, in declaration order and padded to
-    // their alignment, with the `Opt`'s flag ahead of the value.
-    const int OptHasValue = 0x38;
-    const int DifficultyOffset = 0x40;
+    // their alignment, with the `Opt`'s flag ahead of the value: difficulty's flag at 0x38
+    // and value at 0x3C, strategy's flag at 0x40 and value at 0x44. OptHasValue is how far
+    // each flag stands ahead of its value.
+    const int OptHasValue = 4;
+    const int DifficultyOffset = 0x3C;
     const int StrategyOffset = 0x44;
 
     /// <summary>
@@ -91,8 +93,8 @@ public sealed class MatchPlayer
             // Human seats return before any memory is read.
             if (Game == null || !Game.IsAI) return false;
             nint ai = Mem.ReadPtr(Mem.PtrOf(Game), AiField);
-            // Only the low byte of the flag is tested. Zero means the setting is unset.
-            if (ai == nint.Zero || (Mem.ReadInt(ai, OptHasValue) & 0xFF) == 0) return false;
+            // Only the low byte of the setting's own flag is tested. Zero means the setting is unset.
+            if (ai == nint.Zero || (Mem.ReadInt(ai, offset - OptHasValue) & 0xFF) == 0) return false;
             value = Mem.ReadInt(ai, offset);
             if (value < min || value > max)
             {

@@ -61,7 +61,7 @@ namespace DiceKingdoms.Meta
 
 namespace DiceKingdoms.Generated
 {
-    /// <summary>How well an AI seat plays (kept in the AI state at 0x40, see Player.AIState).</summary>
+    /// <summary>How well an AI seat plays (kept in the AI state at 0x3C, see Player.AIState).</summary>
     public enum AiDifficulty
     {
         Expert = 4,

@@ -1,6 +1,7 @@
 // Stand-in for the game's players (namespace DiceKingdoms.Game): a seat in the match with its name,
 // owner, colour, team, island and skins (a network variable), its AI state (kept in its block at
-// 0xD0, its settings at 0x38/0x40/0x44, as src/MatchPlayer.cs reads them), its inventory of unlocked
+// 0xD0, its two optional settings each a flag ahead of its value: difficulty 0x38/0x3C, strategy
+// 0x40/0x44), its inventory of unlocked
 // civilizations and the castle click that cycles them; PlayerSkins, a civilization's looks; and the
 // player colours. Also MLAPI's NetworkVariable, the synced value the game keeps skins in. Not the
 // game's code: plain objects doing that work.
@@ -55,7 +56,8 @@ namespace DiceKingdoms.Game
         /// <summary>The computer's settings for an AI seat.</summary>
         public class AIState : Il2CppSystem.Object
         {
-            private const int HasSettingsOffset = 0x38, DifficultyOffset = 0x40, StrategyOffset = 0x44;
+            // Opt<AiDifficulty>, then Opt<AIStrategySelection>: each a flag, then 4-byte aligned its value.
+            private const int DifficultyOffset = 0x3C, StrategyOffset = 0x44;
 
             public enum AIStrategy
             {
@@ -66,15 +68,15 @@ namespace DiceKingdoms.Game
             public AIState() { }
             public AIState(IntPtr pointer) : base(pointer) { }
 
-            /// <summary>Whether difficulty and strategy are set.</summary>
-            public bool HasSettings
-            {
-                get => (Memory.ReadInt(Pointer, HasSettingsOffset) & 0xFF) != 0;
-                set => Memory.WriteInt(Pointer, HasSettingsOffset, value ? 1 : 0);
-            }
+            /// <summary>Null when the setting is unset.</summary>
+            public int? Difficulty { set => Set(DifficultyOffset, value); }
+            public int? Strategy { set => Set(StrategyOffset, value); }
 
-            public int Difficulty { get => Memory.ReadInt(Pointer, DifficultyOffset); set => Memory.WriteInt(Pointer, DifficultyOffset, value); }
-            public int Strategy { get => Memory.ReadInt(Pointer, StrategyOffset); set => Memory.WriteInt(Pointer, StrategyOffset, value); }
+            private void Set(int offset, int? value)
+            {
+                Memory.WriteInt(Pointer, offset - 4, value.HasValue ? 1 : 0);
+                Memory.WriteInt(Pointer, offset, value ?? 0);
+            }
         }
 
         public static Player LocalPlayer { get; set; }

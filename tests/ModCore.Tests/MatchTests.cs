@@ -27,7 +27,7 @@ public class MatchTests
         return seat;
     }
 
-    private static Player.AIState Ai(bool set, int difficulty, int strategy) => new() { HasSettings = set, Difficulty = difficulty, Strategy = strategy };
+    private static Player.AIState Ai(int? difficulty, int? strategy) => new() { Difficulty = difficulty, Strategy = strategy };
 
     // Back to the lobby, and the game gone.
     private static void Close(GameState game)
@@ -143,7 +143,7 @@ public class MatchTests
     [Fact]
     public void PlayersReadEachSeat()
     {
-        var bot = Seat("Bot", 21, ai: true, state: Ai(true, 4, 1));
+        var bot = Seat("Bot", 21, ai: true, state: Ai(4, 1));
         var host = Seat("Host", 21);
         var guest = Seat("Guest", 22);
         host.skins.Value = new PlayerSkins(Civilization.Viking, null);
@@ -182,15 +182,17 @@ public class MatchTests
     [Fact]
     public void AiSettingsNeedASetInRangeState()
     {
-        var game = NewGame(Seat("Human", 31, state: Ai(true, 2, 0)), Seat("None", 31, ai: true),
-            Seat("Unset", 31, ai: true, state: Ai(false, 2, 0)), Seat("Odd", 31, ai: true, state: Ai(true, 6, 2)),
-            Seat("Edge", 31, ai: true, state: Ai(true, 5, 0)));
+        var game = NewGame(Seat("Human", 31, state: Ai(2, 0)), Seat("None", 31, ai: true),
+            Seat("Unset", 31, ai: true, state: Ai(null, null)), Seat("Odd", 31, ai: true, state: Ai(6, 2)),
+            Seat("Edge", 31, ai: true, state: Ai(5, 0)), Seat("Half", 31, ai: true, state: Ai(4, null)));
         try
         {
             var seats = Players.All;
             Assert.All(seats.Take(4), seat => Assert.Equal((null, null), (seat.Difficulty, seat.Strategy)));
             Assert.True(Host.Logged("the AI state has an unexpected value (6)"));
             Assert.Equal((AiDifficulty.Master, AiStrategy.Random), (seats[4].Difficulty, seats[4].Strategy));
+            // Each setting has a flag of its own.
+            Assert.Equal((AiDifficulty.Expert, (AiStrategy?)null), (seats[5].Difficulty, seats[5].Strategy));
         }
         finally { Close(game); }
     }
