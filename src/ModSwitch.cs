@@ -12,6 +12,9 @@ public sealed class ModSwitch
     // Whether the switch changes gameplay, and so must not change during a match.
     private readonly bool _affectsSimulation;
 
+    // Whether a change only takes effect after a restart, and so never while the game runs.
+    private readonly bool _restartNeeded;
+
     private bool _applied;
 
     public ConfigEntry<bool> Entry { get; }
@@ -24,6 +27,7 @@ public sealed class ModSwitch
         ModId = modId;
         Entry = entry;
         _affectsSimulation = affectsSimulation;
+        _restartNeeded = restartNeeded;
         // Starts at the entry's value even mid-match, since nothing has been applied yet.
         _applied = Entry.Value;
 
@@ -49,11 +53,11 @@ public sealed class ModSwitch
     }
 
     // A gameplay switch never takes effect mid-match, whatever the source of the change; it is
-    // applied again when the match ends.
+    // applied again when the match ends. A switch that needs a restart keeps the value it started with.
     internal void Apply(string why)
     {
         bool wanted = Entry.Value;
-        if (wanted == _applied) return;
+        if (wanted == _applied || _restartNeeded) return;
         // _applied is not updated while deferred, so the next Apply, such as at match end, still
         // sees the difference.
         if (_affectsSimulation && (LobbyState.MatchRunning || LobbyState.RulesFrozen))

@@ -253,7 +253,8 @@ public class LobbyTests : IDisposable
     }
 
     // J22: a gameplay switch read from the mod's config; WhenOn runs now and on change; while off
-    // the mod's rules are not advertised; flipped during a match, it waits for the match's end.
+    // the mod's rules are not advertised; flipped during a match, it waits for the match's end. A
+    // switch that needs a restart keeps its value through the match's end too.
     [Fact]
     public void ModSwitchWaitsForTheMatch()
     {
@@ -261,6 +262,9 @@ public class LobbyTests : IDisposable
         File.WriteAllText(path, "[General]\nEnabled = false\n");
         var rule = (LobbyRule<bool>)CallAsMod(typeof(Lobby.Rules).GetMethod("Toggle"), "LobbyTests.modrule", "Mod rule", false, null, null, true);
         var sw = (ModSwitch)CallAsMod(typeof(Mods).GetMethod("Switch"), new ConfigFile(path, false), true, false, null);
+        var restart = new ModSwitch("LobbyTests.Restart", new ConfigFile(path + ".restart", false).Bind("General", "Enabled", true), false, true);
+        ModSwitches.ById[restart.ModId] = restart;
+        _undo.Add(() => ModSwitches.ById.Remove(restart.ModId));
         var game = NewGame();
         _undo.Add(() => sw.Entry.Value = true);
         var states = new List<bool>();
@@ -271,9 +275,10 @@ public class LobbyTests : IDisposable
         Assert.DoesNotContain("LobbyTests.modrule", MemberData(Host.LocalId, "modcore.mods"));
         game.StartGame();
         sw.Entry.Value = true;
+        restart.Entry.Value = false;
         Assert.False(sw.IsOn);
         game.FullReset();
-        Assert.True(sw.IsOn);
+        Assert.True(sw.IsOn && restart.IsOn);
         Assert.Contains("LobbyTests.modrule", MemberData(Host.LocalId, "modcore.mods"));
         sw.Entry.Value = false;
         Assert.Equal(new[] { false, true, false }, states);
