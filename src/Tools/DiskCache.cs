@@ -128,12 +128,14 @@ public static class DiskCache
           catch { }
         }
       }
-      // Only first-level owner folders are removed, and only when empty.
+      // Only first-level owner folders are removed, and only when empty and not asked for by
+      // PathFor this launch, whose caller is yet to write its file there.
       foreach (var dir in Directory.GetDirectories(Root))
       {
         try
         {
-          if (Directory.GetFileSystemEntries(dir).Length == 0)
+          if (Directory.GetFileSystemEntries(dir).Length == 0
+              && !Used.Any(p => string.Equals(Path.GetDirectoryName(p), dir, StringComparison.OrdinalIgnoreCase)))
             Directory.Delete(dir);
         }
         catch { }

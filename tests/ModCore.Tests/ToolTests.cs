@@ -54,6 +54,8 @@ public class ToolTests
             "4\t" + Path.Combine("ToolTestsKeep", "b.bin"), "1\t" + Path.Combine("ToolTestsKeep", "c.bin"),
         });
         Assert.Equal(used, DiskCache.PathFor("ToolTestsKeep", "c.bin"));
+        // A folder asked for but not yet written to stays for its file.
+        var fresh = DiskCache.PathFor("ToolTestsFresh", "e.bin");
 
         DiskCache.Prune();
 
@@ -61,6 +63,7 @@ public class ToolTests
         Assert.False(Directory.Exists(Path.GetDirectoryName(old)));
         Assert.True(System.IO.File.Exists(newer));
         Assert.True(System.IO.File.Exists(used));
+        Assert.True(Directory.Exists(Path.GetDirectoryName(fresh)));
         var index = System.IO.File.ReadAllLines(Path.Combine(DiskCache.Root, "index.txt"));
         Assert.Contains("6\t#launch", index);
         Assert.Contains("6\t" + Path.Combine("ToolTestsKeep", "c.bin"), index);
