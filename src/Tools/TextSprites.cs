@@ -173,8 +173,10 @@ public static class TextSprites
             Object material = asset.spriteSheet;
             if (material == null) continue;
             Texture2D sheet = material.TryCast<Texture2D>();
-            // Entries skipped here keep their slot and are still registered, but show as empty.
-            if (sheet == null || !sheet.isReadable) continue;
+            // Entries skipped here keep their slot and are still registered, but show as empty. The
+            // sheet is read four bytes a pixel, so only RGBA32/ARGB32 sheets are.
+            if (sheet == null || !sheet.isReadable
+                || sheet.format != TextureFormat.RGBA32 && sheet.format != TextureFormat.ARGB32) continue;
 
             if (!sheets.TryGetValue(sheet.Pointer, out var s))
             {

@@ -246,6 +246,7 @@ public class LooksTests
         var root = TMP_Settings.defaultSpriteAsset;
         Color32 green = new(0, 255, 0, 255);
         var picture = Picture(8, 8, green, green);
+        Texture sheet = null;
         try
         {
             Assert.Equal(1, TextSprites.AddLike("LooksTests sprites",
@@ -257,9 +258,18 @@ public class LooksTests
             var atlas = (Texture2D)asset.spriteSheet;
             Assert.Equal((green, green, 0), (Pixel(atlas, rect.x, rect.y), Pixel(atlas, rect.x + 15, rect.y + 15), (int)Pixel(atlas, rect.x + 16, rect.y).a));
             Assert.True(asset.material.GetTexture(Shader.PropertyToID("_MainTex")) == atlas);
+
+            // A sheet of three bytes a pixel is not read as four: the slot stays empty.
+            sheet = root.spriteSheet;
+            root.spriteSheet = new Texture2D(16, 32, TextureFormat.RGB24, false);
+            Assert.Equal(1, TextSprites.AddLike("LooksTests sprites", new[] { new TextSprites.Entry("looks-rgb", "gold", picture) }));
+            asset = TMP_SpriteAsset.SearchForSpriteByName(root, "looks-rgb", out index);
+            rect = asset.spriteCharacterTable[index].glyph.glyphRect;
+            Assert.Equal(0, Pixel((Texture2D)asset.spriteSheet, rect.x, rect.y).a);
         }
         finally
         {
+            if (sheet != null) root.spriteSheet = sheet;
             foreach (var added in root.fallbackSpriteAssets.Where(a => a.name == "LooksTests sprites").ToArray())
                 root.fallbackSpriteAssets.Remove(added);
         }
