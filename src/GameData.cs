@@ -38,7 +38,9 @@ internal static class GameData
 			// registries.
 			if (UnityEngine.Resources.FindObjectsOfTypeAll<SkinRegistry>().Length > 0)
 				Raise();
-		} catch { }
+		} catch (Exception ex) {
+			CoreLog.Once("gamedata", "game data loaded: " + ex);
+		}
 	}
 
 	public static void AwakePostfix()

@@ -52,8 +52,8 @@ internal static class GameKeys
                             continue;
                         var path = b.TryGetProperty("path", out var p) ? p.GetString() : null;
                         if (b.TryGetProperty("id", out var id))
-                            // A removed override restores the default, so that is what the player gets.
-                            if (overrides.TryGetValue(id.GetString() ?? "", out var over) && !string.IsNullOrEmpty(over))
+                            // An override replaces the default; an empty one unbinds the key.
+                            if (overrides.TryGetValue(id.GetString() ?? "", out var over) && over != null)
                                 path = over;
                         var action = b.TryGetProperty("action", out var a) ? a.GetString() : "";
                         // Only keyboard paths are kept, compared without regard to case.

@@ -301,6 +301,7 @@ internal static class LobbyState
             // Data from a previous lobby is dropped before the members are read again.
             MemberKeys.Clear();
             MemberCivs.Clear();
+            MemberBuilds.Clear();
             // Reload comes first because it sets the owner. PublishMods publishes the civilization
             // table only when IsHost, which depends on that owner.
             Reload();

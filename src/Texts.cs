@@ -204,7 +204,7 @@ public sealed class TextSet
         {
             var byLanguage = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             // A bare string is the english text.
-            if (entry.Value.ValueKind == JsonValueKind.String)
+            if (entry.Value.ValueKind == JsonValueKind.String && entry.Value.GetString()!.Length > 0)
                 byLanguage["en"] = entry.Value.GetString()!;
             else if (entry.Value.ValueKind == JsonValueKind.Object)
                 foreach (var language in entry.Value.EnumerateObject())

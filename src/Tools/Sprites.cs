@@ -28,7 +28,10 @@ public static class Sprites
         // Passing true drops the CPU copy of the pixels after upload, so this texture cannot be
         // read back; use ReadableCopy for that.
         if (!ImageConversion.LoadImage(texture, bytes, true))
+        {
+            UnityEngine.Object.Destroy(texture);
             throw new InvalidDataException("not a PNG/JPG image: " + path);
+        }
 
         var sprite = Sprite.Create(texture,
             new Rect(0f, 0f, texture.width, texture.height),
@@ -55,7 +58,10 @@ public static class Sprites
         // readable => keep the CPU pixels; non-readable => upload only
         Byte[] bytes = File.ReadAllBytes(path);
         if (!ImageConversion.LoadImage(texture, bytes, !readable))
+        {
+            UnityEngine.Object.Destroy(texture);
             throw new InvalidDataException("not a PNG/JPG image: " + path);
+        }
         return texture;
     }
 
