@@ -1,7 +1,7 @@
 // Stand-in for Unity's graphics objects: textures (Texture2D keeps its pixels, every mip level, in
 // memory, and apart from them what the GPU holds, as Apply last uploaded it; RenderTexture keeps
-// one RGBA8 colour buffer), ImageConversion (PNG/JPG through
-// StbImageSharp / StbImageWriteSharp), Graphics.Blit/CopyTexture, Sprite, Mesh, MeshFilter,
+// one RGBA8 colour buffer), ImageConversion (PNG/JPG through StbImageSharp / StbImageWriteSharp),
+// Graphics.Blit/CopyTexture, Sprite, Mesh, MeshFilter,
 // renderers, Material (properties by name or Shader.PropertyToID id), MaterialPropertyBlock, Camera,
 // Light, Animator, LayerMask. The renderer is not rebuilt: a camera's Render clears its target
 // texture to its HDRP clear colour and draws nothing else. Texture rows run from the bottom, as in

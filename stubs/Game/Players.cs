@@ -1,10 +1,9 @@
 // Stand-in for the game's players (namespace DiceKingdoms.Game): a seat in the match with its name,
 // owner, colour, team, island and skins (a network variable), its AI state (kept in its block at
 // 0xD0, its two optional settings each a flag ahead of its value: difficulty 0x38/0x3C, strategy
-// 0x40/0x44), its inventory of unlocked
-// civilizations and the castle click that cycles them; PlayerSkins, a civilization's looks; and the
-// player colours. Also MLAPI's NetworkVariable, the synced value the game keeps skins in. Not the
-// game's code: plain objects doing that work.
+// 0x40/0x44), its inventory of unlocked civilizations and the castle click that cycles them;
+// PlayerSkins, a civilization's looks; and the player colours. Also MLAPI's NetworkVariable, the
+// synced value the game keeps skins in. Not the game's code: plain objects doing that work.
 using System.Runtime.CompilerServices;
 using DiceKingdoms.Interface;
 using Il2CppInterop.Runtime.InteropTypes;
