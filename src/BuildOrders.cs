@@ -293,10 +293,10 @@ internal static class BuildOrders
             if (taken.Count > 0) Loaded.Add(civ.Id);
         }
         foreach (var p in problems.Distinct()) CoreLog.Once("bo:" + p, "build order left out: " + p);
-        string director = DiskCache.PathFor("ModCore", "build-orders.txt");
-        File.WriteAllText(director, text.ToString());
+        string ours = DiskCache.PathFor("ModCore", "build-orders.txt");
+        File.WriteAllText(ours, text.ToString());
         _realPath = path;
-        ai.customBuildOrdersPath = director;
+        ai.customBuildOrdersPath = ours;
     }
 
     internal static void Restore(AIPlay ai)

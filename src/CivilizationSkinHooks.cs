@@ -52,15 +52,15 @@ internal static class CivilizationSkinHooks
         else
         {
             if (skins is null) return false;
-            int base_ = (int)skins.civilization;
+            int builtIn = (int)skins.civilization;
             // The uint cast also rejects negative values.
-            if ((uint)base_ >= CivilizationRegistry.BuiltInSkins.Length
-                || CivilizationRegistry.BuiltInSkins[base_] == null)
+            if ((uint)builtIn >= CivilizationRegistry.BuiltInSkins.Length
+                || CivilizationRegistry.BuiltInSkins[builtIn] == null)
                 return false;
 
-            result = CivilizationRegistry.BuiltInSkins[base_];
-            name = ((Civilization)base_).ToString();
-            look = base_;
+            result = CivilizationRegistry.BuiltInSkins[builtIn];
+            name = ((Civilization)builtIn).ToString();
+            look = builtIn;
         }
 
         // Disabled skins return false, so every postfix leaves the game's answer alone.

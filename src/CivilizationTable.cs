@@ -193,9 +193,9 @@ internal static class CivilizationTable
         // SwapBack can tell the two apart.
         state = -1;
         if (skins == null || !Active) return;
-        int so = (int)skins.civilization, n = ToWire(so);
-        if (n == so) return;
-        state = so;
+        int local = (int)skins.civilization, n = ToWire(local);
+        if (n == local) return;
+        state = local;
         // The caller's object is changed in place for the write. The postfix puts the local id
         // back, so it keeps that id afterwards.
         skins.civilization = (Civilization)n;

@@ -176,15 +176,15 @@ internal static class CivilizationText
 	public static void Install(Harmony harmony)
 	{
 		try {
-			var expression = AccessTools.PropertyGetter(typeof(ITextElement.Localized), "Render");
+			var render = AccessTools.PropertyGetter(typeof(ITextElement.Localized), "Render");
 			// Without this hook none of the lookups can take effect, so the Rules hooks are not
 			// installed either.
-			if (expression == null) {
+			if (render == null) {
 				CoreLog.Warn("ITextElement.Localized.Render not found; civilization names are not shown");
 				return;
 			}
 
-			harmony.Patch(expression,
+			harmony.Patch(render,
 				prefix: new HarmonyMethod(typeof(CivilizationText), nameof(RenderPrefix)));
 
 			var opened = AccessTools.Method(typeof(DiceKingdoms.Meta.Rules), "OnEnable");

@@ -29,8 +29,8 @@ internal static class GameKeys
                     // If the overrides cannot be read, the dictionary stays empty and every
                     // binding keeps its default.
                     using var saved = System.Text.Json.JsonDocument.Parse(asset.Cast<IInputActionCollection2>().SaveBindingOverridesAsJson());
-                    if (saved.RootElement.TryGetProperty("bindings", out var omitted))
-                        foreach (var o in omitted.EnumerateArray())
+                    if (saved.RootElement.TryGetProperty("bindings", out var savedBindings))
+                        foreach (var o in savedBindings.EnumerateArray())
                             if (o.TryGetProperty("id", out var oid) && o.TryGetProperty("path", out var op))
                                 overrides[oid.GetString() ?? ""] = op.GetString();
                 }

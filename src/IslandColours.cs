@@ -58,7 +58,7 @@ internal static class IslandColours
 	/// <summary>Recolours every island already built, when a match opens or a rejoin succeeds.</summary>
 	static void AllIslands()
 	{
-		using var unit = CoreLog.Slow("island colours (all islands)");
+		using var slow = CoreLog.Slow("island colours (all islands)");
 		try {
 			// No civilization has island colours, so the scene scan is skipped.
 			if (!AnyColours())
@@ -156,9 +156,9 @@ internal static class IslandColours
 		if (r == null || cells.Count == 0)
 			return;
 		var material = r.sharedMaterial;
-		if (material == null || !material.HasProperty(_ground))
+		if (material == null || !material.HasProperty(_palette))
 			return;
-		var source = material.GetTexture(_ground)?.TryCast<Texture2D>();
+		var source = material.GetTexture(_palette)?.TryCast<Texture2D>();
 		if (source == null)
 			return;
 
@@ -205,10 +205,10 @@ internal static class IslandColours
 		var block = new MaterialPropertyBlock();
 		// Reading the current block first keeps any other properties already set on the renderer.
 		r.GetPropertyBlock(block);
-		block.SetTexture(_ground, copy);
+		block.SetTexture(_palette, copy);
 		r.SetPropertyBlock(block);
 	}
 
 	static readonly Dictionary<string, Texture2D> Copies = new();
-	static int _ground = Shader.PropertyToID("_ColorPalette");
+	static int _palette = Shader.PropertyToID("_ColorPalette");
 }

@@ -37,8 +37,8 @@ internal static class LiveLooks
 					continue;
 
 				// No pack visual means nothing would replace the old one; keep it untouched then.
-				var donated = skins.GetBuildingVisualPrefab(building.type);
-				if (donated == null)
+				var prefab = skins.GetBuildingVisualPrefab(building.type);
+				if (prefab == null)
 					continue;
 
 				var old = visuals[id];
@@ -46,7 +46,7 @@ internal static class LiveLooks
 				// building's id before UpdateBuildingVisual runs.
 				if (old != null)
 					Pooling.Free(old.gameObject);
-				visuals[id] = Pooling.Allocate(donated, parent);
+				visuals[id] = Pooling.Allocate(prefab, parent);
 
 				// Bind the building's data to the new visual.
 				grid.UpdateBuildingVisual(building);

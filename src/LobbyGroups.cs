@@ -32,10 +32,10 @@ public sealed class LobbyGroup
                 if (CivilizationRegistry.Find(civ) is { } def) return def.DisplayName;
                 if (civ is >= 0 and <= 4)
                 {
-                    string e = ((DiceKingdoms.Interface.Civilization)civ).ToString();
+                    string name = ((DiceKingdoms.Interface.Civilization)civ).ToString();
                     // Before the language system is ready the enum name is prettified instead, for
                     // example "FOO_BAR" becomes "Foo Bar".
-                    return TextLanguage.Ready ? ModCore.Texts.Game("civilization." + e + ".name", Pretty(e)) : Pretty(e);
+                    return TextLanguage.Ready ? ModCore.Texts.Game("civilization." + name + ".name", Pretty(name)) : Pretty(name);
                 }
             }
             // Strip "mod." so the lookup key is group.<key>.title either way.

@@ -12,7 +12,7 @@ using Steamworks.Data;
 /// The Steam lobby the game joins to play online: who is in it, who hosts it,
 /// and what each player advertises about their mods.
 ///
-/// Everything here comes from the game's own lobby: this mod has no communique
+/// Everything here comes from the game's own lobby: this mod has no channel
 /// of its own.
 /// </summary>
 internal static class LobbyState

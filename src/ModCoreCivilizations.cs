@@ -212,9 +212,9 @@ public static partial class ModCore
                 throw new ArgumentOutOfRangeException(nameof(fromCivilization), "only the built-in civilizations 0..4 have a tree to copy");
             // The first loaded Technologies asset is used. It throws before the game has loaded
             // it.
-            var tt = UnityEngine.Resources.FindObjectsOfTypeAll<Technologies>();
-            if (tt.Length == 0) throw new InvalidOperationException("The game's technologies are not loaded yet.");
-            var source = tt[0].TechTree((Civilization)fromCivilization);
+            var technologies = UnityEngine.Resources.FindObjectsOfTypeAll<Technologies>();
+            if (technologies.Length == 0) throw new InvalidOperationException("The game's technologies are not loaded yet.");
+            var source = technologies[0].TechTree((Civilization)fromCivilization);
             // The tree is instantiated so edits never touch the game's own tree.
             var clone = UnityEngine.Object.Instantiate(source);
             clone.name = source.name + " (mod copy)";

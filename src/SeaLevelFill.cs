@@ -156,12 +156,12 @@ internal static class SeaLevelFill
 			var todo = _todo ??= new long[4096];
 			var count = 0;
 			// position holds x in its low 32 bits and y in its high 32 bits.
-			var at = (int)position;
-			var sampleY = (int)(position >> 32);
+			var startX = (int)position;
+			var startY = (int)(position >> 32);
 			// Only the start is checked here; neighbours are bounded when pushed.
-			if (at < 0 || sampleY < 0 || at >= width || sampleY >= height)
+			if (startX < 0 || startY < 0 || startX >= width || startY >= height)
 				return;
-			todo[count++] = Pack(at, sampleY, tile);
+			todo[count++] = Pack(startX, startY, tile);
 
 			while (count > 0) {
 				var entry = todo[--count];

@@ -270,8 +270,8 @@ internal static class UnitStatsRegistry
     // -1), then each mod's change for this civilization. The last write wins, so a mod's
     // civilization-specific value overrides everything else.
     var changes = new List<UnitStatChange>();
-    if (civ >= 0 && CivDefaults.TryGetValue((civ, type), out var reworked))
-      changes.Add(reworked);
+    if (civ >= 0 && CivDefaults.TryGetValue((civ, type), out var civDefault))
+      changes.Add(civDefault);
     foreach (var m in active)
       if (m.Changes.TryGetValue((-1, type), out var all))
         changes.Add(all);

@@ -79,23 +79,23 @@ internal static class WalkableRegions
     /// <summary>The flood fill's work stack of tile indices, shared between calls.</summary>
     private static int[] _todo = new int[4096];
 
-    private static unsafe bool IsWalkable(int i, ref Job a)
+    private static unsafe bool IsWalkable(int i, ref Job job)
     {
-        var tile = ((int*)a.Ground.Data)[i];
+        var tile = ((int*)job.Ground.Data)[i];
         // A ground value outside the table is not passable ground, but the tile can still be
         // walkable through a building or remain.
-        if (tile >= 0 && tile < a.PassableGround.Length && a.PassableGround[tile]) return true;
+        if (tile >= 0 && tile < job.PassableGround.Length && job.PassableGround[tile]) return true;
         // These two layers are read 8 bytes per tile, testing only the first byte; the ground
         // layer is read as 4-byte ints.
-        return a.Buildings.Data[i * 8] != 0 || a.Remains.Data[i * 8] != 0;
+        return job.Buildings.Data[i * 8] != 0 || job.Remains.Data[i * 8] != 0;
     }
 
-    private static unsafe void Push(int next, ref Job a, ref Pending p)
+    private static unsafe void Push(int next, ref Job job, ref Pending p)
     {
         // (-1, -1) marks an unlabelled tile. Labelling on push means each tile is pushed at most
         // once.
-        if (a.Labels[next].x != -1 || a.Labels[next].y != -1 || !IsWalkable(next, ref a)) return;
-        a.Labels[next] = p.Label;
+        if (job.Labels[next].x != -1 || job.Labels[next].y != -1 || !IsWalkable(next, ref job)) return;
+        job.Labels[next] = p.Label;
         var todo = _todo;
         // Count is the stack top; the new index goes in the slot it pointed at.
         var c = p.Count;
@@ -110,7 +110,7 @@ internal static class WalkableRegions
     [HarmonyPrefix]
     public static unsafe bool Prefix(CombatPhase __instance)
     {
-        var a = new Job { PassableGround = PassableGround() };
+        var job = new Job { PassableGround = PassableGround() };
         Raw labels;
         try
         {
@@ -119,12 +119,12 @@ internal static class WalkableRegions
             foreach (var offset in new[] { BuildingsLayer, RemainsLayer, LabelsLayer, GroundLayer })
                 if (*(IntPtr*)(self + offset) == IntPtr.Zero)
                     throw new InvalidOperationException("unexpected layer layout");
-            a.Ground = new Raw(*(IntPtr*)(self + GroundLayer));
-            a.Buildings = new Raw(*(IntPtr*)(self + BuildingsLayer));
-            a.Remains = new Raw(*(IntPtr*)(self + RemainsLayer));
+            job.Ground = new Raw(*(IntPtr*)(self + GroundLayer));
+            job.Buildings = new Raw(*(IntPtr*)(self + BuildingsLayer));
+            job.Remains = new Raw(*(IntPtr*)(self + RemainsLayer));
             labels = new Raw(*(IntPtr*)(self + LabelsLayer));
-            foreach (var layer in new[] { a.Buildings, a.Remains, labels })
-                if (layer.Width != a.Ground.Width || layer.Height != a.Ground.Height)
+            foreach (var layer in new[] { job.Buildings, job.Remains, labels })
+                if (layer.Width != job.Ground.Width || layer.Height != job.Ground.Height)
                     throw new InvalidOperationException("layers of different sizes");
         }
         catch (InvalidOperationException e)
@@ -132,27 +132,27 @@ internal static class WalkableRegions
             CoreLog.Once("walkable:layout", "walkable regions: " + e.Message + "; the game computes them");
             return true;
         }
-        a.Labels = (int2*)labels.Data;
+        job.Labels = (int2*)labels.Data;
 
-        int width = a.Ground.Width, height = a.Ground.Height, tiles = width * height;
+        int width = job.Ground.Width, height = job.Ground.Height, tiles = width * height;
         // Each tile is pushed at most once, so a stack of one slot per tile never overflows.
         if (_todo.Length < tiles) _todo = new int[tiles];
-        for (var i = 0; i < tiles; i++) a.Labels[i] = new int2(-1, -1);
+        for (var i = 0; i < tiles; i++) job.Labels[i] = new int2(-1, -1);
 
         var p = new Pending();
         for (var i = 0; i < tiles; i++)
         {
             // An unlabelled walkable tile met in row order starts a region named after it.
             p.Label = new int2(i % width, i / width);
-            Push(i, ref a, ref p);
+            Push(i, ref job, ref p);
             while (p.Count > 0)
             {
                 var at = _todo[--p.Count];
                 int x = at % width, y = at / width;
-                if (x > 0) Push(at - 1, ref a, ref p);
-                if (x + 1 < width) Push(at + 1, ref a, ref p);
-                if (y > 0) Push(at - width, ref a, ref p);
-                if (y + 1 < height) Push(at + width, ref a, ref p);
+                if (x > 0) Push(at - 1, ref job, ref p);
+                if (x + 1 < width) Push(at + 1, ref job, ref p);
+                if (y > 0) Push(at - width, ref job, ref p);
+                if (y + 1 < height) Push(at + width, ref job, ref p);
             }
         }
         return false;

@@ -170,9 +170,9 @@ public static class TextSprites
 
         foreach (var (entry, asset, like, x, y, cw, ch) in items)
         {
-            Object material = asset.spriteSheet;
-            if (material == null) continue;
-            Texture2D sheet = material.TryCast<Texture2D>();
+            Object spriteSheet = asset.spriteSheet;
+            if (spriteSheet == null) continue;
+            Texture2D sheet = spriteSheet.TryCast<Texture2D>();
             // Entries skipped here keep their slot and are still registered, but show as empty. The
             // sheet is read four bytes a pixel, so only RGBA32/ARGB32 sheets are.
             if (sheet == null || !sheet.isReadable
@@ -329,12 +329,12 @@ public static class TextSprites
             {
                 // Samples at pixel centres; the -0.5 below maps back to picture texel centres for
                 // bilinear weights.
-                Single sx = i + 0.5f, syy = j + 0.5f;
-                if (sx < offX || sx > offX + destW || syy < offY || syy > offY + destH)
+                Single sx = i + 0.5f, sy = j + 0.5f;
+                if (sx < offX || sx > offX + destW || sy < offY || sy > offY + destH)
                     continue;
 
                 Single u = (sx - offX) / scale + cx - 0.5f;
-                Single v = (syy - offY) / scale + cy - 0.5f;
+                Single v = (sy - offY) / scale + cy - 0.5f;
                 Int32 x0 = Math.Clamp((Int32)Math.Floor(u), 0, pw - 1);
                 Int32 y0 = Math.Clamp((Int32)Math.Floor(v), 0, ph - 1);
                 Int32 x1 = Math.Min(x0 + 1, pw - 1);
