@@ -209,10 +209,9 @@ internal static partial class BuildingLimitHooks
             int limit = ModCore.Buildings.LimitOf(__0.name);
             if (limit <= 0) return;
             int count = CountForScreen(__instance.Data?.Island?.grid, BaseOf(__0.name));
-            string line;
             // Uses this assembly's "buildings.limit" text when present, otherwise an English line
             // such as "On this island: 2 of 5".
-            line = ModCore.Texts.ByAssembly.TryGetValue(typeof(Core).Assembly.GetName().Name, out var set) && set.Has("buildings.limit") ? set.Get("buildings.limit", count, limit) : "On this island: " + count + " of " + limit;
+            string line = ModCore.Texts.ByAssembly.TryGetValue(typeof(Core).Assembly.GetName().Name, out var set) && set.Has("buildings.limit") ? set.Get("buildings.limit", count, limit) : "On this island: " + count + " of " + limit;
             var extra = new GameText().Text("\n" + line).ToGame();
             __result = __result + extra;
         }

@@ -82,18 +82,14 @@ internal static class GameTexts
 
             // Looked up trimmed and ordinal, the same way the keys were stored.
             string text = format.Trim();
-            List<(TextSet Set, string Key)> found;
-            if (!Literals.TryGetValue(text, out found)) return;
+            if (!Literals.TryGetValue(text, out var found)) return;
 
             string language = TextLanguage.Current;
-            foreach (var pair in found)
+            foreach (var (set, key) in found)
             {
-                var set = pair.Set;
-                string key = pair.Key;
-                string value, count;
                 // A set without its own text for this language is passed over for the next, older
                 // one.
-                if (!set.TryGetOwn(key, language, out value, out count)) continue;
+                if (!set.TryGetOwn(key, language, out var value, out var count)) continue;
 
                 // The replacement is formatted with the same arguments as the text it
                 // replaces.

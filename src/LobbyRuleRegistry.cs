@@ -45,8 +45,8 @@ internal static class LobbyRuleRegistry
         }
 
         var rule = create();
-        Rules.Add((ILobbyRuleInternal)rule);
-        ByKey[key] = (ILobbyRuleInternal)rule;
+        Rules.Add(rule);
+        ByKey[key] = rule;
         // Advertised at once, so a rule registered while already in a lobby
         // is not missing from this player's keys.
         LobbyState.PublishMods();

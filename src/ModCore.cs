@@ -93,7 +93,7 @@ public static partial class ModCore
             if (_hooked) return;
             _hooked = true;
             try {
-                var method = (System.Reflection.MethodInfo)typeof(DiceKingdoms.Game.BuildData).GetMethod("DoAction");
+                var method = typeof(DiceKingdoms.Game.BuildData).GetMethod("DoAction");
                 // Reads the native method pointer from the IL2CPP method-info field that
                 // Il2CppInterop generated for DoAction.
                 IntPtr target = System.Runtime.InteropServices.Marshal.ReadIntPtr(

@@ -449,7 +449,7 @@ internal static class TextPlural
     /// </summary>
     private static int Form(string? language, long n)
     {
-        var code = (language ?? "");
+        var code = language ?? "";
         var dash = code.IndexOf('-');
         // Only the language counts, not its region: "pt-BR" is counted as "pt".
         if (dash > 0) code = code.Substring(0, dash);

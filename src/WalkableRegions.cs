@@ -96,11 +96,8 @@ internal static class WalkableRegions
         // once.
         if (job.Labels[next].x != -1 || job.Labels[next].y != -1 || !IsWalkable(next, ref job)) return;
         job.Labels[next] = p.Label;
-        var todo = _todo;
         // Count is the stack top; the new index goes in the slot it pointed at.
-        var c = p.Count;
-        p.Count = c + 1;
-        todo[c] = next;
+        _todo[p.Count++] = next;
     }
 
     /// <summary>

@@ -261,8 +261,7 @@ public static class TextSprites
         // Must come after both tables are set; name lookups go through these tables.
         sa.UpdateLookupTables();
 
-        TMP_SpriteAsset defaultAsset = root;
-        defaultAsset.fallbackSpriteAssets ??= new Il2CppSystem.Collections.Generic.List<TMP_SpriteAsset>();
+        root.fallbackSpriteAssets ??= new Il2CppSystem.Collections.Generic.List<TMP_SpriteAsset>();
         // Every call appends another fallback, and a repeated asset name is not checked for.
         root.fallbackSpriteAssets.Add(sa);
 
@@ -353,8 +352,8 @@ public static class TextSprites
                     // Output is always RGBA, so ARGB32 colour is read one byte on and alpha from
                     // pa.
                     Int32 src = c == 3 ? pa : c + picR;
-                    Single r = (((Single)p00[src]) * (1f - fx) + ((Single)p10[src]) * fx) * (1f - fy)
-                             + (((Single)p01[src]) * (1f - fx) + ((Single)p11[src]) * fx) * fy;
+                    Single r = (p00[src] * (1f - fx) + p10[src] * fx) * (1f - fy)
+                             + (p01[src] * (1f - fx) + p11[src] * fx) * fy;
                     o[c] = (Byte)Math.Clamp((Int32)Math.Round(r), 0, 255);
                 }
             }
