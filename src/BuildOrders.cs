@@ -133,9 +133,9 @@ internal static class BuildOrders
     static bool Needed(out TechTree[] builtInTrees)
     {
         // Slots 0–4 hold the trees BuiltInChanges replaced; a slot stays null when unchanged.
-        builtInTrees = new TechTree[5];
+        builtInTrees = new TechTree[CivilizationRegistry.FirstId];
         bool needed = CivilizationRegistry.All.Count > 0 || FromMods.Count > 0;
-        for (int c = 0; c < 5; c++)
+        for (int c = 0; c < CivilizationRegistry.FirstId; c++)
             if (BuiltInChanges.TryGetTree(c, out var replaced)) { builtInTrees[c] = replaced; needed = true; }
         return needed;
     }
@@ -261,10 +261,10 @@ internal static class BuildOrders
             if (!orders.TryGetValue(o.Civilization, out var list)) orders[o.Civilization] = list = new List<Order>();
             list.Add(o);
             // Only built-in civilizations with a replaced tree get their technologies rearranged.
-            var own = o.Civilization < 5 ? builtInTrees[o.Civilization] : null;
+            var own = o.Civilization < CivilizationRegistry.FirstId ? builtInTrees[o.Civilization] : null;
             text.Append(o.ToText(o.Civilization, own != null ? Arrange(o.Technologies, own) : o.Technologies));
         }
-        foreach (var mine in FromMods.Where(a => a.Civilization >= 0 && a.Civilization < 5))
+        foreach (var mine in FromMods.Where(a => a.Civilization >= 0 && a.Civilization < CivilizationRegistry.FirstId))
         {
             var tree = builtInTrees[mine.Civilization] ?? technologies?.TechTree((Civilization)mine.Civilization);
             foreach (var o in mine.Orders)

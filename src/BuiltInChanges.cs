@@ -29,7 +29,7 @@ namespace MelsaNex.ModCore
         /// <summary>
         /// Indexed by built-in civilization id.
         /// </summary>
-        internal static readonly TreeReplacement[] Trees = new TreeReplacement[5];
+        internal static readonly TreeReplacement[] Trees = new TreeReplacement[CivilizationRegistry.FirstId];
 
         public static bool TryGetTree(int id, out TechTree tree)
         {

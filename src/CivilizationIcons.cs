@@ -47,7 +47,7 @@ namespace MelsaNex.ModCore
             // Built-ins are built as themselves, mod civilizations as their look-alike, unknown
             // ids as 0.
             var skinset = new PlayerSkins(
-                (Civilization)(civilization >= 0 && civilization <= 4 ? civilization
+                (Civilization)(civilization >= 0 && civilization <= (int)Civilization.Mongols ? civilization
                     : (CivilizationRegistry.TryGetSkinsLike(civilization, out int like) ? like : 0)), registries[0]);
             // The true id is written after construction so the visual lookups see it.
             skinset.civilization = (Civilization)civilization;

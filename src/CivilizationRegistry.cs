@@ -12,7 +12,7 @@ internal static class CivilizationRegistry
     private static readonly List<ModCivilization> Items = new();
 
     /// <summary>Skins of the five built-in civilisations, in the game's own order.</summary>
-    internal static readonly CivilizationSkins[] BuiltInSkins = new CivilizationSkins[5];
+    internal static readonly CivilizationSkins[] BuiltInSkins = new CivilizationSkins[FirstId];
 
     public static IReadOnlyList<ModCivilization> All => Items;
 

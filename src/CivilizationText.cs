@@ -22,7 +22,7 @@ internal static class CivilizationText
 	/// At 17 characters this key is shorter than Prefix plus Suffix (18), so RenderPrefix never
 	/// reads it as a name key; only SetTexts maps it to a name.
 	/// </summary>
-	public const string NameKey = "civilization." + "name";
+	public const string NameKey = Prefix + "name";
 
 	/// <summary>
 	/// Keyed by KeyPart, so ids 0 to 4 use the enum name and any other id its number, e.g. 7 gives
@@ -42,7 +42,7 @@ internal static class CivilizationText
 
 	/// <summary>The middle part of the lookup key <c>civilization.&lt;part&gt;.name</c> for a civilization id.</summary>
 	public static string KeyPart(int id)
-		=> id >= 0 && id <= 4 ? ((Civilization)id).ToString() : id.ToString();
+		=> id >= 0 && id <= (int)Civilization.Mongols ? ((Civilization)id).ToString() : id.ToString();
 
 	public static void Set(int id, ILocalText name)
 	{
@@ -100,8 +100,8 @@ internal static class CivilizationText
 		foreach (var key in set.Keys) {
 			// Keys starting game: or gamekey: address the game's own texts (RenderPrefix looks up
 			// gamekey:<key> in GameTexts), so they are skipped here.
-			if (key.StartsWith("game:", System.StringComparison.Ordinal)
-				|| key.StartsWith("gamekey:", System.StringComparison.Ordinal))
+			if (key.StartsWith(TextSet.GameLiteralPrefix, System.StringComparison.Ordinal)
+				|| key.StartsWith(TextSet.GameKeyPrefix, System.StringComparison.Ordinal))
 				continue;
 			if (key == NameKey)
 				Set(civilization, new TextSetEntry(set, key));
@@ -252,7 +252,7 @@ internal static class CivilizationText
 			if (GameTexts.Keys.TryGetValue(key, out var sets)) {
 				var language = TextLanguage.Current;
 				foreach (var set in sets)
-					if (set.TryGetOwn("gamekey:" + key, language, out var own, out _)) {
+					if (set.TryGetOwn(TextSet.GameKeyPrefix + key, language, out var own, out _)) {
 						__result = RenderLikeGame(__instance, own);
 						return false;
 					}

@@ -19,7 +19,7 @@ internal static class GameBalance
     private const int Health = 148, Tier = 152, IsTower = 156, TowerRange = 160, TowerPeriod = 164;
 
     // A technology's cost sits where a building's does.
-    private const int TechCost = 20;
+    internal const int TechCost = 20;
 
     internal static readonly List<BalanceMod> Mods = new();
 

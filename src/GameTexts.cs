@@ -28,9 +28,9 @@ internal static class GameTexts
         // Keys without one of the two prefixes are ignored here.
         foreach (string key in set.Keys)
         {
-            if (key.StartsWith("game:", StringComparison.Ordinal))
+            if (key.StartsWith(TextSet.GameLiteralPrefix, StringComparison.Ordinal))
             {
-                string literal = key.Substring("game:".Length).Trim();
+                string literal = key.Substring(TextSet.GameLiteralPrefix.Length).Trim();
                 // A key that trims to nothing is skipped; otherwise a format of only white space
                 // would match it.
                 if (literal.Length == 0) continue;
@@ -39,9 +39,9 @@ internal static class GameTexts
                 // current language.
                 list.Insert(0, (set, key));
             }
-            else if (key.StartsWith("gamekey:", StringComparison.Ordinal))
+            else if (key.StartsWith(TextSet.GameKeyPrefix, StringComparison.Ordinal))
             {
-                string lookup = key.Substring("gamekey:".Length).Trim();
+                string lookup = key.Substring(TextSet.GameKeyPrefix.Length).Trim();
                 if (!Keys.TryGetValue(lookup, out var list)) Keys[lookup] = list = new();
                 list.Insert(0, set);
             }

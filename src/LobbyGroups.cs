@@ -30,7 +30,7 @@ public sealed class LobbyGroup
             if (Civilization is int civ)
             {
                 if (CivilizationRegistry.Find(civ) is { } def) return def.DisplayName;
-                if (civ is >= 0 and <= 4)
+                if (civ is >= 0 and <= (int)DiceKingdoms.Interface.Civilization.Mongols)
                 {
                     string name = ((DiceKingdoms.Interface.Civilization)civ).ToString();
                     // Before the language system is ready the enum name is prettified instead, for
@@ -81,7 +81,7 @@ internal static class LobbyGroupRegistry
 
     /// <summary>The group for one civilization; the game's five sort before any other.</summary>
     public static LobbyGroup ForCivilization(int civ) =>
-        Get("civilization." + civ, "Civilization " + civ, civ is >= 0 and <= 4 ? 100 + civ : 200 + civ, civ);
+        Get("civilization." + civ, "Civilization " + civ, civ is >= 0 and <= (int)DiceKingdoms.Interface.Civilization.Mongols ? 100 + civ : 200 + civ, civ);
 
     public static IReadOnlyList<LobbyGroup> All =>
         Items.Values.OrderBy(g => g.Order).ThenBy(g => g.Key, StringComparer.Ordinal).ToList();

@@ -574,11 +574,11 @@ internal static class LobbyState
             return;
         try
         {
-            var current = _lobby.Value.GetData("modcore.civtable");
+            var current = _lobby.Value.GetData(CivilizationTable.Key);
             var table = CivilizationTable.Build(current);
             // Written only when it differs, so an unchanged table causes no lobby data write.
             if (table != current)
-                _lobby.Value.SetData("modcore.civtable", table);
+                _lobby.Value.SetData(CivilizationTable.Key, table);
             CivilizationTable.Read(table);
         }
         catch (Exception ex)
@@ -591,7 +591,7 @@ internal static class LobbyState
     {
         try
         {
-            CivilizationTable.Read(lobby.GetData("modcore.civtable"));
+            CivilizationTable.Read(lobby.GetData(CivilizationTable.Key));
         }
         catch (Exception ex)
         {

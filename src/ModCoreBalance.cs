@@ -50,14 +50,14 @@ public static partial class ModCore
         public static ResourceValues TechnologyCost(DiceKingdoms.Game.TechnologyName technology)
         {
             foreach (var tech in GameBalance.Technologies() ?? Array.Empty<DiceKingdoms.Game.Technology>())
-                if (tech is not null && tech.name == technology) return GameBalance.ReadRes(tech.Pointer, 20);
+                if (tech is not null && tech.name == technology) return GameBalance.ReadRes(tech.Pointer, GameBalance.TechCost);
             return null;
         }
 
         public static ResourceValues DefaultTechnologyCost(DiceKingdoms.Game.TechnologyName technology)
         {
             foreach (var tech in GameBalance.Technologies() ?? Array.Empty<DiceKingdoms.Game.Technology>())
-                if (tech is not null && tech.name == technology) return GameBalance.Original<ResourceValues>(tech.Pointer, p => GameBalance.ReadRes(p, 20));
+                if (tech is not null && tech.name == technology) return GameBalance.Original<ResourceValues>(tech.Pointer, p => GameBalance.ReadRes(p, GameBalance.TechCost));
             return null;
         }
     }

@@ -37,7 +37,7 @@ public static partial class ModCore
         {
             Core.Ensure();
             // The built-in civilizations are 0..4. Mod civilizations carry their own skins.
-            if (builtInCivilization < 0 || builtInCivilization > 4)
+            if (builtInCivilization < 0 || builtInCivilization > (int)Civilization.Mongols)
                 throw new ArgumentOutOfRangeException(nameof(builtInCivilization), "0..4 (for a mod civilization use its own Skins)");
             // This is a reference to the array slot, so the skins created on first use are stored
             // in it. Later calls return the same instance.
@@ -54,7 +54,7 @@ public static partial class ModCore
         {
             Core.Ensure();
             var mod = LobbyMods.IdentifySimulation(Assembly.GetCallingAssembly());
-            if (builtInCivilization < 0 || builtInCivilization > 4)
+            if (builtInCivilization < 0 || builtInCivilization > (int)Civilization.Mongols)
                 throw new ArgumentOutOfRangeException(nameof(builtInCivilization), "0..4 (a mod civilization gives its tree to Add)");
             if (tree == null) throw new ArgumentNullException(nameof(tree));
             var text = description ?? "Uses this mod's tech tree for " + ((Civilization)builtInCivilization).ToString() + ". Only when every player has the mod; otherwise the original tree.";
@@ -188,7 +188,7 @@ public static partial class ModCore
             CivilizationText.SetTexts(civilization, texts);
             // A null set, or one without a name entry, must not leave a mod civilization nameless,
             // so its registered name is set again.
-            if (texts == null || !texts.Has("civilization.name")) {
+            if (texts == null || !texts.Has(CivilizationText.NameKey)) {
                 var c = CivilizationRegistry.Find(civilization);
                 if (c != null) CivilizationText.Set(civilization, new CivilizationName(c.Name, null));
             }
@@ -208,7 +208,7 @@ public static partial class ModCore
         public static TechTree CloneTree(int fromCivilization)
         {
             Core.Ensure();
-            if (fromCivilization < 0 || fromCivilization > 4)
+            if (fromCivilization < 0 || fromCivilization > (int)Civilization.Mongols)
                 throw new ArgumentOutOfRangeException(nameof(fromCivilization), "only the built-in civilizations 0..4 have a tree to copy");
             // The first loaded Technologies asset is used. It throws before the game has loaded
             // it.

@@ -212,7 +212,7 @@ public static partial class ModCore
                 int skinsCivilization = civilization;
                 // A civilization outside 0..4 must be registered and, in a lobby, installed by
                 // everyone. It borrows the skins of its SkinsLike built-in.
-                if (civilization < 0 || civilization > 4) {
+                if (civilization < 0 || civilization > (int)DiceKingdoms.Interface.Civilization.Mongols) {
                     var civ = CivilizationRegistry.Find(civilization);
                     if (civ == null) { why = "civilization " + civilization + " is not known"; return false; }
                     if (LobbyState.InLobby && !LobbyState.EveryoneHasCivilization(civ)) {

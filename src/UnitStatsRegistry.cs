@@ -224,7 +224,7 @@ internal static class UnitStatsRegistry
   {
     // The fast path gives each mod one bit of a 64-bit mask, so it only covers up to 64 mods;
     // beyond that only the key signature detects changes.
-    if (Mods.Count <= NumbersEnd)
+    if (Mods.Count <= 64)
     {
       ulong mask = 0;
       for (var i = 0; i < Mods.Count; i++)
@@ -293,7 +293,7 @@ internal static class UnitStatsRegistry
     nint src = original.Pointer, dst = built.Pointer;
     // Copies offsets 0x10 to 0x40 (NumbersEnd), the span holding every numeric offset listed
     // above.
-    Buffer.MemoryCopy((void*)(src + 0x10), (void*)(dst + 0x10), 0x30, 0x30);
+    Buffer.MemoryCopy((void*)(src + AttackPeriod), (void*)(dst + AttackPeriod), NumbersEnd - AttackPeriod, NumbersEnd - AttackPeriod);
     built.killRewardPool = original.killRewardPool;
     built.lore = original.lore;
 
