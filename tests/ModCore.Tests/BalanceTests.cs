@@ -28,7 +28,7 @@ public class BalanceTests
         return player;
     }
 
-    // J4: a mod's building change and technology cost reach the game's values while the mod is
+    // A mod's building change and technology cost reach the game's values while the mod is
     // active; a resource changes by the amount given, health is set; rule or mod off puts them back.
     [Fact]
     public void BalanceModChangesTheGameWhileActive()
@@ -121,7 +121,7 @@ public class BalanceTests
         }
     }
 
-    // J4, J5: changes made during a match wait for its end (the game's FullReset).
+    // Changes made during a match wait for its end (the game's FullReset).
     [Fact]
     public void ChangesDuringAMatchWaitForItsEnd()
     {
@@ -151,7 +151,7 @@ public class BalanceTests
         }
     }
 
-    // J5: a mod's change for every civilization and one for a civilization reach the stats the
+    // A mod's change for every civilization and one for a civilization reach the stats the
     // game reads in NewUnit (a player or a deployment) and on the Rules screen, over the
     // civilization's own defaults; Default gives the game's stats, Effective a civilization's.
     [Fact]

@@ -30,7 +30,7 @@ public class BuildingTests
     private static Il2CppReferenceArray<Building> Batch(BuildingTypeName name, int n) =>
         new(Enumerable.Range(0, n).Select(_ => new Building { type = Type(name) }).ToArray());
 
-    // J2: a planned action reaches its code's handler with the plain id, and its answer comes back.
+    // A planned action reaches its code's handler with the plain id, and its answer comes back.
     [Fact]
     public void PlannedActionReachesItsHandler()
     {
@@ -45,7 +45,7 @@ public class BuildingTests
         Assert.Equal(0xFFFFFF, seen.id);
     }
 
-    // J2: an ordinary repair, and a marked one whose code has no handler, reach the game's own.
+    // An ordinary repair, and a marked one whose code has no handler, reach the game's own.
     [Fact]
     public void OtherRepairsReachTheGame()
     {
@@ -61,7 +61,7 @@ public class BuildingTests
         Assert.Equal(farm.type.health, farm.health);
     }
 
-    // J2: bad codes, a taken code, a null handler and too big an id are refused.
+    // Bad codes, a taken code, a null handler and too big an id are refused.
     [Fact]
     public void BadActionsAreRefused()
     {
@@ -79,7 +79,7 @@ public class BuildingTests
         Assert.False(Api.BuildActions.Plan(data, 46, 1));
     }
 
-    // J3: at the limit the game refuses the building, greys its button and the tooltip says so.
+    // At the limit the game refuses the building, greys its button and the tooltip says so.
     [Fact]
     public void LimitRefusesTheBuilding()
     {
@@ -107,7 +107,7 @@ public class BuildingTests
         finally { Api.Buildings.SuggestLimit(BuildingTypeName.Temple, 0); }
     }
 
-    // J3: a batch past the limit is not placed; a bulk of 0 is counted as 1; upgrades count.
+    // A batch past the limit is not placed; a bulk of 0 is counted as 1; upgrades count.
     [Fact]
     public void BatchesAndUpgradesCount()
     {
@@ -133,7 +133,7 @@ public class BuildingTests
         }
     }
 
-    // J3: the source's null falls back to the suggestion, its 0 wins, and a throwing source is
+    // The source's null falls back to the suggestion, its 0 wins, and a throwing source is
     // logged once; a suggestion tied to a rule holds while the rule is on and everyone has it.
     [Fact]
     public void WhereLimitsComeFrom()

@@ -47,7 +47,7 @@ public class CivilizationTests
         return seat;
     }
 
-    // J6: a mod civilization's id, tree, looks, place in the castle click and in the host's
+    // A mod civilization's id, tree, looks, place in the castle click and in the host's
     // choice; removed, its player is moved back.
     [Fact]
     public void ModCivilizationPlaysInTheGame()
@@ -132,7 +132,7 @@ public class CivilizationTests
         }
     }
 
-    // J7: names and texts in the game's text and language, for the civilization viewed: the open
+    // Names and texts in the game's text and language, for the civilization viewed: the open
     // Rules panel's, else the local player's.
     [Fact]
     public void CivilizationTextsShowInTheGamesText()
@@ -178,7 +178,7 @@ public class CivilizationTests
         }
     }
 
-    // J8: the replacement is served while its rule is on and everyone has it, kept for a running
+    // The replacement is served while its rule is on and everyone has it, kept for a running
     // match; the copy leaves the game's tree as it was.
     [Fact]
     public void ReplacedTreeIsServedWhileItsRuleHolds()
@@ -221,7 +221,7 @@ public class CivilizationTests
         }
     }
 
-    // J12: one merged file - the game's orders, a mod's with technologies arranged after their
+    // One merged file - the game's orders, a mod's with technologies arranged after their
     // dependencies and without its bad block, a mod civilization filled from its look-alike - then
     // the AI's own path back.
     [Fact]
@@ -267,7 +267,7 @@ public class CivilizationTests
         }
     }
 
-    // J24: raised when the skin registry woke at boot; now a handler runs at once, and one that
+    // Raised when the skin registry woke at boot; now a handler runs at once, and one that
     // throws is logged without stopping the next.
     [Fact]
     public void GameDataHandlersRunOnceItIsLoaded()

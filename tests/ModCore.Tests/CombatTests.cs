@@ -10,7 +10,7 @@ namespace ModCore.Tests;
 
 public class CombatTests
 {
-    // J25: the game asks for its regions; ModCore's flood fill answers from the game's layers.
+    // The game asks for its regions; ModCore's flood fill answers from the game's layers.
     [Fact]
     public void WalkableRegionsLabelEachIsland()
     {
@@ -42,7 +42,7 @@ public class CombatTests
         Assert.False(Host.Logged("walkable regions:"));   // not left to the game
     }
 
-    // J26: the fill, called through its native entry point as the game's code would reach it, on
+    // The fill, called through its native entry point as the game's code would reach it, on
     // layers laid out as its Layer reads them (tiles at 0, width at 32, height at 36).
     [Fact]
     public unsafe void SeaLevelFillLowersWhatItReaches()

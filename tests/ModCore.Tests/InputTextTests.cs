@@ -15,7 +15,7 @@ using Texts = MelsaNex.ModCore.ModCore.Texts;
 
 namespace ModCore.Tests;
 
-// J21 hotkeys, J23 texts. This assembly embeds InputTextTests.texts.json as its texts.json.
+// Hotkeys and texts. This assembly embeds InputTextTests.texts.json as its texts.json.
 public class InputTextTests
 {
     private static ConfigFile _config;
@@ -28,7 +28,7 @@ public class InputTextTests
 
     private static void Locale(string code) => LocalizationSettings.SelectedLocale = UnityEngine.Localization.Locale.CreateLocale(code);
 
-    // J21: a mod's hotkey, added after the game's data loaded, binds at once and its chord fires it.
+    // A mod's hotkey, added after the game's data loaded, binds at once and its chord fires it.
     [Fact]
     public void HotkeyPressFiresItsHandler()
     {
@@ -159,7 +159,7 @@ public class InputTextTests
         finally { zoom.RemoveAllBindingOverrides(); Off(first, second); }
     }
 
-    // J23: a mod loads its embedded texts, merged with the loose file beside it.
+    // A mod loads its embedded texts, merged with the loose file beside it.
     [Fact]
     public void LoadReadsEmbeddedTextsAndMergesTheLooseFile()
     {

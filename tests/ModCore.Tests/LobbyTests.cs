@@ -60,7 +60,7 @@ public class LobbyTests : IDisposable
         return type.CreateType().GetMethod("Run").Invoke(null, new object[] { args });
     }
 
-    // J13: members, host and advertised mods follow Steam's events; being kicked clears it all.
+    // Members, host and advertised mods follow Steam's events; being kicked clears it all.
     [Fact]
     public void LobbyFollowsSteam()
     {
@@ -95,7 +95,7 @@ public class LobbyTests : IDisposable
         Assert.Equal(9, changed);
     }
 
-    // J14: a new rule raises Registered once, a group Groups.Changed; the host's TrySet reaches a
+    // A new rule raises Registered once, a group Groups.Changed; the host's TrySet reaches a
     // client's Value; at match start the host publishes its decision and a client takes it over its
     // live value; Number and Choice clamp what they read.
     [Fact]
@@ -148,7 +148,7 @@ public class LobbyTests : IDisposable
         Assert.Equal(new[] { 7, 3, 7, 10, 7, 10 }, seen);
     }
 
-    // J14: a non-default rule that a member lacks or has at another version is warned about and
+    // A non-default rule that a member lacks or has at another version is warned about and
     // falls back to its default for the match; another build of the same version is warned about.
     [Fact]
     public void RuleSomeoneLacksFallsBackToDefault()
@@ -174,7 +174,7 @@ public class LobbyTests : IDisposable
         Assert.True(rule.Value);
     }
 
-    // J15: a value one player sets is read by the others, with Changed.
+    // A value one player sets is read by the others, with Changed.
     [Fact]
     public void PlayerValuesTravel()
     {
@@ -192,7 +192,7 @@ public class LobbyTests : IDisposable
         Assert.Null(Lobby.PlayerValues.Get(Ann, "LobbyTests.colour"));
     }
 
-    // J16: the host publishes key -> number; a client writes the host's number for its own id and
+    // The host publishes key -> number; a client writes the host's number for its own id and
     // reads it back as that id (both serializer paths); an unknown number reads as Europe.
     [Fact]
     public void CivilizationNumbersOnTheWire()
@@ -222,7 +222,7 @@ public class LobbyTests : IDisposable
         Assert.True(Host.Logged($"civilization number {number + 1} from the network is not a civilization this computer has"));
     }
 
-    // J17: in a running match the host zeroes a joining client who lacks a rule in use or a
+    // In a running match the host zeroes a joining client who lacks a rule in use or a
     // civilization in play, and logs why; a client with everything is let in.
     [Fact]
     public void MatchGuardRefusesWhatAClientLacks()
@@ -252,7 +252,7 @@ public class LobbyTests : IDisposable
         Assert.True(Host.Logged("Bob cannot join this match: it uses the civilization 'LobbyTests.guardcivland'"));
     }
 
-    // J22: a gameplay switch read from the mod's config; WhenOn runs now and on change; while off
+    // A gameplay switch read from the mod's config; WhenOn runs now and on change; while off
     // the mod's rules are not advertised; flipped during a match, it waits for the match's end. A
     // switch that needs a restart keeps its value through the match's end too.
     [Fact]

@@ -69,7 +69,7 @@ public class LooksTests
 
     static void Kill(params Component[] parts) => Array.ForEach(parts, p => UnityEngine.Object.DestroyImmediate(p.gameObject));
 
-    // J9: the game's getters hand out the skins' prefabs and a model built from the look-alike's
+    // The game's getters hand out the skins' prefabs and a model built from the look-alike's
     // prefab; the switch gives the game's prefab back and rebuilds the standing buildings.
     [Fact]
     public void SkinsAndModelsReachTheGame()
@@ -122,7 +122,7 @@ public class LooksTests
         }
     }
 
-    // J10: the island's ground, hills and nature get a palette copy with the civilization's cells.
+    // The island's ground, hills and nature get a palette copy with the civilization's cells.
     [Fact]
     public void IslandColoursPaintTheirCells()
     {
@@ -155,7 +155,7 @@ public class LooksTests
         }
     }
 
-    // J11: twelve pictures per building set on its visual, the sheet cached and reused, PNG saved.
+    // Twelve pictures per building set on its visual, the sheet cached and reused, PNG saved.
     [Fact]
     public void RenderIconsSetsAndCachesPictures()
     {
@@ -186,7 +186,7 @@ public class LooksTests
         }
     }
 
-    // J28: a dkmesh file becomes a mesh with its normals and flag; the parse is cached until the
+    // A dkmesh file becomes a mesh with its normals and flag; the parse is cached until the
     // file changes; a stream is cached by its version.
     [Fact]
     public void DkmeshFilesLoadAndCache()
@@ -211,7 +211,7 @@ public class LooksTests
         Assert.Equal(2, opened);
     }
 
-    // J29: PNG/JPG files become sprites and textures; cached textures come back by key only.
+    // PNG/JPG files become sprites and textures; cached textures come back by key only.
     [Fact]
     public void SpritesAndTextureCache()
     {
@@ -237,7 +237,7 @@ public class LooksTests
         Assert.Null(TextureCache.Load("LooksTests tex", "k2"));
     }
 
-    // J30: the picture is fitted into the game sprite's rectangle of a new atlas, a fallback of
+    // The picture is fitted into the game sprite's rectangle of a new atlas, a fallback of
     // the default sprite asset.
     [Fact]
     public void TextSpritesAddAFallbackAtlas()
@@ -281,7 +281,7 @@ public class LooksTests
         void Awake() => woke++;
     }
 
-    // J31: a copy stays inert under the staging parent; Motion spins and bobs, also a copy.
+    // A copy stays inert under the staging parent; Motion spins and bobs, also a copy.
     [Fact]
     public void PrefabCopiesAndMotion()
     {

@@ -37,7 +37,7 @@ public class MatchTests
         UnityEngine.Object.DestroyImmediate(game.gameObject);
     }
 
-    // J18: the game's match runs; phase and turn follow it and every event reaches its handlers
+    // The game's match runs; phase and turn follow it and every event reaches its handlers
     // once, in order, a throwing handler not stopping the next one.
     [Fact]
     public void AMatchFollowsTheGame()
@@ -139,7 +139,7 @@ public class MatchTests
         Assert.Equal((true, false, MelsaNex.ModCore.MatchTimerSpeed.Fast, false), (Match.IsSolo, Match.IsTraining, Match.Settings.TimerSpeed, Match.Settings.Teams));
     }
 
-    // J19: each seat as the game keeps it; the host is the human seat of the game's owner.
+    // Each seat as the game keeps it; the host is the human seat of the game's owner.
     [Fact]
     public void PlayersReadEachSeat()
     {
@@ -197,7 +197,7 @@ public class MatchTests
         finally { Close(game); }
     }
 
-    // J20: on the host a line (wording and a player, braces kept as written) reaches the game's
+    // On the host a line (wording and a player, braces kept as written) reaches the game's
     // log, on a client none; the local player says a chat line, not a blank one, and with no local
     // player nothing is said.
     [Fact]

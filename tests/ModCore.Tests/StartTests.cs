@@ -9,7 +9,7 @@ namespace ModCore.Tests;
 
 public class StartTests
 {
-    // J1, J34: the loader's Load binds the entries, runs every installer (DisableConsoleQuickEdit
+    // The loader's Load binds the entries, runs every installer (DisableConsoleQuickEdit
     // is on by default and its Windows-only call fails quietly here) and loads the platform's texts.
     [Fact]
     public void LoadInstallsThePlatform()

@@ -11,7 +11,7 @@ namespace ModCore.Tests;
 
 public class ToolTests
 {
-    // J27: a file per owner, names made safe; a prefetched file reads back whole.
+    // A file per owner, names made safe; a prefetched file reads back whole.
     [Fact]
     public void DiskCacheKeepsFilesPerOwner()
     {
@@ -27,7 +27,7 @@ public class ToolTests
         Assert.Equal(new byte[] { 1, 2, 3 }, DiskCache.ReadAllBytes(path));
     }
 
-    // J27: pruning as game-data load runs it, once per launch, after the launches before it
+    // Pruning as game-data load runs it, once per launch, after the launches before it
     // (launch 5 last) left their record; this is launch 6.
     [Fact]
     public void DiskCachePruneDropsWhatThreeLaunchesLeftUnused()
@@ -108,7 +108,7 @@ public class ToolTests
         return Activator.CreateInstance(type.CreateType());
     }
 
-    // J32: members by name up the base types, enums from ints, the method's own exception.
+    // Members by name up the base types, enums from ints, the method's own exception.
     [Fact]
     public void ReflectReachesMembersUpTheBaseTypes()
     {
@@ -144,7 +144,7 @@ public class ToolTests
     public static void AddOne(ref int __result) => __result += 1;
     public static void AddHundred(ref int __result) => __result += 100;
 
-    // J33: a mod's lever puts its own prefix and postfix on and takes only them off.
+    // A mod's lever puts its own prefix and postfix on and takes only them off.
     [Fact]
     public void PatchSwitchPutsItsPatchOnAndOff()
     {
