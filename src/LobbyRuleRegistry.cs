@@ -125,11 +125,11 @@ internal static class LobbyRuleRegistry
         var result = new Dictionary<string, string>();
         foreach (var part in data.Split(EntrySep))
         {
-            int bar = part.IndexOf(FieldSep);
-            // The leading "d1" part has no FieldSep and is skipped, and bar > 0 drops entries with
+            int at = part.IndexOf(FieldSep);
+            // The leading "d1" part has no FieldSep and is skipped, and at > 0 drops entries with
             // an empty key. A value may be empty. A repeated key keeps its last value.
-            if (bar > 0)
-                result[part[..bar]] = part[(bar + 1)..];
+            if (at > 0)
+                result[part[..at]] = part[(at + 1)..];
         }
         return result;
     }
